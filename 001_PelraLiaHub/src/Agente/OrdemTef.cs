@@ -58,7 +58,7 @@ public sealed record OrdemTef
     };
 
     /// <summary>Hash do corpo canônico.</summary>
-    public string PayloadHash => JsonCanonico.Hash(Corpo());
+    public string PayloadHash => TextoCanonico.Hash(Corpo());
 
     /// <summary>A ordem montada: envelope, payload e o hash dele.</summary>
     public JsonObject ParaJson() => new()

@@ -30,7 +30,7 @@ internal static class FilaDeComandos
 
         // The hash is taken from the payload before it goes into the envelope, so the cloud can
         // check it against the payload alone.
-        var hash = JsonCanonico.Hash(payload);
+        var hash = TextoCanonico.Hash(payload);
         var chave = ChaveDe(tipo, operationId);
 
         var envelope = new JsonObject
@@ -59,7 +59,7 @@ internal static class FilaDeComandos
   (local_sequence, operation_id, operation_type, idempotency_key, payload_hash, envelope, estado, criado_em_utc)
 values ($seq, $op, $tipo, $chave, $hash, $envelope, 'LOCAL_PENDING', $em)",
             ("$seq", sequencia), ("$op", operationId), ("$tipo", tipo), ("$chave", chave), ("$hash", hash),
-            ("$envelope", JsonCanonico.Serializar(envelope)), ("$em", marca.Utc));
+            ("$envelope", TextoCanonico.De(envelope)), ("$em", marca.Utc));
         return sequencia;
     }
 }

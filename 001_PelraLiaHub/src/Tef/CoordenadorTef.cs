@@ -66,7 +66,7 @@ public sealed class CoordenadorTef
         var identidade = await ExigirOperavel();
         pedido.Validar();
         var conteudo = pedido.Conteudo();
-        var hash = JsonCanonico.Hash(conteudo);
+        var hash = TextoCanonico.Hash(conteudo);
 
         var registro = await journal.Escrever((c, tx) =>
         {
@@ -137,7 +137,7 @@ public sealed class CoordenadorTef
         var identidade = await ExigirOperavel();
         pedido.Validar();
         var conteudo = pedido.Conteudo();
-        var hash = JsonCanonico.Hash(conteudo);
+        var hash = TextoCanonico.Hash(conteudo);
 
         var registro = await journal.Escrever((c, tx) =>
         {
@@ -313,7 +313,7 @@ public sealed class CoordenadorTef
     {
         ExigirPronto();
         decisao.Validar();
-        var hash = JsonCanonico.Hash(decisao.Conteudo());
+        var hash = TextoCanonico.Hash(decisao.Conteudo());
 
         var (resultado, enfileirada) = await journal.Escrever((c, tx) =>
         {
@@ -711,7 +711,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
     /// repeated delivery from a different result.
     /// </summary>
     private static Leitura NovaLeitura(DesfechoTef desfecho, RegistroTef? registro, CodigoEMensagem? falha)
-        => new(Vocabulario.EstadoPorDesfecho(desfecho), desfecho, registro, falha, JsonCanonico.Hash(new JsonObject
+        => new(Vocabulario.EstadoPorDesfecho(desfecho), desfecho, registro, falha, TextoCanonico.Hash(new JsonObject
         {
             ["outcome"] = Vocabulario.Texto(desfecho),
             ["transaction"] = registro?.ParaJson(),

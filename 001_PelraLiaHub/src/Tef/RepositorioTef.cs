@@ -78,7 +78,7 @@ internal static class RepositorioTef
             ("$venda", n.VendaId),
             ("$chave", n.IdempotencyKey),
             ("$hash", n.PayloadHash),
-            ("$pedido", JsonCanonico.Serializar(n.Pedido)),
+            ("$pedido", TextoCanonico.De(n.Pedido)),
             ("$device", n.DeviceOperationId),
             ("$provedor", "ELGIN_TEF_WEB"),
             ("$valor", n.Valor is { } v ? Dinheiro.Texto(v) : null),
@@ -132,7 +132,7 @@ internal static class RepositorioTef
             ("$motivo", motivo),
             ("$em", marca.Utc),
             ("$conferir", conferirPelaNuvem),
-            ("$registro", e.Registro is null ? null : JsonCanonico.Serializar(e.Registro.ParaJson())),
+            ("$registro", e.Registro is null ? null : TextoCanonico.De(e.Registro.ParaJson())),
             ("$hashResultado", e.ResultadoHash),
             ("$recusaCodigo", e.Recusa?.Codigo),
             ("$recusaMensagem", e.Recusa?.Mensagem),
@@ -202,7 +202,7 @@ internal static class RepositorioTef
                set evidencia_do_agente = $evidencia, resultado_hash = $hash, motivo = $motivo, atualizada_em_utc = $em
              where operation_id = $op and estado = 'UNKNOWN' and resultado_hash is null
             """,
-            ("$evidencia", JsonCanonico.Serializar(evidencia.ParaJson())),
+            ("$evidencia", TextoCanonico.De(evidencia.ParaJson())),
             ("$hash", hash),
             ("$motivo", motivo),
             ("$em", marca.Utc),

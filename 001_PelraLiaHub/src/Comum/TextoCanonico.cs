@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 
-namespace PelraLia.Agent.Tef;
+namespace PelraLia.Hub.Comum;
 
 /// <summary>
 /// O mesmo texto canônico do PelraLia: chaves em ordem ordinal, sem espaço,
