@@ -75,6 +75,14 @@ public sealed class IdempotentDeviceCall
 
 public sealed partial class DeviceIdempotencyConflictException : Exception
 {
+    public DeviceIdempotencyConflictException(string deviceOperationId, string? storedPayloadHash, string? incomingPayloadHash)
+        : base($"a ordem {deviceOperationId} já foi recebida com outro conteúdo")
+    {
+        DeviceOperationId = deviceOperationId;
+        StoredPayloadHash = storedPayloadHash;
+        IncomingPayloadHash = incomingPayloadHash;
+    }
+
     public string DeviceOperationId { get; }
     public string? StoredPayloadHash { get; }
     public string? IncomingPayloadHash { get; }

@@ -15,6 +15,7 @@ namespace PelraLia.Agent;
 
 public static class Program
 {
+#if WINDOWS
     [STAThread]
     public static int Main(string[] args)
     {
@@ -147,6 +148,7 @@ public static class Program
             "ZaldaNia", MessageBoxButtons.OK, MessageBoxIcon.Information);
         return 0;
     }
+#endif
 
     /// <summary>Monta o host do agente. Os testes passam doublés para a impressão e a balança.</summary>
     public static WebApplication Construir(
@@ -179,11 +181,19 @@ public static class Program
         builder.Logging.AddProvider(new LogEmArquivo(configuracao.PastaDeDados));
 
         builder.Services.AddSingleton(configuracao);
+#if WINDOWS
         builder.Services.AddSingleton(impressoras ?? new ImpressorasDoWindows());
+#else
+        builder.Services.AddSingleton(impressoras ?? new ImpressorasEmPasta(configuracao));
+#endif
         builder.Services.AddSingleton<RegistroDeTrabalhos>();
 
         builder.Services.AddSingleton<EscolhaDaBalanca>();
+#if WINDOWS
         builder.Services.AddSingleton<IPortasSeriais>(new PortasSeriaisDoWindows());
+#else
+        builder.Services.AddSingleton<IPortasSeriais>(new PortasSeriaisSimuladas(configuracao));
+#endif
         // The factory lets a test double replace the serial scale. The real one is built lazily,
         // on first resolve.
         builder.Services.AddSingleton<IBalanca>(sp => balanca ?? new BalancaSerial(

@@ -40,7 +40,7 @@ public interface IClienteDoAgente
     Task<OperacaoNoAgente> OrdenarTef(OrdemTef ordem, CancellationToken ct);
 
     /// <summary>Pergunta em que pé está uma operação.</summary>
-    Task<OperacaoNoAgente> ConsultarTef(string deviceOperationId, CancellationToken ct);
+    Task<OperacaoNoAgente?> ConsultarTef(string deviceOperationId, CancellationToken ct);
 
     /// <summary>
     /// Pede, de uma vez só, o desfecho de tudo que ficou sem resolver.

@@ -1,11 +1,12 @@
 namespace PelraLia.Hub.ApiLocal;
 
 /// <summary>A venda não pôde ser aceita antes de virar comando: algum dado não seria confiável.</summary>
-public sealed class PedidoLocalInvalido : Exception
+public sealed class PedidoLocalInvalido(string codigo, IReadOnlyList<string> problemas)
+    : Exception(string.Join("; ", problemas))
 {
     /// <summary>Código que o PDV precisa reconhecer para mostrar a mensagem certa ao caixa.</summary>
-    public string Codigo { get; }
+    public string Codigo { get; } = codigo;
 
     /// <summary>O que o PDV precisa mostrar ao caixa.</summary>
-    public IReadOnlyList<string> Problemas { get; }
+    public IReadOnlyList<string> Problemas { get; } = problemas;
 }

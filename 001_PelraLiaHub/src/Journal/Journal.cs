@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
 using PelraLia.Hub.Comum;
-using PelraLia.Hub.Historico;
 
 namespace PelraLia.Hub.Journal;
 
@@ -186,6 +185,7 @@ public sealed class JournalDeNegocio : IDisposable {
 
     // A senha vai como PARAMETRO do PRAGMA key, nunca concatenada no SQL (D42).
     internal static SqliteConnection AbrirConexao(string caminho, string senha) {
+        SqlCipher.Carregar();
         var builder = new SqliteConnectionStringBuilder {
             DataSource = caminho,
             Mode = SqliteOpenMode.ReadWriteCreate,

@@ -81,9 +81,9 @@ public sealed class Reconciliador
 
         // Impressões da via do cliente que a queda cortou.
         var paraImprimir = await _journal.Ler(c => RepositorioTef.ListarPorEstado(c, null, EstadoDaTentativa.Confirmed)
-            .Where(t => t.Tipo == TipoDePagamento.Pay && t.TrabalhoDaViaDoCliente is null
+            .Where(t => t.Tipo == TipoDeOperacaoTef.Venda && t.TrabalhoDaViaDoCliente is null
                         && t.Impressora is not null && t.Registro?.ViaDoCliente is not null).ToList());
-        // Reprints only confirmed Pay attempts that have a printer, a customer receipt and no
+        // Reprints only confirmed sale attempts that have a printer, a customer receipt and no
         // print job recorded yet.
         foreach (var t in paraImprimir)
         {

@@ -5,7 +5,6 @@ using System.Globalization;
 using Microsoft.Data.Sqlite;
 using PelraLia.Hub.Comum;
 using PelraLia.Hub.Journal;
-using PelraLia.Hub.Nuvem;
 using PelraLia.Hub.Relogio;
 using PelraLia.Hub.Tef;
 
@@ -116,7 +115,7 @@ public sealed partial class Sincronizador : ISaidaParaANuvem
                     var envio = await Enviar(seq, sincrono: false, ct);
                     // Only applied or dead results of a start command are reported; no-answer
                     // outcomes stay silent and are retried.
-                    if (envio is { EraIniciar: true, Desfecho: not null, Efeito: EfeitoDaResposta.Aplicado or EfeitoDaResposta.Morto }
+                    if (envio is { EraIniciar: true, Desfecho: not null, Efeito: EfeitoDaResposta.Ack or EfeitoDaResposta.Morto }
                         && AoReconhecerIniciar is not null)
                     {
                         desfecho = envio.Desfecho;

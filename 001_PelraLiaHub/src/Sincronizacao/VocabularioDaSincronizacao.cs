@@ -10,7 +10,7 @@ public static class VocabularioDaSincronizacao
     /// <summary>
     /// Throws if a state has no literal in the map.
     /// </summary>
-    public static string Texto(EstadoDoComando e) => Estados[e];
+    public static string Texto(this EstadoDoComando e) => Estados[e];
 
     /// <summary>
     /// Single throws when the stored text matches no state, so an unknown value in the queue fails

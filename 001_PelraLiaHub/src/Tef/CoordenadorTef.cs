@@ -376,11 +376,11 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
                 ("$financiamento", decisao.Financiamento is { } fin ? Vocabulario.Texto(fin) : null),
                 ("$dataHora", decisao.DataHoraLocal), ("$autorizacao", decisao.AutorizacaoDoGerenteId),
                 ("$chave", decisao.IdempotencyKey), ("$hash", hash), ("$em", marca.Utc));
-            // Adopting the portal transaction sends the attempt to manual review, not to
-            // Confirmed. Giving up closes it as abandoned. Either way it stops being Unknown,
-            // which releases the terminal in ExigirCaixaLivre.
+            // Adopting the portal transaction confirms the attempt. Giving up closes it as
+            // abandoned. Either way it stops being Unknown, which releases the terminal in
+            // ExigirCaixaLivre.
             RepositorioTef.Transitar(c, tx, t.OperationId, EstadoDaTentativa.Unknown,
-                adotar ? EstadoDaTentativa.ManualReviewRequired : EstadoDaTentativa.AbandonedConfirmed,
+                adotar ? EstadoDaTentativa.Confirmed : EstadoDaTentativa.Abandoned,
                 adotar ? $"o gerente adotou a transacao do portal da Elgin (NSU {decisao.NsuAdotado}): {decisao.Motivo}"
                        : $"o gerente desistiu: {decisao.Motivo}", marca);
             // The decision, the transition and the cloud command commit together. The wake-up

@@ -237,7 +237,7 @@ internal static class RepositorioTef
 
     public static TentativaTef? Ler(SqliteConnection c, SqliteTransaction? tx, string operationId)
         => Sql.Consultar(c, tx, "select * from tentativa_tef where operation_id = $op", Mapear, ("$op", operationId))
-            .SingleOrDefault();
+            .Select(t => ComDecisaoRecusada(c, tx, t)).SingleOrDefault();
 
     /// <summary>
     /// SingleOrDefault throws if two rows share the key. It returns null only when there is none.
@@ -285,7 +285,8 @@ internal static class RepositorioTef
         // With no states given this builds "in ()", which SQLite accepts and which matches
         // nothing.
         var lista = string.Join(", ", estados.Select(e => $"'{Vocabulario.Texto(e)}'"));
-        return Sql.Consultar(c, tx, $"select * from tentativa_tef where estado in ({lista}) order by criada_em_utc", Mapear);
+        return Sql.Consultar(c, tx, $"select * from tentativa_tef where estado in ({lista}) order by criada_em_utc", Mapear)
+            .Select(t => ComDecisaoRecusada(c, tx, t)).ToList();
     }
 
     /// <summary>
@@ -295,7 +296,20 @@ internal static class RepositorioTef
     public static List<TentativaTef> ListarDoCaixa(SqliteConnection c, string terminalId, int limite)
         => Sql.Consultar(c, null,
             "select * from tentativa_tef where terminal_id = $terminal order by criada_em_utc desc, operation_id desc limit $limite",
-            Mapear, ("$terminal", terminalId), ("$limite", limite));
+            Mapear, ("$terminal", terminalId), ("$limite", limite))
+            .Select(t => ComDecisaoRecusada(c, null, t)).ToList();
+
+    /// <summary>
+    /// The latest decision of the manager that the cloud refused for this attempt (Sincronizador
+    /// TirarDecisaoRecusada writes them), or none.
+    /// </summary>
+    private static TentativaTef ComDecisaoRecusada(SqliteConnection c, SqliteTransaction? tx, TentativaTef t) => t with
+    {
+        DecisaoRecusada = Sql.Consultar(c, tx,
+            "select autorizacao_id, recusa_codigo, recusa_mensagem, recusada_em_utc from decisao_recusada where operation_id = $op order by id desc limit 1",
+            l => new DecisaoRecusada(l.GetString(0), new CodigoEMensagem(l.GetString(1), l.GetString(2)), Tempo.LerUtc(l.GetString(3))),
+            ("$op", t.OperationId)).SingleOrDefault(),
+    };
 
     /// <summary>
     /// Sync commands for this attempt, in local_sequence order.

@@ -40,9 +40,9 @@ public static partial class ApiDoAgente
         app.MapGet("/v1/status", () => new AgentStatusView(
             Agent: "vital-conector",
             Version: versao,
-            Computer: Environment.MachineName,
-            ActivePort: configuracao.Porta,
-            Capabilities: Recursos));
+            Machine: Environment.MachineName,
+            Port: configuracao.Porta,
+            Features: Recursos));
 
         app.MapGet("/v1/printers", (Impressao.IImpressoras impressoras) => new LocalPrintersView(
             impressoras.Listar().Select(Ver).ToList()));
@@ -157,10 +157,10 @@ public static partial class ApiDoAgente
                             ? pesagem.Bruto[..BrutoDaPesagemNoMaximo]
                             : pesagem.Bruto;
                         return Results.Ok(new ScaleReadingView(
-                            WeightKg: pesagem.PesoKg,
+                            Weight: pesagem.PesoKg,
                             Unit: UnidadeDoPeso,
                             Stable: true,
-                            ReadAt: DateTimeOffset.Now,
+                            At: DateTimeOffset.Now,
                             Port: cfg.Porta,
                             Protocol: cfg.Protocolo,
                             Raw: bruto));
@@ -267,7 +267,7 @@ public static partial class ApiDoAgente
                 var codigo = trabalho.CodigoDaFalha ?? "print_failed";
                 var status = codigo switch
                 {
-                    "printer_not_found" => 404,
+                    "impressora_nao_encontrada" => 404,
                     "pdf_invalido" => 422,
                     _ => 409,
                 };
@@ -291,8 +291,8 @@ public static partial class ApiDoAgente
 
     internal static LocalPrinterView Ver(Impressao.ImpressoraLocal i) => new(
         Name: i.Nome,
-        Default: i.Padrao,
-        Status: i.Estado switch
+        IsDefault: i.Padrao,
+        State: i.Estado switch
         {
             Impressao.EstadoDaImpressora.Pronta => "READY",
             Impressao.EstadoDaImpressora.Ocupada => "BUSY",
@@ -303,14 +303,14 @@ public static partial class ApiDoAgente
             _ => "UNKNOWN",
         },
         Detail: i.Detalhe,
-        AcceptsNow: i.RecebeAgora);
+        ReadyNow: i.RecebeAgora);
 
     internal static PrintJobView Ver(Trabalhos.Trabalho t) => new(
         JobId: t.Id,
         Printer: t.Impressora,
         PaperWidthMm: t.LarguraPapelMm,
         DocumentName: t.Documento,
-        Status: t.Estado switch
+        State: t.Estado switch
         {
             Trabalhos.EstadoDoTrabalho.Recebido => "RECEIVED",
             Trabalhos.EstadoDoTrabalho.EntregueAFila => "SPOOLED",
@@ -322,11 +322,11 @@ public static partial class ApiDoAgente
             Trabalhos.EstadoDoTrabalho.Falhou => "FAILED",
             _ => "UNKNOWN",
         },
-        StatusDetail: t.DetalheComAviso,
+        Detail: t.DetalheComAviso,
         Pages: t.Paginas,
-        AcceptedAt: t.CriadoEm,
+        CreatedAt: t.CriadoEm,
         UpdatedAt: t.AtualizadoEm,
-        PeriodicalWarning: t.Aviso);
+        Warning: t.Aviso);
 
     /// <summary>O id do trabalho: de 8 a 120 caracteres entre letras, números, ':', '.',
     /// '_' e '-', como <c>BLOCKS-SALE_70-6e09c178</c> ou <c>BLOCKS-ORDER_6-bf937adf</c>.</summary>

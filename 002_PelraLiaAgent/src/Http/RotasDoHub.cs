@@ -108,7 +108,7 @@ public static class RotasDoHub
         {
             // An unavailable hub already carries the status, code and details to answer with.
             return Problema(erro.Recusa.Status, erro.Recusa.Codigo,
-                erro.Message, erro.Recusa.Detalhes);
+                erro.Message, erro.Recusa.Linhas);
         }
         // O Conector está fechando: o pedido foi cancelado ou o que ele usava
         // foi descartado na hora.
@@ -117,7 +117,7 @@ public static class RotasDoHub
             // A shutdown answers 503 tef_unavailable with the connector reason instead of logging
             // a 500.
             return Problema(503, "tef_unavailable", "o Conector esta fechando",
-                [ApiLocalDoHub.Texto(MotivoDeTefIndisponivel.ConectorIndisponivel)]);
+                [ApiLocalDoHub.Texto(MotivoDeTefIndisponivel.Recuperando)]);
         }
         catch (Exception e)
         {

@@ -98,10 +98,10 @@ public sealed class AgenteEmProcesso(
         var semAck = executor.SemAck();
         // Any other sem-ack state appears in neither list.
         return new RecuperacaoDoAgente(
-            naoImpressas: [.. semAck.Where(v => v.State is
-                DeviceOperationState.InDoubt or DeviceOperationState.Recovering
-                or DeviceOperationState.PendingConciliacao).Select(v => v.DeviceOperationId)],
-            periciaSemTentativa: [.. semAck.Where(v =>
+            Recuperadas: [.. semAck.Where(v => v.State is
+                DeviceOperationState.Prepared or DeviceOperationState.Started
+                or DeviceOperationState.AwaitingCustomer).Select(v => v.DeviceOperationId)],
+            Desconhecidas: [.. semAck.Where(v =>
                 v.State == DeviceOperationState.Unknown).Select(v => v.DeviceOperationId)]);
     }
 
@@ -122,23 +122,23 @@ public sealed class AgenteEmProcesso(
             // Chegou à impressora: o desfecho é o do que aconteceu — nunca o
             // pedido em abstrato.
             return trabalho.Estado == EstadoDoTrabalho.Falhou
-                ? DesfechoDaImpressao.NaoSaiu : DesfechoDaImpressao.Impressa;
+                ? DesfechoDaImpressao.Falhou : DesfechoDaImpressao.Entregue;
         }
         catch (ConflitoDeTrabalho)
         {
             // Já foi enviado: o desfecho é o do registro que existe;
             // reimprimir seria duplicar.
             var existente = _impressao.Obter(pedido.TrabalhoId);
-            // A null record also falls through to Impressa.
+            // A null record also falls through to Entregue.
             return existente is { Estado: EstadoDoTrabalho.Falhou }
-                ? DesfechoDaImpressao.NaoSaiu : DesfechoDaImpressao.Impressa;
+                ? DesfechoDaImpressao.Falhou : DesfechoDaImpressao.Entregue;
         }
         catch (TimeoutException)
         {
             // Não chegou em tempo: é como não saída.
             _log.LogWarning("via {Trabalho}: a impressora não recebeu em {Segundos} s; fica como não saída, e se reimprime",
                 pedido.TrabalhoId, LimiteDaImpressao.TotalSeconds);
-            return DesfechoDaImpressao.NaoSaiu;
+            return DesfechoDaImpressao.Falhou;
         }
     }
 
@@ -148,7 +148,7 @@ public sealed class AgenteEmProcesso(
     /// </summary>
     private Task<(Trabalho, bool)> Enviar(ImpressaoDeTexto p) =>
         Task.Run(() => _impressao.ImprimirTextoAsync(
-            p.TrabalhoId, p.Impressora, p.LarguraDoPapelMm, p.NomeDoDocumento, p.Texto, p.Cortar));
+            p.TrabalhoId, p.Impressora, p.LarguraDoPapelMm, p.NomeDoDocumento, p.Texto, p.Cortar, CancellationToken.None));
 
     /// <summary>
     /// Converts by serializing with the channel's JSON options and reading the node back, so both

@@ -16,6 +16,9 @@ using PelraLia.Hub.Reconciliacao;
 using PelraLia.Hub.Relogio;
 using PelraLia.Hub.Sincronizacao;
 using PelraLia.Hub.Tef;
+using JournalIndisponivel = PelraLia.Hub.Journal.JournalIndisponivel;
+using PedidoDeCancelamentoTef = PelraLia.Hub.Tef.PedidoDeCancelamentoTef;
+using PedidoDeVendaTef = PelraLia.Hub.Tef.PedidoDeVendaTef;
 
 namespace PelraLia.Agent.Hub;
 
@@ -105,9 +108,9 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         try {
             // Sem journal não há nada a reconciliar: o journal nasce no pareamento, não na partida.
             var caminho = Path.Combine(_configuracao.PastaDeDados, NomeDoJournal);
-            // No journal file means never paired: the state stays Desmontado with no reason, and
+            // No journal file means never paired: the state stays NaoPareado with no reason, and
             // nothing is created here.
-            if (!File.Exists(caminho)) { _estado = EstadoDoHubLocal.Desmontado; return; }
+            if (!File.Exists(caminho)) { _estado = EstadoDoHubLocal.NaoPareado; return; }
             await AbrirEPartirAsync(parada);
         } catch (OperationCanceledException) when (parada.IsCancellationRequested) {
             // Desligamento no meio da partida: o StopAsync desfaz o que subiu.
@@ -122,7 +125,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     /// <summary>Abre o journal, lê a identidade e, pareado, carrega a chave, liga o TEF, reconcilia o
     /// que ficou em andamento e sobe os laços de relato e de manutenção.</summary>
     private async Task AbrirEPartirAsync(CancellationToken parada) {
-        // Invalid configuration leaves the state Recuperando, not Desmontado, so the panel shows a
+        // Invalid configuration leaves the state Recuperando, not NaoPareado, so the panel shows a
         // reason instead of offering pairing.
         if (_configuracao.ErroNoHub is { } erroDaConfiguracao) {
             _estado = EstadoDoHubLocal.Recuperando;
@@ -148,10 +151,10 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
 
         var identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
         // A journal with no identity is treated as unpaired: the handle is closed and the state
-        // returns to Desmontado.
+        // returns to NaoPareado.
         if (identidade is null) {
             hub.Dispose();
-            _estado = EstadoDoHubLocal.Desmontado;
+            _estado = EstadoDoHubLocal.NaoPareado;
             _motivo = null;
             return;
         }
@@ -189,7 +192,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         _lacos = [reconciliacao, Task.Run(() => RelatarAsync(ciclo.Token)), Task.Run(() => ManterAsync(ciclo.Token))];
         // The state is set last, after the loops exist; ExigirHubPronto accepts requests only in
         // Pronto with a cycle set.
-        _estado = identidade.Revogado ? EstadoDoHubLocal.PareadoRevogado : EstadoDoHubLocal.Pronto;
+        _estado = identidade.Revogado ? EstadoDoHubLocal.Revogado : EstadoDoHubLocal.Pronto;
         _motivo = _chave is null
             ? "a chave do hub não abre com este usuário do Windows: revogue o hub na gestão e pareie de novo"
             : identidade.Revogado ? "a gestão revogou este hub da loja" : null;
@@ -362,7 +365,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         };
         // Only a newly accepted attempt is sent to the agent; a repeated or already moved request
         // is not run twice.
-        if (aceite.Tentativa.Estado == EstadoDaTentativa.Aceita) Executar(hub, aceite.Tentativa.OperationId, ct);
+        if (aceite.Tentativa.Estado == EstadoDaTentativa.Started) Executar(hub, aceite.Tentativa.OperationId, ct);
         // The attempt is read again because execution may already have changed it after
         // acceptance.
         var tentativa = await hub.Tef.Obter(aceite.Tentativa.OperationId);
@@ -391,7 +394,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     public async Task<JsonObject> ResolverAsync(DecisaoSobreDesconhecido decisao) {
         // Resolving is allowed while revoked too, so unknown outcomes can still be closed after
         // revocation.
-        if (_hub is not { } hub || _estado is not (EstadoDoHubLocal.Pronto or EstadoDoHubLocal.PareadoRevogado))
+        if (_hub is not { } hub || _estado is not (EstadoDoHubLocal.Pronto or EstadoDoHubLocal.Revogado))
             throw new HubIndisponivel(ApiLocalDoHub.Indisponivel([MotivoDoEstado()]), FraseDoEstado());
         var tentativa = await hub.Tef.ResolverDesconhecido(decisao, _ciclo!.Token);
         return await VerAsync(hub, tentativa);
@@ -466,7 +469,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
                 if (await RepositorioDaIdentidade.Ler(hub.Journal) is { } identidade) {
                     _identidade = identidade;
                     if (identidade.Revogado && _estado == EstadoDoHubLocal.Pronto)
-                        _estado = EstadoDoHubLocal.PareadoRevogado;
+                        _estado = EstadoDoHubLocal.Revogado;
                 }
             } catch (ObjectDisposedException) {
                 hub = null; // desligamento no meio da leitura
@@ -475,7 +478,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         var estado = _estado;
         var tef = _tef.Executor;
         // O que está montado conta o provedor da configuração mesmo com o TEF ausente.
-        var montado = estado is not EstadoDoHubLocal.Desmontado;
+        var montado = estado is not EstadoDoHubLocal.NaoPareado;
         // Provider fallback: with no executor, the configured name shows when mounted or
         // configured; it reports DOWN, and only a missing name gives UNKNOWN.
         var provedor = tef?.Provedor ?? (montado || _configuracao.Tef is not null ? _tef.NomeDoProvedor : null);
@@ -497,7 +500,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
             SituacaoDoProvedor = provedorSituacao,
             Pendencias = pendencias,
             Motivos = ApiLocalDoHub.Motivos(estado, tef is not null, provedorSituacao,
-                hub?.Relogio.Situacao ?? SituacaoDoRelogio.AindaNaoMedido, pendencias,
+                hub?.Relogio.Situacao ?? SituacaoDoRelogio.SemMedida, pendencias,
                 hub?.Sincronizador.Parada, _nuvem.UltimaFalhou),
             HubAnterior = new SituacaoDoHubAnterior(doArquivo.Count, ilegiveis.Count > 0),
         };
@@ -517,20 +520,20 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         if (executor is not null && executor.SituacaoDoProvedor == SituacaoDoProvedorTef.ForaDoAr)
             await executor.SondarAsync(ct);
         if (executor is null || executor.SituacaoDoProvedor == SituacaoDoProvedorTef.ForaDoAr)
-            throw new HubIndisponivel(ApiLocalDoHub.Indisponivel([MotivoDeTefIndisponivel.DispositivoForaDoAr]), executor is null
+            throw new HubIndisponivel(ApiLocalDoHub.Indisponivel([MotivoDeTefIndisponivel.DispositivoFora]), executor is null
                 ? $"o TEF não está ligado neste computador: {_tef.Motivo}"
                 : "o TEF (E1_Connect da Elgin) não responde neste computador: abra o Elgin TEF Hub e tente de novo");
     }
 
     private MotivoDeTefIndisponivel MotivoDoEstado() => _estado switch {
-        EstadoDoHubLocal.Desmontado => MotivoDeTefIndisponivel.HubNaoPareado,
-        EstadoDoHubLocal.PareadoRevogado => MotivoDeTefIndisponivel.HubRevogado,
-        _ => MotivoDeTefIndisponivel.HubNaoPronto,
+        EstadoDoHubLocal.NaoPareado => MotivoDeTefIndisponivel.NaoPareado,
+        EstadoDoHubLocal.Revogado => MotivoDeTefIndisponivel.Revogado,
+        _ => MotivoDeTefIndisponivel.Recuperando,
     };
 
     private string FraseDoEstado() => _estado switch {
-        EstadoDoHubLocal.Desmontado => "este computador não é o hub da loja: pareie-o no painel do ZaldaNia",
-        EstadoDoHubLocal.PareadoRevogado => "a gestão revogou este hub da loja: nenhum TEF novo por aqui",
+        EstadoDoHubLocal.NaoPareado => "este computador não é o hub da loja: pareie-o no painel do ZaldaNia",
+        EstadoDoHubLocal.Revogado => "a gestão revogou este hub da loja: nenhum TEF novo por aqui",
         _ => _motivo is { } motivo ? $"o hub da loja ainda não está pronto: {motivo}" : "o hub da loja ainda não está pronto",
     };
 
@@ -625,7 +628,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
             await RepositorioDaIdentidade.MarcarRevogado(hub.Journal, _relogio.GetUtcNow());
             var identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
             _identidade = identidade;
-            _estado = EstadoDoHubLocal.PareadoRevogado;
+            _estado = EstadoDoHubLocal.Revogado;
             _motivo = "a gestão revogou este hub da loja";
             _nuvem.Anotar(true);
             _log.LogWarning("hub da loja: a nuvem diz que este hub foi revogado; nenhum TEF novo por aqui");
@@ -699,8 +702,8 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         _lacos = [];
         hub?.Dispose();
         ciclo?.Dispose();
-        // A mounted hub that shut down shows Recuperando; an unpaired one stays Desmontado.
-        if (_estado is not EstadoDoHubLocal.Desmontado) _estado = EstadoDoHubLocal.Recuperando;
+        // A mounted hub that shut down shows Recuperando; an unpaired one stays NaoPareado.
+        if (_estado is not EstadoDoHubLocal.NaoPareado) _estado = EstadoDoHubLocal.Recuperando;
     }
 
     public void Dispose() {

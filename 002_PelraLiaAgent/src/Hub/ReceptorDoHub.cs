@@ -66,11 +66,11 @@ public sealed class ReceptorDoHub : IReceptorDeResultadosTef
     private static string? CodigoNoCanal(CodigoDaRecusa codigo) => codigo switch
     {
         // A operação não existe onde o Hub procurou.
-        CodigoDaRecusa.OperacaoDesconhecida => "not_found",
+        CodigoDaRecusa.NaoEncontrada => "not_found",
         // O resultado entregue não bate com o que o Hub já tem.
         CodigoDaRecusa.ResultadoDivergente => "result_conflict",
         // O que o agente mandou não passou na validação do Hub.
-        CodigoDaRecusa.Invalido => "validation_failed",
+        CodigoDaRecusa.PedidoInvalido => "validation_failed",
         _ => null,
     };
 }

@@ -6,7 +6,7 @@ namespace PelraLia.Agent.Impressao;
 public sealed record ImpressoraLocal(string Nome, bool Padrao, EstadoDaImpressora Estado, string Detalhe)
 {
     /// <summary>Aceita trabalho quando esta disponivel, ocupada ou em estado desconhecido.</summary>
-    public bool RecebeAgora => Estado is EstadoDaImpressora.Disponivel or EstadoDaImpressora.Ocupada or EstadoDaImpressora.Desconhecido;
+    public bool RecebeAgora => Estado is EstadoDaImpressora.Pronta or EstadoDaImpressora.Ocupada or EstadoDaImpressora.Desconhecido;
 }
 
 /// <summary>O que a fila diz do trabalho depois de entregue.</summary>

@@ -83,7 +83,7 @@ public sealed class ImpressorasDoWindows : IImpressoras
             dpi = DpiPadrao; // O driver nao informou um DPI aproveitavel: o padrao serve.
 
         // Etiqueta tem um limite proprio para o tamanho do trabalho.
-        var paginas = await RenderizadorDePdf.DesenharAsync(pdf, dpi, cancelamento, limite: 13_000_000, "um trabalho de etiqueta");
+        var paginas = await RenderizadorDePdf.DesenharAsync(pdf, dpi, cancelamento, pontosPorPaginaNoMaximo: 13_000_000, "um trabalho de etiqueta");
         try
         {
             var aviso = ImprimirEtiqueta(configuracao, nomeDoDocumento, paginas, copias);
@@ -482,12 +482,3 @@ public sealed class ImpressorasDoWindows : IImpressoras
     /// <summary>O mesmo caminho ao contrario: as medidas do driver voltam a milimetros.</summary>
     private static double Mm(double centesimos) => centesimos / 100d * 25.4;
 }
-
-/// <summary>Um formulario que a impressora conhece: o nome como esta em PaperSizes e a medida do papel, em milimetros.</summary>
-public sealed record FormularioDoDriver(string Nome, double LarguraMm, double AlturaMm);
-
-/// <summary>
-/// O papel de uma folha para o driver: o indice do formulario cadastrado que serve, ou null para o personalizado
-/// a partir do tamanho real da imagem, e se a folha sai deitada.
-/// </summary>
-public sealed record PapelEscolhido(int? Formulario, bool Deitado);

@@ -6,6 +6,7 @@ using PelraLia.Hub.ApiLocal;
 using PelraLia.Hub.Comum;
 using PelraLia.Hub.Pareamento;
 using PelraLia.Hub.Tef;
+using DesfechoTef = PelraLia.Agent.Tef.DesfechoTef;
 
 namespace PelraLia.Agent.Janelas;
 
@@ -24,7 +25,7 @@ internal static class FrasesDoHub
     {
         switch (r.Estado)
         {
-            case EstadoDoHubLocal.Ausente:
+            case EstadoDoHubLocal.NaoPareado:
                 return new Frase(
                     "Este computador não é o hub da loja",
                     (r.Motivo is null ? "" : r.Motivo + ". ") +

@@ -239,6 +239,7 @@ public static class ConferenciaDaCifra
 
     private static SqliteConnection Abrir(string arquivo, string? senha)
     {
+        SqlCipher.Carregar();
         var builder = new SqliteConnectionStringBuilder
         {
             DataSource = arquivo,

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using PelraLia.Hub.Contracts.V1.Payments;
 
 namespace PelraLia.Agent.Tef;
 
@@ -196,7 +195,7 @@ public sealed class ExecutorDeTef : IDisposable
     /// operação com outro número, ou o agente ocupado.
     /// </para>
     /// </summary>
-    public (DeviceOperationView Visao, bool Aceita) Ordenar(DeviceTefOrder ordem)
+    public (DeviceOperationView Ordem, bool Aceita) Ordenar(DeviceTefOrder ordem)
     {
         (var tipo, var parametros) = CanalHubAgente.Conferir(ordem, _provedor.Nome);
 
@@ -375,10 +374,10 @@ public sealed class ExecutorDeTef : IDisposable
 
             // Rejected, cancelled or no-effect outcomes moved no money, so they can be closed
             // here. Approved and unknown outcomes are kept for review.
-            var semEfeito = atual.Desfecho is DesfechoTef.Rejeitada or DesfechoTef.Cancelada or DesfechoTef.SemEfeito;
+            var semEfeito = atual.Desfecho is DesfechoTef.Negada or DesfechoTef.CanceladaNoTef or DesfechoTef.SemEfeito;
             separada = _journal.Gravar(atual, atual with
             {
-                Estado = semEfeito ? EstadoDaOperacaoTef.SemEfeito : EstadoDaOperacaoTef.DoHubAnterior,
+                Estado = semEfeito ? EstadoDaOperacaoTef.EncerradaSemHub : EstadoDaOperacaoTef.DoHubAnterior,
                 AtualizadaEm = _relogio.GetUtcNow(),
             }, semEfeito
                 ? $"o hub da loja de agora não conhece esta ordem ({motivo}): é do hub anterior deste computador. Sem efeito econômico, encerrada aqui"

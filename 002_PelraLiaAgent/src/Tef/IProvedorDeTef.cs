@@ -1,7 +1,7 @@
 namespace PelraLia.Agent.Tef;
 
 /// <summary>Se o provedor de TEF está no ar.</summary>
-public enum SituacaoDoProvedorTef { Desconhecida, NoAr, ForaDoAr }
+public enum SituacaoDoProvedorTef { Desconhecida, NoAr, ForaDoAr, RespondeuComErro }
 
 /// <summary>O que todo provedor de TEF faz aqui dentro: vender, cancelar e dizer o último retorno.</summary>
 public interface IProvedorDeTef

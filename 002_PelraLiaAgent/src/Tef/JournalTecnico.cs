@@ -633,6 +633,7 @@ public sealed class JournalTecnico : IDisposable
     /// </summary>
     private static SqliteConnection Conectar(string arquivo, string senha)
     {
+        PelraLia.Hub.Journal.SqlCipher.Carregar();
         // Pooling is off, so disposing the connection closes the file for real. The key also goes
         // through the builder, which escapes it instead of relying on string concatenation.
         var conexao = new SqliteConnection(new SqliteConnectionStringBuilder

@@ -112,7 +112,7 @@ public sealed class RegistroDeTrabalhos : IDisposable
         {
             var impressora_ = _impressoras.Encontrar(impressora);
             if (impressora_ is null)
-                return (Falhar(id, "printer_not_found",
+                return (Falhar(id, "impressora_nao_encontrada",
                     $"a impressora \"{impressora}\" nao esta instalada neste computador"), true);
 
             // Só recusa o que o Agente consegue provar: que o Windows não conhece a impressora

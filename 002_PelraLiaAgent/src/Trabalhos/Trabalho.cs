@@ -33,7 +33,7 @@ public sealed record Trabalho
     public FormatoDoTrabalho Formato { get; init; }
 
     /// <summary>
-    /// Required with no default. Only Concluido, ConcluidoSemDestino, ConcluidoForaDoAlcance and
+    /// Required with no default. Only Entregue, Cancelado, SaiuDepoisDeProblema and
     /// Falhou make Concluido true, so any other state counts as still pending. Since this is a
     /// record, a state change means a new instance built with "with", and AtualizadoEm should move
     /// along with it.
@@ -70,8 +70,8 @@ public sealed record Trabalho
     public required DateTimeOffset AtualizadoEm { get; init; }
 
     /// Se o trabalho já acabou, com papel saído ou de vez. Falhado entra no "concluído" de propósito.
-    public bool Concluido => Estado is EstadoDoTrabalho.Concluido or EstadoDoTrabalho.ConcluidoSemDestino
-        or EstadoDoTrabalho.ConcluidoForaDoAlcance or EstadoDoTrabalho.Falhou;
+    public bool Concluido => Estado is EstadoDoTrabalho.Entregue or EstadoDoTrabalho.Cancelado
+        or EstadoDoTrabalho.SaiuDepoisDeProblema or EstadoDoTrabalho.Falhou;
 
     /// O detalhe que a tela de Histórico mostra: o de verdade quando existe, com o aviso anexado.
     /// Calculado em vez de guardado: o aviso já está no campo próprio, e duplicar a fonte é um bug à espera.

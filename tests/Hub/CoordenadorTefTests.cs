@@ -1,0 +1,144 @@
+using PelraLia.Hub.Agente;
+using PelraLia.Hub.Comum;
+using PelraLia.Hub.Journal;
+using PelraLia.Hub.Relogio;
+using PelraLia.Hub.Sincronizacao;
+using PelraLia.Hub.Tef;
+using Xunit;
+
+namespace PelraLia.Tests.Hub;
+
+/// <summary>
+/// O CoordenadorTef sobre um journal de verdade (SQLCipher numa pasta temporaria), com o agente e a nuvem
+/// de mentira: a nuvem aceita todo inicio, e o agente nunca e chamado nestes pedidos.
+/// </summary>
+public sealed class CoordenadorTefTests : IAsyncLifetime
+{
+    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "coordenador-tef-" + Guid.NewGuid());
+    private readonly NuvemQueAceita _nuvem = new();
+    private JournalDeNegocio _journal = null!;
+    private VigiaDoRelogio _relogio = null!;
+    private CoordenadorTef _tef = null!;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(_pasta);
+        _journal = JournalDeNegocio.Abrir(new OpcoesDoJournal { Pasta = _pasta, Protetor = new ProtetorQueNaoProtege() });
+        await RepositorioDaIdentidade.Gravar(_journal, new IdentidadeDoHub
+        {
+            HubId = Guid.NewGuid().ToString(),
+            TenantId = Guid.NewGuid().ToString(),
+            LojaId = Guid.NewGuid().ToString(),
+            FusoDaLoja = "America/Sao_Paulo",
+            PareadoEm = DateTimeOffset.UtcNow,
+        });
+        _relogio = new VigiaDoRelogio(TimeProvider.System);
+        _tef = new CoordenadorTef(_journal, new AgenteQueNaoResponde(), _nuvem, _relogio);
+        _tef.Liberar();
+    }
+
+    public Task DisposeAsync()
+    {
+        _journal.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_pasta, recursive: true);
+        return Task.CompletedTask;
+    }
+
+    private static readonly string Caixa = Guid.NewGuid().ToString();
+
+    private static PedidoDeVendaTef Venda(string chave, decimal valor = 10.50m) => new()
+    {
+        IdempotencyKey = chave,
+        TerminalId = Caixa,
+        VendaId = "0190a1b2-c3d4-7e5f-8a9b-0c1d2e3f4a5b",
+        Valor = valor,
+        Forma = FormaTef.Debito,
+    };
+
+    [Fact]
+    public async Task VendaAceitaEAMesmaChaveDevolveARepetida()
+    {
+        var primeira = await _tef.PedirVenda(Venda("venda-chave-0001"));
+        var repetida = await _tef.PedirVenda(Venda("venda-chave-0001"));
+
+        Assert.False(primeira.Repetido);
+        Assert.Equal(EstadoDaTentativa.Started, primeira.Tentativa.Estado);
+        Assert.True(repetida.Repetido);
+        Assert.Equal(primeira.Tentativa.OperationId, repetida.Tentativa.OperationId);
+    }
+
+    [Fact]
+    public async Task AMesmaChaveComOutroPedidoERecusada()
+    {
+        await _tef.PedirVenda(Venda("venda-chave-0002"));
+
+        var recusa = await Assert.ThrowsAsync<RecusaDoHub>(() => _tef.PedirVenda(Venda("venda-chave-0002", 99.90m)));
+        Assert.Equal(CodigoDaRecusa.ConflitoDeIdempotencia, recusa.Codigo);
+    }
+
+    [Fact]
+    public async Task UmaSegundaOperacaoNoMesmoCaixaERecusada()
+    {
+        var primeira = await _tef.PedirVenda(Venda("venda-chave-0003"));
+
+        var recusa = await Assert.ThrowsAsync<RecusaDoHub>(() => _tef.PedirVenda(Venda("venda-chave-0004")));
+        Assert.Equal(CodigoDaRecusa.OutraOperacaoEmAberto, recusa.Codigo);
+        Assert.Equal(primeira.Tentativa.OperationId, recusa.OperationId);
+    }
+
+    [Fact]
+    public async Task ComORelogioForaDoLimiteNadaComeca()
+    {
+        var agora = DateTimeOffset.UtcNow;
+        _relogio.Registrar(agora.AddMinutes(10), agora, agora);
+
+        var recusa = await Assert.ThrowsAsync<RecusaDoHub>(() => _tef.PedirVenda(Venda("venda-chave-0005")));
+        Assert.Equal(CodigoDaRecusa.RelogioForaDoLimite, recusa.Codigo);
+    }
+
+    [Fact]
+    public async Task OCancelamentoEAceito()
+    {
+        _nuvem.Original = new OriginalDoCancelamento("123456", 10.50m, "2025-05-31T14:03:00");
+
+        var aceite = await _tef.PedirCancelamento(new PedidoDeCancelamentoTef
+        {
+            IdempotencyKey = "cancelamento-chave-0001",
+            TerminalId = Caixa,
+            PagamentoId = "0190a1b2-c3d4-7e5f-8a9b-0c1d2e3f4a5c",
+            AutorizacaoDoGerenteId = Guid.NewGuid().ToString(),
+        });
+
+        Assert.False(aceite.Repetido);
+        Assert.Equal(TipoDeOperacaoTef.Cancelamento, aceite.Tentativa.Tipo);
+        Assert.Equal(EstadoDaTentativa.Started, aceite.Tentativa.Estado);
+        Assert.Equal("123456", aceite.Tentativa.Original?.Nsu);
+    }
+
+    private sealed class ProtetorQueNaoProtege : IProtetorDeChave
+    {
+        public byte[] Proteger(byte[] chave) => chave;
+        public byte[] Desproteger(byte[] protegida) => protegida;
+    }
+
+    /// <summary>Registra todo inicio; no cancelamento devolve a venda original.</summary>
+    private sealed class NuvemQueAceita : ISaidaParaANuvem
+    {
+        public OriginalDoCancelamento? Original { get; set; }
+        public string Parada => "";
+
+        public Task<DesfechoDoIniciar> EnviarIniciar(long localSequence, CancellationToken ct)
+            => Task.FromResult(new DesfechoDoIniciar { Tipo = TipoDeDesfechoDoIniciar.Aceito, Original = Original });
+
+        public void Despertar() { }
+    }
+
+    private sealed class AgenteQueNaoResponde : IClienteDoAgente
+    {
+        public Task<OperacaoNoAgente> OrdenarTef(OrdemTef ordem, CancellationToken ct) => throw new HttpRequestException("sem agente");
+        public Task<OperacaoNoAgente?> ConsultarTef(string deviceOperationId, CancellationToken ct) => throw new HttpRequestException("sem agente");
+        public Task<RecuperacaoDoAgente> RecuperarPendencias(CancellationToken ct) => throw new HttpRequestException("sem agente");
+        public Task<DesfechoDaImpressao> ImprimirTexto(ImpressaoDeTexto pedido, CancellationToken ct) => Task.FromResult(DesfechoDaImpressao.Falhou);
+    }
+}
