@@ -539,8 +539,8 @@ public sealed class ExecutorDeTef : IDisposable
     private async Task RecuperarAsync(IReadOnlyList<OperacaoTef> pendentes, CancellationToken cancelamento)
     {
         // Registradas não chegaram a chamar o TEF: nada foi enviado ao pinpad.
-        foreach (var op in pendentes.Where(o => o.Estado == EstadoDaOperacaoTef.Registrada))
-            Concluir(op, DesfechoTef.SemEfeito, null, null, "agent_stopped_before_call",
+        foreach (var registrada in pendentes.Where(o => o.Estado == EstadoDaOperacaoTef.Registrada))
+            Concluir(registrada, DesfechoTef.SemEfeito, null, null, "agent_stopped_before_call",
                 "o Conector parou antes de chamar o TEF: nada foi enviado ao pinpad");
 
         // Newest first, by IniciadaEm, falling back to CriadaEm when the call never started. Only
