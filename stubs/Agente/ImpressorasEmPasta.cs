@@ -98,7 +98,7 @@ public sealed class ImpressorasEmPasta : IImpressoras
     private string Pasta(string impressora) =>
         Encontrar(impressora) is { } achada
             ? Path.Combine(_raiz, achada.Nome)
-            : throw new FalhaDeImpressao("printer_not_found", $"a impressora \"{impressora}\" nao esta instalada neste computador");
+            : throw new FalhaDeImpressao("impressora_nao_encontrada", $"a impressora \"{impressora}\" nao esta instalada neste computador");
 
     /// <summary>O PDF aberto pelo PdfPig, com as mesmas recusas do Windows (pdf_invalido).</summary>
     private static PdfDocument Abrir(byte[] pdf, string documento)
