@@ -124,13 +124,11 @@ public sealed class RotasDoAgenteTests : IAsyncDisposable
         Assert.Equal(HttpStatusCode.Accepted, novo.StatusCode);
         Assert.EndsWith(jobId + extensao, Assert.Single(Directory.GetFiles(PastaDaImpressora)));
 
-        // A página de teste traz a hora com segundos no PDF: a repetição só é a mesma dentro do mesmo segundo.
-        if (rota != "/v1/test-page")
-        {
-            var repetido = await cliente.PostAsJsonAsync(rota, pedido);
-            Assert.Equal(HttpStatusCode.OK, repetido.StatusCode);
-            Assert.Equal(jobId, (string)(await Corpo(repetido))["jobId"]!);
-        }
+        // A página de teste traz a hora com segundos no PDF: a repetição vem noutro segundo.
+        if (rota == "/v1/test-page") await Task.Delay(1100);
+        var repetido = await cliente.PostAsJsonAsync(rota, pedido);
+        Assert.Equal(HttpStatusCode.OK, repetido.StatusCode);
+        Assert.Equal(jobId, (string)(await Corpo(repetido))["jobId"]!);
 
         var conflito = await cliente.PostAsJsonAsync(rota, outro);
         Assert.Equal(HttpStatusCode.Conflict, conflito.StatusCode);

@@ -92,6 +92,13 @@ public static partial class ApiDoAgente
             if (problemas.Count > 0)
                 return Recusa(400, "validation_failed", string.Join("; ", problemas));
 
+            // The PDF carries the time of the test, so a repeat of the same page is answered from the
+            // job it repeats; another printer or width goes on to the registry's conflict.
+            if (registro.Obter(pedido.JobId) is { Documento: "Teste de impressao" } feito
+                && feito.LarguraPapelMm == pedido.PaperWidthMm
+                && feito.Impressora.ToUpperInvariant() == pedido.Printer!.ToUpperInvariant())
+                return await Responder(() => Task.FromResult((feito, false)));
+
             // The test PDF is built only after validation, so a bad request never generates one.
             var pdf = Impressao.PdfDeTeste.Gerar(
                 pedido.Printer, pedido.PaperWidthMm!.Value, DateTimeOffset.Now, Environment.MachineName);
