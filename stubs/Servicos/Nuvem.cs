@@ -7,7 +7,8 @@
 //                         r||s, base64url) over "pelralia:hub-token:v1\n{hubId}\n{challengeId}\n{nonce}" is checked
 //                         with the public key received at pairing
 //   v1/hub/comandos       Bearer token; the command envelope -> {idempotencyKey, payloadHash, operationId,
-//                         localSequence, status: applied|replayed, data}; the same key with the same hash replays
+//                         localSequence, status: applied|replayed, data}; the same key with the same hash replays;
+//                         an accepted tef.iniciar names the till's receipt printer, "Impressora"
 //   v1/hub/relato         Bearer token; the report -> {}
 // Every answer carries serverTime (and the Date header); every refusal is {code, message, serverTime}.
 using System.Security.Cryptography;
@@ -19,6 +20,8 @@ namespace PelraLia.Stubs;
 public static class Nuvem
 {
     public const string Proposito = "pelralia:hub-token:v1";
+    /// <summary>A impressora do caixa que cada tef.iniciar aceito nomeia: a que o stand-in das impressoras cria numa pasta vazia.</summary>
+    public const string Impressora = "Impressora";
     public static readonly TimeSpan VidaDoDesafio = TimeSpan.FromMinutes(5);
     public static readonly TimeSpan VidaDoToken = TimeSpan.FromMinutes(15);
 
@@ -176,7 +179,8 @@ public static class Nuvem
         {
             case "tef.iniciar":
                 if (Texto(payload, "amount") is { } valor) Valores[op] = valor;
-                return new JsonObject { ["accepted"] = true, ["payment"] = new JsonObject { ["id"] = op, ["status"] = "PENDING" } };
+                return new JsonObject { ["accepted"] = true, ["payment"] = new JsonObject { ["id"] = op, ["status"] = "PENDING",
+                    ["receiptPrinter"] = new JsonObject { ["printerName"] = Impressora, ["paperWidthMm"] = 80 } } };
             case "tef.cancelamento.iniciar":
                 // The original is the approved sale this cloud recorded; an unknown one is refused.
                 return Texto(payload, "paymentId") is { } pagamento && Aprovadas.TryGetValue(pagamento, out var original)

@@ -106,6 +106,8 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         // opens or gives up on the journal.
         await _umaMudancaPorVez.WaitAsync(parada);
         try {
+            // Um pareamento que pegou a trava antes já abriu e subiu o hub: não há o que partir.
+            if (_hub is not null) return;
             // Sem journal não há nada a reconciliar: o journal nasce no pareamento, não na partida.
             var caminho = Path.Combine(_configuracao.PastaDeDados, NomeDoJournal);
             // No journal file means never paired: the state stays NaoPareado with no reason, and
