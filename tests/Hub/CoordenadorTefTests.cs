@@ -116,11 +116,6 @@ public sealed class CoordenadorTefTests : IAsyncLifetime
         Assert.Equal("123456", aceite.Tentativa.Original?.Nsu);
     }
 
-    private sealed class ProtetorQueNaoProtege : IProtetorDeChave
-    {
-        public byte[] Proteger(byte[] chave) => chave;
-        public byte[] Desproteger(byte[] protegida) => protegida;
-    }
 
     /// <summary>Registra todo inicio; no cancelamento devolve a venda original.</summary>
     private sealed class NuvemQueAceita : ISaidaParaANuvem

@@ -186,10 +186,4 @@ public sealed class SincronizacaoTests : IAsyncLifetime
         public Task<string> Obter(CancellationToken ct) => Task.FromResult("token");
         public void Invalidar() { }
     }
-
-    private sealed class ProtetorQueNaoProtege : IProtetorDeChave
-    {
-        public byte[] Proteger(byte[] chave) => chave;
-        public byte[] Desproteger(byte[] protegida) => protegida;
-    }
 }

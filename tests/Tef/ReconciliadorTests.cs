@@ -185,10 +185,4 @@ public sealed class ReconciliadorTests : IAsyncLifetime
         public Task<string> Obter(CancellationToken ct) => Task.FromResult("token");
         public void Invalidar() { }
     }
-
-    private sealed class ProtetorQueNaoProtege : IProtetorDeChave
-    {
-        public byte[] Proteger(byte[] chave) => chave;
-        public byte[] Desproteger(byte[] protegida) => protegida;
-    }
 }

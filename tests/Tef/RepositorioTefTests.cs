@@ -113,10 +113,4 @@ public sealed class RepositorioTefTests : IAsyncLifetime
         Assert.Equal(caminho.Length == 0 ? EstadoDaTentativa.Created : caminho[^1], (await Ler(op)).Estado);
         Assert.Equal(antes, await Historia(op));
     }
-
-    private sealed class ProtetorQueNaoProtege : IProtetorDeChave
-    {
-        public byte[] Proteger(byte[] chave) => chave;
-        public byte[] Desproteger(byte[] protegida) => protegida;
-    }
 }
