@@ -180,10 +180,4 @@ public sealed class SincronizacaoTests : IAsyncLifetime
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
             => Task.FromResult(responder(request));
     }
-
-    private sealed class TokenFixo : ITokenDoHub
-    {
-        public Task<string> Obter(CancellationToken ct) => Task.FromResult("token");
-        public void Invalidar() { }
-    }
 }

@@ -179,10 +179,4 @@ public sealed class ReconciliadorTests : IAsyncLifetime
         public Task<RespostaDaNuvem> EnviarComando(string envelope, string token, CancellationToken ct)
             => Task.FromResult(RespostaDaNuvem.SemResposta("sem rede"));
     }
-
-    private sealed class TokenFixo : ITokenDoHub
-    {
-        public Task<string> Obter(CancellationToken ct) => Task.FromResult("token");
-        public void Invalidar() { }
-    }
 }

@@ -1,4 +1,5 @@
 using PelraLia.Hub.Journal;
+using PelraLia.Hub.Sincronizacao;
 
 namespace PelraLia.Tests;
 
@@ -7,4 +8,11 @@ internal sealed class ProtetorQueNaoProtege : IProtetorDeChave
 {
     public byte[] Proteger(byte[] chave) => chave;
     public byte[] Desproteger(byte[] protegida) => protegida;
+}
+
+/// <summary>Um token que a nuvem de mentira não confere.</summary>
+internal sealed class TokenFixo : ITokenDoHub
+{
+    public Task<string> Obter(CancellationToken ct) => Task.FromResult("token");
+    public void Invalidar() { }
 }
