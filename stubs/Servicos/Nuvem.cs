@@ -41,7 +41,6 @@ public static class Nuvem
     private static readonly Dictionary<string, string> Valores = [];
     /// <summary>As vendas aprovadas (tef.concluir APPROVED), por pagamento: o original de um cancelamento.</summary>
     private static readonly Dictionary<string, JsonObject> Aprovadas = [];
-    private static readonly Dictionary<string, JsonObject> Relatos = [];
 
     public static void Mapear(WebApplication app, IReadOnlyCollection<string> codigosDePareamento)
     {
@@ -58,8 +57,7 @@ public static class Nuvem
         {
             lock (Trava)
             {
-                if (HubDoToken(pedido) is not { } h) return Recusa(401, "hub_token_invalid", "token ausente, desconhecido ou vencido");
-                Relatos[h.HubId] = corpo;
+                if (HubDoToken(pedido) is null) return Recusa(401, "hub_token_invalid", "token ausente, desconhecido ou vencido");
                 return Resposta(new JsonObject());
             }
         });

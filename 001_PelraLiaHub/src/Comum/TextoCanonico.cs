@@ -85,15 +85,15 @@ public static class TextoCanonico
                         sb.Append("null");
                         return;
                     case System.Text.Json.JsonValueKind.Number:
-                        // An integer stored as a long is accepted only within ±(2^53 − 1);
-                        // 9007199254740992 is rejected, because a JavaScript peer could not hold
-                        // it exactly.
                         // The hub builds its nodes from C# ints (schemaVersion, installments), held as int.
                         if (v.TryGetValue<int>(out var i32))
                         {
                             sb.Append(i32.ToString(CultureInfo.InvariantCulture));
                             return;
                         }
+                        // An integer stored as a long is accepted only within ±(2^53 − 1);
+                        // 9007199254740992 is rejected, because a JavaScript peer could not hold
+                        // it exactly.
                         if (v.TryGetValue<long>(out var i64) && Math.Abs(i64) <= MaiorInteiroSeguro)
                         {
                             sb.Append(i64.ToString(CultureInfo.InvariantCulture));

@@ -75,8 +75,11 @@ public sealed partial class Sincronizador
         }
         catch (TokenIndisponivel e)
         {
-            // No token, no send: the code says why (hub_revoked stops, cloud_unreachable retries).
-            (codigo, mensagem, efeito) = (e.Codigo, e.Message, CodigosDaRota.Efeito(e.Codigo));
+            // No token, no send: the code says why (hub_revoked stops, a bad token renews); the cloud
+            // never saw the command, so any other refusal only retries it.
+            var doToken = CodigosDaRota.Efeito(e.Codigo);
+            (codigo, mensagem, efeito) = (e.Codigo, e.Message,
+                doToken is EfeitoDaResposta.Parar or EfeitoDaResposta.RenovarToken ? doToken : EfeitoDaResposta.Repetir);
         }
 
         // A refused manager decision leaves the queue with its command, and the attempt goes back
@@ -120,7 +123,7 @@ public sealed partial class Sincronizador
    set estado = $estado, proxima_tentativa_utc = null, resposta = $resposta, status_do_ack = $status, ack_em_utc = $em
  where local_sequence = $s",
                 ("$estado", VocabularioDaSincronizacao.Texto(conflito ? EstadoDoComando.ConflictReview : EstadoDoComando.Acknowledged)),
-                ("$resposta", TextoCanonico.De(guardada)),
+                ("$resposta", guardada.ToJsonString()),
                 ("$status", ack.Status),
                 ("$em", Tempo.Utc(recebidoEm)),
                 ("$s", seq));

@@ -94,7 +94,7 @@ public static partial class ApiDoAgente
 
             // The PDF carries the time of the test, so a repeat of the same page is answered from the
             // job it repeats; another printer or width goes on to the registry's conflict.
-            if (registro.Obter(pedido.JobId) is { Documento: "Teste de impressao" } feito
+            if (registro.Obter(pedido.JobId) is { Formato: Trabalhos.FormatoDoTrabalho.Pdf, Documento: "Teste de impressao" } feito
                 && feito.LarguraPapelMm == pedido.PaperWidthMm
                 && feito.Impressora.ToUpperInvariant() == pedido.Printer!.ToUpperInvariant())
                 return await Responder(() => Task.FromResult((feito, false)));

@@ -114,8 +114,8 @@ public static class RotasDoHub
         // foi descartado na hora.
         catch (Exception e) when (e is OperationCanceledException or ObjectDisposedException)
         {
-            // A shutdown answers 503 tef_unavailable with the connector reason instead of logging
-            // a 500.
+            // A shutdown answers 503 tef_unavailable with the reason of a hub going down (recovering)
+            // instead of logging a 500.
             return Problema(503, "tef_unavailable", "o Conector esta fechando",
                 [ApiLocalDoHub.Texto(MotivoDeTefIndisponivel.Recuperando)]);
         }

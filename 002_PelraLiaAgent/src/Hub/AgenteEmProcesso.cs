@@ -63,7 +63,7 @@ public sealed class AgenteEmProcesso(
             ct.ThrowIfCancellationRequested();
             // Cancellation is checked before each attempt, so a cancelled order never reaches the
             // executor again after a busy refusal.
-            try { return ParaOHub(executor.Ordenar(mensagem).Ordem); }
+            try { return ParaOHub(executor.Ordenar(mensagem).Visao); }
             catch (RecusaDoTef r) when (r.OcupadoSoPelaRecuperacao
                                     && Stopwatch.GetElapsedTime(desde) < EsperaPelaRecuperacao)
             { await Task.Delay(TimeSpan.FromMilliseconds(100), ct); }

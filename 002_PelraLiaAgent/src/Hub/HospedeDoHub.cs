@@ -71,9 +71,11 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         _protetorDaChave = protetorDaChave ?? new ProtetorDpapi("PelraLia.Hub/chave-do-hub/v1");
         var hub = configuracao.Hub;
         _http = transporte is null ? new HttpClient() : new HttpClient(transporte, disposeHandler: false);
-        _http.Timeout = TimeSpan.FromSeconds(hub.TempoLimiteSegundos);
         // A configuração inválida NÃO impede o Conector de subir: o hub registra o motivo e fica parado.
-        if (configuracao.ErroNoHub is null) _http.BaseAddress = hub.Endereco();
+        if (configuracao.ErroNoHub is null) {
+            _http.Timeout = TimeSpan.FromSeconds(hub.TempoLimiteSegundos);
+            _http.BaseAddress = hub.Endereco();
+        }
         _pareamento = new NuvemDoPareamentoHttp(_http);
         _nuvem = new NuvemObservada(new NuvemDoHubHttp(_http));
         _motivo = configuracao.ErroNoHub;

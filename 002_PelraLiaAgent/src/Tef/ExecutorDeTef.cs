@@ -195,7 +195,7 @@ public sealed class ExecutorDeTef : IDisposable
     /// operação com outro número, ou o agente ocupado.
     /// </para>
     /// </summary>
-    public (DeviceOperationView Ordem, bool Aceita) Ordenar(DeviceTefOrder ordem)
+    public (DeviceOperationView Visao, bool Aceita) Ordenar(DeviceTefOrder ordem)
     {
         (var tipo, var parametros) = CanalHubAgente.Conferir(ordem, _provedor.Nome);
 
