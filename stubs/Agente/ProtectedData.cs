@@ -10,7 +10,6 @@ namespace System.Security.Cryptography;
 internal enum DataProtectionScope
 {
     CurrentUser,
-    LocalMachine,
 }
 
 internal static class ProtectedData

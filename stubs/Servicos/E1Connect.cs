@@ -1,8 +1,9 @@
 // Stand-in for the Elgin E1_Connect (the TEF Web service of the Elgin TEF Hub on 127.0.0.1:2001), which is
 // not on this machine. It serves what ElginTefWeb calls and RetornoElgin reads, under /tef/v1/:
 // POST venda/debito, venda/credito, adm/cancelamento and GET ultimo_retorno. Each answer is computed from the
-// request. Amounts with a meaning of their own: 66.66 is declined, 77.77 never gets an answer, and 88.88
-// answers only after 20 seconds (time to stop ZaldaNia in the middle of a sale).
+// request. Amounts with a meaning of their own: 66.66 is declined; 77.77 drops the connection with no answer
+// (nothing reaches the pinpad); 88.88 is approved on the pinpad at once, so it is the last result from then on,
+// but the answer comes only 8 seconds later (time to stop ZaldaNia in the middle of a sale).
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -28,8 +29,8 @@ public static class E1Connect
     public static void Mapear(WebApplication app)
     {
         var tef = app.MapGroup("/tef/v1");
-        tef.MapPost("/venda/debito", (JsonObject corpo, CancellationToken ct) => Vender(corpo, credito: false, ct));
-        tef.MapPost("/venda/credito", (JsonObject corpo, CancellationToken ct) => Vender(corpo, credito: true, ct));
+        tef.MapPost("/venda/debito", (JsonObject corpo, HttpContext http) => Vender(corpo, credito: false, http));
+        tef.MapPost("/venda/credito", (JsonObject corpo, HttpContext http) => Vender(corpo, credito: true, http));
         tef.MapPost("/adm/cancelamento", (JsonObject corpo) => Cancelar(corpo));
         tef.MapGet("/ultimo_retorno", () =>
         {
@@ -38,12 +39,15 @@ public static class E1Connect
         });
     }
 
-    private static async Task<IResult> Vender(JsonObject corpo, bool credito, CancellationToken ct)
+    private static async Task<IResult> Vender(JsonObject corpo, bool credito, HttpContext http)
     {
         if (Centavos(corpo) is not long centavos) return Results.BadRequest();
         var valor = centavos / 100m;
-        if (valor == ValorSemResposta) await Task.Delay(Timeout.Infinite, ct);
-        if (valor == ValorDemorado) await Task.Delay(TimeSpan.FromSeconds(20));
+        if (valor == ValorSemResposta)
+        {
+            http.Abort();
+            return Results.Empty;
+        }
 
         var parcelas = credito ? Texto(corpo, "parcelas") ?? "1" : "1";
         var agora = DateTime.Now;
@@ -59,6 +63,7 @@ public static class E1Connect
         if (parcelas != "1")
             tef["tipoFinanciamento"] = Texto(corpo, "financiamento") == "3" ? "Estabelecimento" : "Administradora";
 
+        JsonObject envelope;
         lock (Trava)
         {
             var nsu = (++_nsu).ToString(CultureInfo.InvariantCulture);
@@ -80,8 +85,10 @@ public static class E1Connect
                 Comprovantes(tef, "VENDA " + tef["tipoCartao"]);
                 Vendas.Add(new Venda(nsu, agora.ToString("dd/MM/yy", CultureInfo.InvariantCulture), centavos));
             }
-            return Responder(Envelope("CRT", tef["mensagemResultado"]!.GetValue<string>(), tef));
+            _ultimo = envelope = Envelope("CRT", tef["mensagemResultado"]!.GetValue<string>(), tef);
         }
+        if (valor == ValorDemorado) await Task.Delay(TimeSpan.FromSeconds(8));
+        return Results.Json(envelope);
     }
 
     private static IResult Cancelar(JsonObject corpo)

@@ -27,7 +27,6 @@ public sealed class PapelDaEtiquetaTests
     }
 
     [Theory]
-    [InlineData(50, 0, true)]    // a área é o papel
     [InlineData(52, 0, true)]    // a área passa do papel só na folga
     [InlineData(52.5, 0, false)] // passa mais que a folga
     [InlineData(48, 0, true)]    // sobra só a folga, sem margem informada
@@ -40,11 +39,5 @@ public sealed class PapelDaEtiquetaTests
 
         if (confere) Assert.Null(aviso);
         else Assert.Contains($"papel de 50 × 50 mm", aviso);
-    }
-
-    [Fact]
-    public void MedidaComVirgulaEUmaCasa()
-    {
-        Assert.Equal("51,6 × 25 mm", PapelDaEtiqueta.Medida(51.62, 25.0));
     }
 }

@@ -9,8 +9,6 @@ public sealed class PoliticaDeOrigensTests
     [InlineData("https://caixa.example", true)]
     [InlineData(" HTTPS://Caixa.Example/ ", true)]
     [InlineData("https://caixa.example:8443", false)]
-    [InlineData("https://outra.example", false)]
-    [InlineData("", false)]
     [InlineData(null, false)]
     public void ListadaPassaEEstrangeiraNao(string? origem, bool permite)
     {

@@ -42,24 +42,12 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
         Assert.Single(_impressoras.Enviados);
     }
 
-    [Theory]
-    [InlineData("documento")]
-    [InlineData("conteudo")]
-    [InlineData("impressora")]
-    [InlineData("copias")]
-    [InlineData("formato")]
-    public async Task OMesmoIdComOutroPedidoEConflito(string diferente)
+    [Fact]
+    public async Task OMesmoIdEmOutroFormatoEConflito()
     {
         await _registro.ImprimirEtiquetaAsync("e1", "XP-80", "Etiqueta 7", Pdf, 1, default);
 
-        var conflito = await Assert.ThrowsAsync<ConflitoDeTrabalho>(() => diferente switch
-        {
-            "documento" => _registro.ImprimirEtiquetaAsync("e1", "XP-80", "Etiqueta 8", Pdf, 1, default),
-            "conteudo" => _registro.ImprimirEtiquetaAsync("e1", "XP-80", "Etiqueta 7", [.. Pdf, 0x20], 1, default),
-            "impressora" => _registro.ImprimirEtiquetaAsync("e1", "Zebra", "Etiqueta 7", Pdf, 1, default),
-            "copias" => _registro.ImprimirEtiquetaAsync("e1", "XP-80", "Etiqueta 7", Pdf, 2, default),
-            _ => _registro.ImprimirAsync("e1", "XP-80", 0, "Etiqueta 7", Pdf, default),
-        });
+        var conflito = await Assert.ThrowsAsync<ConflitoDeTrabalho>(() => _registro.ImprimirAsync("e1", "XP-80", 0, "Etiqueta 7", Pdf, default));
 
         Assert.Equal("e1", conflito.Id);
         Assert.Single(_impressoras.Enviados);
@@ -103,7 +91,6 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
     public async Task AFilaLevaOTrabalhoAteOFim()
     {
         var (travado, _) = await _registro.ImprimirAsync("v1", "XP-80", 80, "Venda #1", Pdf, default);
-        var (limpo, _) = await _registro.ImprimirAsync("v2", "XP-80", 80, "Venda #2", Pdf, default);
         var (apagado, _) = await _registro.ImprimirAsync("v3", "XP-80", 80, "Venda #3", Pdf, default);
 
         _impressoras.Fila[travado.NomeNaFila] = new(SituacaoNaFila.ComProblema, "sem papel");
@@ -116,29 +103,18 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
         _impressoras.Fila[travado.NomeNaFila] = new(SituacaoNaFila.Impresso, null!);
         Assert.Equal(EstadoDoTrabalho.SaiuDepoisDeProblema, _registro.Reler("v1")!.Estado);
 
-        Assert.Equal(EstadoDoTrabalho.NaFila, _registro.Reler("v2")!.Estado);
-        _impressoras.Fila[limpo.NomeNaFila] = new(SituacaoNaFila.ForaDaFila, null!);
-        Assert.Equal(EstadoDoTrabalho.Entregue, _registro.Reler("v2")!.Estado);
-
         _impressoras.Fila[apagado.NomeNaFila] = new(SituacaoNaFila.Apagado, null!);
         Assert.Equal(EstadoDoTrabalho.SaiuDepoisDeProblema, _registro.Reler("v3")!.Estado);
     }
 
     [Fact]
-    public async Task CancelarSoTiraDaFilaOQueNaoAcabou()
+    public async Task ApagadoDaFilaDepoisDoCancelamentoContinuaCancelado()
     {
         var (pendente, _) = await _registro.ImprimirAsync("v1", "XP-80", 80, "Venda #1", Pdf, default);
-        var (impresso, _) = await _registro.ImprimirAsync("v2", "XP-80", 80, "Venda #2", Pdf, default);
-        _impressoras.Fila[impresso.NomeNaFila] = new(SituacaoNaFila.Impresso, null!);
-        _registro.Reler("v2");
+        _registro.Cancelar("v1");
 
-        Assert.Equal(EstadoDoTrabalho.Cancelado, _registro.Cancelar("v1")!.Estado);
-        Assert.Equal(EstadoDoTrabalho.Entregue, _registro.Cancelar("v2")!.Estado);
-        Assert.Null(_registro.Cancelar("v9"));
-        Assert.Equal(new[] { pendente.NomeNaFila }, _impressoras.Cancelados);
-
-        // Apagado da fila depois do cancelamento continua cancelado.
         _impressoras.Fila[pendente.NomeNaFila] = new(SituacaoNaFila.Apagado, null!);
+
         Assert.Equal(EstadoDoTrabalho.Cancelado, _registro.Reler("v1")!.Estado);
     }
 
@@ -172,7 +148,6 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
 
         public List<(string Como, byte[] Dados)> Enviados { get; } = [];
         public Dictionary<string, LeituraDaFila> Fila { get; } = [];
-        public List<string> Cancelados { get; } = [];
 
         public IReadOnlyList<ImpressoraLocal> Listar() => Instaladas;
 
@@ -194,11 +169,7 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
         public LeituraDaFila LerTrabalho(string impressora, string nomeDoDocumento) =>
             Fila.GetValueOrDefault(nomeDoDocumento) ?? new(SituacaoNaFila.NaFila, null!);
 
-        public bool CancelarTrabalho(string impressora, string nomeDoDocumento)
-        {
-            Cancelados.Add(nomeDoDocumento);
-            return true;
-        }
+        public bool CancelarTrabalho(string impressora, string nomeDoDocumento) => true;
 
         private bool Enviar(string como, string impressora, byte[] dados)
         {

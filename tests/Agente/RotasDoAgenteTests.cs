@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using PelraLia.Agent;
 using PelraLia.Agent.Balanca;
+using PelraLia.Agent.Http;
 using PelraLia.Agent.Impressao;
 using UglyToad.PdfPig.Writer;
 using Xunit;
@@ -70,6 +71,9 @@ public sealed class RotasDoAgenteTests : IAsyncDisposable
         var resposta = await cliente.GetAsync("/v1/status");
 
         Assert.Equal(HttpStatusCode.OK, resposta.StatusCode);
+        var status = await Corpo(resposta);
+        Assert.Equal(("vital-conector", cliente.BaseAddress!.Port), ((string)status["agent"]!, (int)status["port"]!));
+        Assert.Equal(ApiDoAgente.Recursos, status["features"]!.AsArray().Select(f => (string)f!));
     }
 
     [Fact]

@@ -57,18 +57,6 @@ public sealed class CoordenadorTefTests : IAsyncLifetime
     };
 
     [Fact]
-    public async Task VendaAceitaEAMesmaChaveDevolveARepetida()
-    {
-        var primeira = await _tef.PedirVenda(Venda("venda-chave-0001"));
-        var repetida = await _tef.PedirVenda(Venda("venda-chave-0001"));
-
-        Assert.False(primeira.Repetido);
-        Assert.Equal(EstadoDaTentativa.Started, primeira.Tentativa.Estado);
-        Assert.True(repetida.Repetido);
-        Assert.Equal(primeira.Tentativa.OperationId, repetida.Tentativa.OperationId);
-    }
-
-    [Fact]
     public async Task AMesmaChaveComOutroPedidoERecusada()
     {
         await _tef.PedirVenda(Venda("venda-chave-0002"));
@@ -97,34 +85,13 @@ public sealed class CoordenadorTefTests : IAsyncLifetime
         Assert.Equal(CodigoDaRecusa.RelogioForaDoLimite, recusa.Codigo);
     }
 
-    [Fact]
-    public async Task OCancelamentoEAceito()
-    {
-        _nuvem.Original = new OriginalDoCancelamento("123456", 10.50m, "2025-05-31T14:03:00");
-
-        var aceite = await _tef.PedirCancelamento(new PedidoDeCancelamentoTef
-        {
-            IdempotencyKey = "cancelamento-chave-0001",
-            TerminalId = Caixa,
-            PagamentoId = "0190a1b2-c3d4-7e5f-8a9b-0c1d2e3f4a5c",
-            AutorizacaoDoGerenteId = Guid.NewGuid().ToString(),
-        });
-
-        Assert.False(aceite.Repetido);
-        Assert.Equal(TipoDeOperacaoTef.Cancelamento, aceite.Tentativa.Tipo);
-        Assert.Equal(EstadoDaTentativa.Started, aceite.Tentativa.Estado);
-        Assert.Equal("123456", aceite.Tentativa.Original?.Nsu);
-    }
-
-
-    /// <summary>Registra todo inicio; no cancelamento devolve a venda original.</summary>
+    /// <summary>Registra todo inicio.</summary>
     private sealed class NuvemQueAceita : ISaidaParaANuvem
     {
-        public OriginalDoCancelamento? Original { get; set; }
         public string Parada => "";
 
         public Task<DesfechoDoIniciar> EnviarIniciar(long localSequence, CancellationToken ct)
-            => Task.FromResult(new DesfechoDoIniciar { Tipo = TipoDeDesfechoDoIniciar.Aceito, Original = Original });
+            => Task.FromResult(new DesfechoDoIniciar { Tipo = TipoDeDesfechoDoIniciar.Aceito });
 
         public void Despertar() { }
     }

@@ -13,7 +13,8 @@ namespace PelraLia.Tests.Hub;
 
 /// <summary>
 /// O hub da loja de ponta a ponta, pela API local: o Conector de Program.Construir, pareado pelo HospedeDoHub com o
-/// stand-in da nuvem (Nuvem.Mapear num servidor de 127.0.0.1), e o E1_Connect trocado pelo provedor de teste.
+/// stand-in da nuvem (Nuvem.Mapear num servidor de 127.0.0.1), e o ElginTefWeb do Conector falando com o stand-in do
+/// E1_Connect (E1Connect.Mapear, em outro servidor de 127.0.0.1).
 /// </summary>
 public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado conector) : IClassFixture<HubPontaAPontaTests.ConectorPareado>
 {
@@ -58,7 +59,7 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
     [Fact]
     public async Task AVendaNegadaFicaNegada()
     {
-        var (_, aceita) = await Pedir(Venda(Caixa(), ProvedorDeTeste.Negado, "CREDIT"));
+        var (_, aceita) = await Pedir(Venda(Caixa(), "66.66", "CREDIT"));
 
         var venda = await Esperar(Id(aceita), o => (string)o["state"]! == "DENIED");
         Assert.Null(venda["transaction"]!["authorizationCode"]);
@@ -92,11 +93,9 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
     public async Task AListaDoCaixaMostraOQueEstaEmAberto()
     {
         var caixa = Caixa();
-        var (_, aceita) = await Pedir(Venda(caixa, ProvedorDeTeste.Demorado));
-        await conector.Tef.NoPinpad.WaitAsync(TimeSpan.FromSeconds(10));
+        var (_, aceita) = await Pedir(Venda(caixa, "88.88"));
 
         var aberta = await Lista(caixa);
-        conector.Tef.Soltar.Release();
         await Esperar(Id(aceita), o => (string)o["state"]! == "CONFIRMED" && (string?)o["sync"]?["state"] == "ACKNOWLEDGED");
 
         Assert.Equal(Id(aceita), Id((JsonObject)Assert.Single(aberta)!));
@@ -107,7 +106,7 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
     [Fact]
     public async Task OGerenteDecideOTefDesconhecido()
     {
-        var (_, aceita) = await Pedir(Venda(Caixa(), ProvedorDeTeste.SemResposta));
+        var (_, aceita) = await Pedir(Venda(Caixa(), "77.77"));
         var desconhecida = await Esperar(Id(aceita), o => (string)o["state"]! == "UNKNOWN");
 
         var (status, decidida) = await Pedir(new { decision = "GIVE_UP", reason = "o cliente pagou em dinheiro", managerAuthorizationId = "gerente-1" },
@@ -134,14 +133,18 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
     [Fact]
     public async Task AReconciliacaoFechaAVendaQueOReinicioCortou()
     {
-        var (_, aceita) = await Pedir(Venda(Caixa(), ProvedorDeTeste.Demorado, "CREDIT"));
-        await conector.Tef.NoPinpad.WaitAsync(TimeSpan.FromSeconds(10));
+        var antes = await conector.UltimoNsuNoE1();
+        var (_, aceita) = await Pedir(Venda(Caixa(), "88.88", "CREDIT"));
+        // Aprovada no pinpad, e o E1_Connect ainda não respondeu.
+        var noPinpad = await conector.UltimoNsuNoE1();
+        for (var limite = DateTime.UtcNow.AddSeconds(5); noPinpad == antes && DateTime.UtcNow < limite; await Task.Delay(50))
+            noPinpad = await conector.UltimoNsuNoE1();
 
         await conector.Reiniciar();
 
         var venda = await Esperar(Id(aceita), o => (string)o["state"]! == "CONFIRMED");
         Assert.Equal("o hub perguntou ao agente", (string)venda["reason"]!);
-        Assert.Equal(conector.Tef.UltimoNsu, (string)venda["transaction"]!["nsu"]!);
+        Assert.Equal(noPinpad, (string)venda["transaction"]!["nsu"]!);
     }
 
     private static string Caixa() => Guid.NewGuid().ToString();
@@ -173,20 +176,19 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
         }
     }
 
-    /// <summary>O Conector pareado da classe: a nuvem de mentira, a pasta de dados e o provedor de teste ficam de um
-    /// teste para o outro; <see cref="Reiniciar"/> sobe outro Conector na mesma pasta.</summary>
+    /// <summary>O Conector pareado da classe: a nuvem e o E1_Connect de mentira e a pasta de dados ficam de um teste
+    /// para o outro; <see cref="Reiniciar"/> sobe outro Conector na mesma pasta.</summary>
     public sealed class ConectorPareado : IAsyncLifetime
     {
         private const string Origem = "https://caixa.example";
 
         private WebApplication _nuvem = null!;
+        private WebApplication _e1 = null!;
         private WebApplication _app = null!;
 
         public string Pasta { get; } = Directory.CreateTempSubdirectory("pelralia-ponta-").FullName;
 
         public string Codigo { get; } = string.Concat(Enumerable.Range(0, 8).Select(i => (i == 4 ? "-" : "") + "ABCDEFGHJKMNPQRSTUVWXYZ23456789"[Random.Shared.Next(31)]));
-
-        public ProvedorDeTeste Tef { get; } = new();
 
         public HttpClient Cliente { get; private set; } = null!;
 
@@ -194,14 +196,21 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
 
         public async Task InitializeAsync()
         {
-            var construtor = WebApplication.CreateSlimBuilder();
-            construtor.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 0));
-            construtor.Logging.ClearProviders();
-            _nuvem = construtor.Build();
+            _nuvem = Servidor();
             Nuvem.Mapear(_nuvem, [Codigo]);
-            await _nuvem.StartAsync();
+            _e1 = Servidor();
+            E1Connect.Mapear(_e1);
+            await Task.WhenAll(_nuvem.StartAsync(), _e1.StartAsync());
             await Subir();
             await Hub.ParearAsync(Codigo);
+        }
+
+        /// <summary>O nsuTerminal do ultimo_retorno do E1_Connect.</summary>
+        public async Task<string?> UltimoNsuNoE1()
+        {
+            using var http = new HttpClient();
+            var ultimo = await http.GetFromJsonAsync<JsonObject>(_e1.Urls.First() + "/tef/v1/ultimo_retorno");
+            return (string?)ultimo!["resultado"]!["tef"]!["nsuTerminal"];
         }
 
         public async Task Reiniciar()
@@ -215,6 +224,7 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
         {
             await Parar();
             await _nuvem.DisposeAsync();
+            await _e1.DisposeAsync();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(Pasta, recursive: true);
         }
@@ -230,10 +240,19 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
             _app = Program.Construir(new ConfiguracaoDoAgente
             {
                 Porta = porta, PastaDeDados = Pasta, Origens = [Origem], Hub = new ConfiguracaoDoHub { Nuvem = _nuvem.Urls.First() },
-            }, provedorDeTef: Tef);
+                Tef = new OpcoesDoElginTefWeb { Endereco = new Uri(_e1.Urls.First() + "/tef/v1/") },
+            });
             await _app.StartAsync();
             Cliente = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{porta}") };
             Cliente.DefaultRequestHeaders.Add("Origin", Origem);
+        }
+
+        private static WebApplication Servidor()
+        {
+            var construtor = WebApplication.CreateSlimBuilder();
+            construtor.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, 0));
+            construtor.Logging.ClearProviders();
+            return construtor.Build();
         }
 
         private async Task Parar()
@@ -241,73 +260,6 @@ public sealed class HubPontaAPontaTests(HubPontaAPontaTests.ConectorPareado cone
             Cliente.Dispose();
             await _app.StopAsync();
             await _app.DisposeAsync();
-        }
-    }
-
-    /// <summary>
-    /// O E1_Connect com as regras do stand-in: <see cref="Negado"/> é negada, <see cref="SemResposta"/> não responde (e o
-    /// último retorno é de outra operação), <see cref="Demorado"/> é aprovada no pinpad mas só responde quando o teste solta ou
-    /// o Conector para; o resto é aprovado.
-    /// </summary>
-    public sealed class ProvedorDeTeste : IProvedorDeTef
-    {
-        public const string Negado = "66.66";
-        public const string SemResposta = "77.77";
-        public const string Demorado = "88.88";
-
-        private long _nsu = 5000;
-        private RetornoDoProvedor _ultimo = new() { Situacao = SituacaoDaChamada.Respondeu, Tipo = TipoDoRetornoTef.Administrativa, IdDaInteracao = "adm" };
-
-        /// <summary>Liberado quando a venda demorada chega ao pinpad.</summary>
-        public SemaphoreSlim NoPinpad { get; } = new(0);
-
-        /// <summary>Solta a venda demorada.</summary>
-        public SemaphoreSlim Soltar { get; } = new(0);
-
-        public string? UltimoNsu => _ultimo.Resultado?.Nsu;
-
-        public string Nome => ElginTefWeb.NomeDoProvedor;
-
-        public bool ConfirmaSozinho => true;
-
-        public async Task<RetornoDoProvedor> VenderAsync(PedidoDeVendaTef pedido, CancellationToken cancelamento)
-        {
-            var valor = pedido.Valor.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-            if (valor == SemResposta)
-                return new RetornoDoProvedor { Situacao = SituacaoDaChamada.SemResposta, Detalhe = "o E1_Connect nao respondeu" };
-            var retorno = Responder(TipoDeOperacaoTef.Venda, pedido.Valor, valor == Negado ? DesfechoTef.Negada : DesfechoTef.Aprovada,
-                pedido.Forma, pedido.Parcelas, pedido.Financiamento);
-            if (valor == Demorado)
-            {
-                NoPinpad.Release();
-                await Soltar.WaitAsync(cancelamento);
-            }
-            return retorno;
-        }
-
-        public Task<RetornoDoProvedor> CancelarAsync(PedidoDeCancelamentoTef pedido, CancellationToken cancelamento) =>
-            Task.FromResult(Responder(TipoDeOperacaoTef.Cancelamento, pedido.Valor, DesfechoTef.Aprovada, null, null, null));
-
-        public Task<RetornoDoProvedor> UltimoRetornoAsync(CancellationToken cancelamento) => Task.FromResult(_ultimo);
-
-        /// <summary>O envelope da operação, que passa a ser o último retorno.</summary>
-        private RetornoDoProvedor Responder(TipoDeOperacaoTef tipo, decimal valor, DesfechoTef desfecho, FormaDoTef? forma, int? parcelas, FinanciamentoTef? financiamento)
-        {
-            var nsu = Interlocked.Increment(ref _nsu).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            var aprovada = desfecho == DesfechoTef.Aprovada;
-            return _ultimo = new RetornoDoProvedor
-            {
-                Situacao = SituacaoDaChamada.Respondeu,
-                Tipo = tipo == TipoDeOperacaoTef.Venda ? TipoDoRetornoTef.Venda : TipoDoRetornoTef.Cancelamento,
-                Desfecho = desfecho,
-                IdDaInteracao = Guid.NewGuid().ToString(),
-                Resultado = new ResultadoTef
-                {
-                    Tipo = tipo, Provedor = Nome, Nsu = nsu, CodigoDeControle = "ctl" + nsu, CodigoDeAutorizacao = aprovada ? "A" + nsu : null,
-                    Forma = forma, Parcelas = parcelas, Financiamento = financiamento, Valor = valor, DataHora = DateTimeOffset.Now,
-                    ViaDoCliente = aprovada ? $"VIA DO CLIENTE\nNSU {nsu}" : null,
-                },
-            };
         }
     }
 }

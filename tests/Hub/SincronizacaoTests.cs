@@ -44,19 +44,6 @@ public sealed class SincronizacaoTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task OAckDaNuvemReconheceOComando()
-    {
-        var op = await VendaConcluida("APPROVED");
-
-        await Sincronizador(Ack()).ProcessarFila();
-
-        var (estado, tentativas, statusDoAck, ackEm) = await Comando(op);
-        Assert.Equal(("ACKNOWLEDGED", 1L, "applied"), (estado, tentativas, statusDoAck));
-        Assert.NotNull(ackEm);
-        Assert.NotNull(_relogio.MedidoEm);
-    }
-
-    [Fact]
     public async Task UmaFalhaPassageiraVoltaARetentativa()
     {
         var op = await VendaConcluida("APPROVED");

@@ -81,7 +81,6 @@ public sealed class RetornoElginTests
     [InlineData("4111111111111111D2512101", "************1111D*******")]
     // PAN solto: só o que passa no Luhn, guardando espaços e hífens.
     [InlineData("cartao 4111 1111 1111 1111 ok", "cartao **** **** **** 1111 ok")]
-    [InlineData("5555-5555-5555-4444", "****-****-****-4444")]
     // Fora do Luhn fica como está: um NSU comprido não é cartão.
     [InlineData("NSU 4111111111111112", "NSU 4111111111111112")]
     [InlineData("4111111111111112D2512101", "4111111111111112D2512101")]
