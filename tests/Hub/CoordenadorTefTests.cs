@@ -1,6 +1,4 @@
 using PelraLia.Hub.Agente;
-using PelraLia.Hub.Comum;
-using PelraLia.Hub.Journal;
 using PelraLia.Hub.Relogio;
 using PelraLia.Hub.Sincronizacao;
 using PelraLia.Hub.Tef;
@@ -14,34 +12,22 @@ namespace PelraLia.Tests.Hub;
 /// </summary>
 public sealed class CoordenadorTefTests : IAsyncLifetime
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "coordenador-tef-" + Guid.NewGuid());
     private readonly NuvemQueAceita _nuvem = new();
-    private JournalDeNegocio _journal = null!;
+    private JournalDeTeste _hub = null!;
     private VigiaDoRelogio _relogio = null!;
     private CoordenadorTef _tef = null!;
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_pasta);
-        _journal = JournalDeNegocio.Abrir(new OpcoesDoJournal { Pasta = _pasta, Protetor = new ProtetorQueNaoProtege() });
-        await RepositorioDaIdentidade.Gravar(_journal, new IdentidadeDoHub
-        {
-            HubId = Guid.NewGuid().ToString(),
-            TenantId = Guid.NewGuid().ToString(),
-            LojaId = Guid.NewGuid().ToString(),
-            FusoDaLoja = "America/Sao_Paulo",
-            PareadoEm = DateTimeOffset.UtcNow,
-        });
+        _hub = await JournalDeTeste.Abrir();
         _relogio = new VigiaDoRelogio(TimeProvider.System);
-        _tef = new CoordenadorTef(_journal, new AgenteQueNaoResponde(), _nuvem, _relogio);
+        _tef = new CoordenadorTef(_hub.Journal, new AgenteQueNaoResponde(), _nuvem, _relogio);
         _tef.Liberar();
     }
 
     public Task DisposeAsync()
     {
-        _journal.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_pasta, recursive: true);
+        _hub.Dispose();
         return Task.CompletedTask;
     }
 

@@ -18,28 +18,14 @@ namespace PelraLia.Tests.Hub;
 /// </summary>
 public sealed class SincronizacaoTests : IAsyncLifetime
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "sincronizacao-" + Guid.NewGuid());
     private readonly VigiaDoRelogio _relogio = new(TimeProvider.System);
-    private JournalDeNegocio _journal = null!;
-    private IdentidadeDoHub _identidade = null!;
+    private JournalDeTeste _hub = null!;
 
-    public async Task InitializeAsync()
-    {
-        Directory.CreateDirectory(_pasta);
-        _journal = JournalDeNegocio.Abrir(new OpcoesDoJournal { Pasta = _pasta, Protetor = new ProtetorQueNaoProtege() });
-        _identidade = new IdentidadeDoHub
-        {
-            HubId = Guid.NewGuid().ToString(), TenantId = Guid.NewGuid().ToString(), LojaId = Guid.NewGuid().ToString(),
-            FusoDaLoja = "America/Sao_Paulo", PareadoEm = DateTimeOffset.UtcNow,
-        };
-        await RepositorioDaIdentidade.Gravar(_journal, _identidade);
-    }
+    public async Task InitializeAsync() => _hub = await JournalDeTeste.Abrir();
 
     public Task DisposeAsync()
     {
-        _journal.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_pasta, recursive: true);
+        _hub.Dispose();
         return Task.CompletedTask;
     }
 
@@ -74,7 +60,7 @@ public sealed class SincronizacaoTests : IAsyncLifetime
         await Sincronizador(Ack(new JsonObject { ["kind"] = "UNKNOWN_RESULT" })).ProcessarFila();
 
         Assert.Equal("CONFLICT_REVIEW", (await Comando(op)).Estado);
-        var tentativa = await _journal.Ler(c => RepositorioTef.Ler(c, null, op))!;
+        var tentativa = await _hub.Journal.Ler(c => RepositorioTef.Ler(c, null, op))!;
         Assert.Equal(EstadoDaTentativa.Unknown, tentativa!.Estado);
         Assert.Equal("UNKNOWN_RESULT", tentativa.ConferirPelaNuvem);
     }
@@ -95,7 +81,7 @@ public sealed class SincronizacaoTests : IAsyncLifetime
                 desafios++;
                 return Json(HttpStatusCode.OK, new JsonObject { ["challengeId"] = "c1", ["nonce"] = "n1", ["serverTime"] = agora.ToString("O") });
             }
-            var texto = ChaveDoHub.TextoDoDesafio(_identidade.HubId, "c1", "n1");
+            var texto = ChaveDoHub.TextoDoDesafio(_hub.Identidade.HubId, "c1", "n1");
             var valida = publica.VerifyData(Encoding.UTF8.GetBytes(texto), Base64Url((string)corpo["signature"]!),
                 HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
             return valida
@@ -103,7 +89,7 @@ public sealed class SincronizacaoTests : IAsyncLifetime
                 : Json(HttpStatusCode.Unauthorized, new JsonObject { ["code"] = "hub_signature_invalid" });
         }));
         var ouvidas = 0;
-        var token = new TokenDoHub(nuvem, chave, _identidade.HubId, TimeProvider.System) { AoOuvirANuvem = (_, _, _) => ouvidas++ };
+        var token = new TokenDoHub(nuvem, chave, _hub.Identidade.HubId, TimeProvider.System) { AoOuvirANuvem = (_, _, _) => ouvidas++ };
 
         Assert.Equal("t-1", await token.Obter(default));
         Assert.Equal("t-1", await token.Obter(default));
@@ -113,31 +99,22 @@ public sealed class SincronizacaoTests : IAsyncLifetime
     }
 
     /// <summary>Uma venda aprovada no journal, com a conclusão na fila (o envelope que a câmara grava).</summary>
-    private Task<string> VendaConcluida(string desfecho) => _journal.Escrever((c, tx) =>
+    private Task<string> VendaConcluida(string desfecho) => _hub.Journal.Escrever((c, tx) =>
     {
-        var op = Guid.NewGuid().ToString();
-        var marca = MarcaDeTempo.Agora(TimeProvider.System, _identidade.FusoDaLoja, null);
-        var pedido = new JsonObject { ["amount"] = "10.50" };
-        RepositorioTef.Inserir(c, tx, new NovaTentativa
-        {
-            OperationId = op, Tipo = TipoDeOperacaoTef.Venda, PagamentoId = op, TerminalId = Guid.NewGuid().ToString(),
-            VendaId = Guid.NewGuid().ToString(), IdempotencyKey = "venda-" + op, PayloadHash = TextoCanonico.Hash(pedido),
-            Pedido = pedido, DeviceOperationId = Guid.NewGuid().ToString(), Valor = 10.50m,
-        }, marca);
-        RepositorioTef.Transitar(c, tx, op, EstadoDaTentativa.Created, EstadoDaTentativa.Started, "teste", marca);
-        RepositorioTef.Transitar(c, tx, op, EstadoDaTentativa.Started, EstadoDaTentativa.AwaitingCustomer, "teste", marca);
-        RepositorioTef.Transitar(c, tx, op, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Confirmed, "teste", marca);
-        FilaDeComandos.Enfileirar(c, tx, _identidade, Guid.NewGuid().ToString(), op, TiposDeComando.TefConcluir,
+        var marca = MarcaDeTempo.Agora(TimeProvider.System, _hub.Identidade.FusoDaLoja, null);
+        var op = JournalDeTeste.Venda(c, tx, Guid.NewGuid().ToString(), marca,
+            EstadoDaTentativa.Started, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Confirmed);
+        FilaDeComandos.Enfileirar(c, tx, _hub.Identidade, Guid.NewGuid().ToString(), op, TiposDeComando.TefConcluir,
             new JsonObject { ["outcome"] = desfecho }, marca);
         return op;
     });
 
-    private Task<(string Estado, long Tentativas, string? StatusDoAck, string? AckEm)> Comando(string op) => _journal.Ler(c =>
+    private Task<(string Estado, long Tentativas, string? StatusDoAck, string? AckEm)> Comando(string op) => _hub.Journal.Ler(c =>
         Sql.Consultar(c, null, "select estado, tentativas, status_do_ack, ack_em_utc from comando_sync where operation_id = $op",
             l => (l.GetString(0), l.GetInt64(1), Sql.Texto(l, "status_do_ack"), Sql.Texto(l, "ack_em_utc")), ("$op", op)).Single());
 
     private Sincronizador Sincronizador(Func<HttpRequestMessage, HttpResponseMessage> nuvem)
-        => new(_journal, new NuvemDoHubHttp(Cliente(nuvem)), new TokenFixo(), _relogio);
+        => new(_hub.Journal, new NuvemDoHubHttp(Cliente(nuvem)), new TokenFixo(), _relogio);
 
     /// <summary>A nuvem que guarda o comando: devolve a chave e o hash do envelope, com a pendência dada.</summary>
     private static Func<HttpRequestMessage, HttpResponseMessage> Ack(JsonObject? pendencia = null) => pedido =>

@@ -16,34 +16,23 @@ namespace PelraLia.Tests.Tef;
 /// </summary>
 public sealed class ReconciliadorTests : IAsyncLifetime
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "reconciliador-" + Guid.NewGuid());
     private readonly VigiaDoRelogio _relogio = new(TimeProvider.System);
     private readonly AgenteDeMentira _agente = new();
-    private JournalDeNegocio _journal = null!;
-    private IdentidadeDoHub _identidade = null!;
+    private JournalDeTeste _hub = null!;
     private CoordenadorTef _coordenador = null!;
     private Reconciliador _reconciliador = null!;
 
     public async Task InitializeAsync()
     {
-        Directory.CreateDirectory(_pasta);
-        _journal = JournalDeNegocio.Abrir(new OpcoesDoJournal { Pasta = _pasta, Protetor = new ProtetorQueNaoProtege() });
-        _identidade = new IdentidadeDoHub
-        {
-            HubId = Guid.NewGuid().ToString(), TenantId = Guid.NewGuid().ToString(), LojaId = Guid.NewGuid().ToString(),
-            FusoDaLoja = "America/Sao_Paulo", PareadoEm = DateTimeOffset.UtcNow,
-        };
-        await RepositorioDaIdentidade.Gravar(_journal, _identidade);
-        var sincronizador = new Sincronizador(_journal, new NuvemSemRede(), new TokenFixo(), _relogio);
-        _coordenador = new CoordenadorTef(_journal, _agente, sincronizador, _relogio);
-        _reconciliador = new Reconciliador(_journal, _coordenador, _agente, sincronizador, _relogio);
+        _hub = await JournalDeTeste.Abrir();
+        var sincronizador = new Sincronizador(_hub.Journal, new NuvemSemRede(), new TokenFixo(), _relogio);
+        _coordenador = new CoordenadorTef(_hub.Journal, _agente, sincronizador, _relogio);
+        _reconciliador = new Reconciliador(_hub.Journal, _coordenador, _agente, sincronizador, _relogio);
     }
 
     public Task DisposeAsync()
     {
-        _journal.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_pasta, recursive: true);
+        _hub.Dispose();
         return Task.CompletedTask;
     }
 
@@ -51,28 +40,15 @@ public sealed class ReconciliadorTests : IAsyncLifetime
     /// Uma venda de R$ 10,50 no débito, com o seu tef.iniciar na fila, levada pelo caminho dado; o
     /// estadoDoIniciar, se dado, é o do comando com a resposta da nuvem já gravada.
     /// </summary>
-    private Task<TentativaTef> Venda(string? estadoDoIniciar, params EstadoDaTentativa[] caminho) => _journal.Escrever((c, tx) =>
+    private Task<TentativaTef> Venda(string? estadoDoIniciar, params EstadoDaTentativa[] caminho) => _hub.Journal.Escrever((c, tx) =>
     {
-        var op = Guid.CreateVersion7().ToString();
         var caixa = Guid.NewGuid().ToString();
-        var marca = MarcaDeTempo.Agora(TimeProvider.System, _identidade.FusoDaLoja, null);
-        var pedido = new JsonObject { ["amount"] = "10.50" };
-        RepositorioTef.Inserir(c, tx, new NovaTentativa
-        {
-            OperationId = op, Tipo = TipoDeOperacaoTef.Venda, PagamentoId = op, TerminalId = caixa,
-            VendaId = Guid.NewGuid().ToString(), IdempotencyKey = "venda-" + op, PayloadHash = TextoCanonico.Hash(pedido),
-            Pedido = pedido, DeviceOperationId = Guid.CreateVersion7().ToString(), Valor = 10.50m, Forma = FormaTef.Debito,
-        }, marca);
-        var seq = FilaDeComandos.Enfileirar(c, tx, _identidade, caixa, op, "tef.iniciar", new JsonObject { ["amount"] = "10.50" }, marca);
+        var marca = MarcaDeTempo.Agora(TimeProvider.System, _hub.Identidade.FusoDaLoja, null);
+        var op = JournalDeTeste.Venda(c, tx, caixa, marca, caminho);
+        var seq = FilaDeComandos.Enfileirar(c, tx, _hub.Identidade, caixa, op, "tef.iniciar", new JsonObject { ["amount"] = "10.50" }, marca);
         if (estadoDoIniciar is not null)
             Sql.Executar(c, tx, "update comando_sync set estado = $estado, ultimo_erro_codigo = 'sale_not_found' where local_sequence = $s",
                 ("$estado", estadoDoIniciar), ("$s", seq));
-        var de = EstadoDaTentativa.Created;
-        foreach (var para in caminho)
-        {
-            RepositorioTef.Transitar(c, tx, op, de, para, "teste", marca);
-            de = para;
-        }
         return RepositorioTef.Ler(c, tx, op)!;
     });
 

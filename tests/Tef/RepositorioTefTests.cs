@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using PelraLia.Hub.Comum;
 using PelraLia.Hub.Journal;
 using PelraLia.Hub.Tef;
@@ -12,48 +11,24 @@ namespace PelraLia.Tests.Tef;
 /// </summary>
 public sealed class RepositorioTefTests : IAsyncLifetime
 {
-    private readonly string _pasta = Path.Combine(Path.GetTempPath(), "repositorio-tef-" + Guid.NewGuid());
     private readonly MarcaDeTempo _marca = MarcaDeTempo.Agora(TimeProvider.System, "America/Sao_Paulo", null);
-    private JournalDeNegocio _journal = null!;
+    private JournalDeTeste _hub = null!;
 
-    public Task InitializeAsync()
-    {
-        Directory.CreateDirectory(_pasta);
-        _journal = JournalDeNegocio.Abrir(new OpcoesDoJournal { Pasta = _pasta, Protetor = new ProtetorQueNaoProtege() });
-        return Task.CompletedTask;
-    }
+    public async Task InitializeAsync() => _hub = await JournalDeTeste.Abrir();
 
     public Task DisposeAsync()
     {
-        _journal.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_pasta, recursive: true);
+        _hub.Dispose();
         return Task.CompletedTask;
     }
 
     /// <summary>Uma venda nova em CREATED no caixa dado, levada pelo caminho dado.</summary>
-    private Task<string> Venda(string caixa, params EstadoDaTentativa[] caminho) => _journal.Escrever((c, tx) =>
-    {
-        var op = Guid.CreateVersion7().ToString();
-        var pedido = new JsonObject { ["amount"] = "10.50" };
-        RepositorioTef.Inserir(c, tx, new NovaTentativa
-        {
-            OperationId = op, Tipo = TipoDeOperacaoTef.Venda, PagamentoId = op, TerminalId = caixa,
-            VendaId = Guid.NewGuid().ToString(), IdempotencyKey = "venda-" + op, PayloadHash = TextoCanonico.Hash(pedido),
-            Pedido = pedido, DeviceOperationId = Guid.CreateVersion7().ToString(), Valor = 10.50m, Forma = FormaTef.Debito,
-        }, _marca);
-        var de = EstadoDaTentativa.Created;
-        foreach (var para in caminho)
-        {
-            RepositorioTef.Transitar(c, tx, op, de, para, "teste", _marca);
-            de = para;
-        }
-        return op;
-    });
+    private Task<string> Venda(string caixa, params EstadoDaTentativa[] caminho) =>
+        _hub.Journal.Escrever((c, tx) => JournalDeTeste.Venda(c, tx, caixa, _marca, caminho));
 
-    private Task<TentativaTef> Ler(string op) => _journal.Ler(c => RepositorioTef.Ler(c, null, op)!);
+    private Task<TentativaTef> Ler(string op) => _hub.Journal.Ler(c => RepositorioTef.Ler(c, null, op)!);
 
-    private Task<List<(string? De, string Para)>> Historia(string op) => _journal.Ler(c => Sql.Consultar(c, null,
+    private Task<List<(string? De, string Para)>> Historia(string op) => _hub.Journal.Ler(c => Sql.Consultar(c, null,
         "select de, para from transicao_tef where operation_id = $op order by id",
         l => (Sql.Texto(l, "de"), l.GetString(1)), ("$op", op)));
 
@@ -75,7 +50,7 @@ public sealed class RepositorioTefTests : IAsyncLifetime
         var caixa = Guid.NewGuid().ToString();
         var op = await Venda(caixa, EstadoDaTentativa.Started, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Confirmed);
 
-        await _journal.Escrever((c, tx) =>
+        await _hub.Journal.Escrever((c, tx) =>
         {
             RepositorioTef.VoltarAConferir(c, tx, op, EstadoDaTentativa.Confirmed, "UNKNOWN_RESULT", "a nuvem pediu", _marca);
             return true;
@@ -84,7 +59,7 @@ public sealed class RepositorioTefTests : IAsyncLifetime
         var reaberta = await Ler(op);
         Assert.Equal((EstadoDaTentativa.Unknown, "UNKNOWN_RESULT"), (reaberta.Estado, reaberta.ConferirPelaNuvem));
         // A conferência da nuvem não é pendência do caixa: o repositório e o índice do banco deixam outra começar.
-        Assert.Null(await _journal.Ler(c => RepositorioTef.EmAbertoNoCaixa(c, null, caixa)));
+        Assert.Null(await _hub.Journal.Ler(c => RepositorioTef.EmAbertoNoCaixa(c, null, caixa)));
         await Venda(caixa);
     }
 
@@ -104,7 +79,7 @@ public sealed class RepositorioTefTests : IAsyncLifetime
         var op = await Venda(Guid.NewGuid().ToString(), caminho);
         var antes = await Historia(op);
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _journal.Escrever((c, tx) =>
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _hub.Journal.Escrever((c, tx) =>
         {
             RepositorioTef.Transitar(c, tx, op, de, para, "teste", _marca, conferirPelaNuvem: codigoDaNuvem);
             return true;
