@@ -118,14 +118,8 @@ public static class E1Connect
                 tef["codigoAutorizacao"] = venda.Nsu;
                 Comprovantes(tef, "CANCELAMENTO DO NSU " + venda.Nsu);
             }
-            return Responder(Envelope("CNC", tef["mensagemResultado"]!.GetValue<string>(), tef));
+            return Results.Json(_ultimo = Envelope("CNC", tef["mensagemResultado"]!.GetValue<string>(), tef));
         }
-    }
-
-    private static IResult Responder(JsonObject envelope)
-    {
-        _ultimo = envelope;
-        return Results.Json(envelope);
     }
 
     private static JsonObject Envelope(string header, string mensagem, JsonObject tef) => new()
