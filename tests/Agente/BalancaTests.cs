@@ -59,6 +59,9 @@ public sealed class BalancaTests
             new(0, EstadoDaPesagem.AcimaDaCapacidade, "OL,99.999kg"),
         }, Alimentar(continuo, $"50g\r\n{Stx}ST,1.250kg{Etx}ST,-0.500kg\nOL,99.999kg\r"));
 
+        // Quilos sem separador seguem as casas configuradas; só os gramas são lidos sem casas.
+        Assert.Equal(1.25m, Assert.Single(Alimentar(continuo, "ST,01250kg\n")).PesoKg);
+
         // Campo desconhecido e ST sem número não dão pesagem.
         Assert.Empty(Alimentar(continuo, "XX,1.000kg\nST,kg\n\u00ff\n"));
     }

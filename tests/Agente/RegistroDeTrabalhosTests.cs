@@ -118,6 +118,28 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
         Assert.Equal(EstadoDoTrabalho.Cancelado, _registro.Reler("v1")!.Estado);
     }
 
+    [Fact]
+    public async Task OQueDesisteNaEsperaDaVezNaoImprime()
+    {
+        // A Lenta segura a vez até a porta abrir; os dois seguintes esperam por ela.
+        var segurando = _registro.ImprimirAsync("v1", "Lenta", 80, "Venda #1", Pdf, default);
+        var cancelado = _registro.ImprimirAsync("v2", "XP-80", 80, "Venda #2", Pdf, default);
+        using var desistencia = new CancellationTokenSource();
+        var desistido = _registro.ImprimirAsync("v3", "XP-80", 80, "Venda #3", Pdf, desistencia.Token);
+
+        _registro.Cancelar("v2");
+        await desistencia.CancelAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => desistido);
+        _impressoras.Porta.SetResult();
+        await segurando;
+
+        Assert.Equal(EstadoDoTrabalho.Cancelado, (await cancelado).Trabalho.Estado);
+        // O reenvio de quem desistiu mostra a falha em vez de um recebido para sempre.
+        var (reenviado, novo) = await _registro.ImprimirAsync("v3", "XP-80", 80, "Venda #3", Pdf, default);
+        Assert.Equal((EstadoDoTrabalho.Falhou, false), (reenviado.Estado, novo));
+        Assert.Single(_impressoras.Enviados);
+    }
+
     private RegistroDeTrabalhos Novo() => new(_impressoras, new ConfiguracaoDoAgente { PastaDeDados = _pasta },
         NullLogger<RegistroDeTrabalhos>.Instance, new RelogioQueCorre());
 
@@ -144,9 +166,11 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
             new("Vazia", false, EstadoDaImpressora.SemPapel, "sem papel"),
             new("Quebrada", false, EstadoDaImpressora.Pronta, "pronta"),
             new("Estranha", false, EstadoDaImpressora.Ocupada, "imprimindo"),
+            new("Lenta", false, EstadoDaImpressora.Pronta, "pronta"),
         ];
 
         public List<(string Como, byte[] Dados)> Enviados { get; } = [];
+        public TaskCompletionSource Porta { get; } = new();
         public Dictionary<string, LeituraDaFila> Fila { get; } = [];
 
         public IReadOnlyList<ImpressoraLocal> Listar() => Instaladas;
@@ -154,8 +178,11 @@ public sealed class RegistroDeTrabalhosTests : IDisposable
         public ImpressoraLocal? Encontrar(string nome) =>
             Instaladas.FirstOrDefault(i => string.Equals(i.Nome, nome, StringComparison.OrdinalIgnoreCase));
 
-        public Task<int> EnviarAsync(string impressora, string nomeDoDocumento, byte[] pdf, CancellationToken cancelamento) =>
-            Task.FromResult(Enviar("pdf", impressora, pdf) ? 2 : 0);
+        public async Task<int> EnviarAsync(string impressora, string nomeDoDocumento, byte[] pdf, CancellationToken cancelamento)
+        {
+            if (impressora == "Lenta") await Porta.Task;
+            return Enviar("pdf", impressora, pdf) ? 2 : 0;
+        }
 
         public Task<EtiquetaEnviada> EnviarEtiquetaAsync(string impressora, string nomeDoDocumento, byte[] pdf, int copias, CancellationToken cancelamento)
         {

@@ -103,15 +103,16 @@ public sealed class ProtocoloContinuo : LeitorDeQuadros
             return Digitos(texto, firme: null);
 
         var campos = texto.Split(',', StringSplitOptions.TrimEntries);
-        // The weight is the last field that has a digit. It is parsed with 0 places, so "1250g"
-        // gives 1250 before the gram conversion.
+        // The weight is the last field that has a digit.
         var numero = campos.LastOrDefault(c => c.Any(char.IsAsciiDigit));
-        var valor = numero is null ? (decimal?)null : Numero(numero, 0);
         // "kg" also ends in g, so it is ruled out here. Otherwise kilograms would be divided by
         // 1000.
         var emGramas = numero is not null
                        && numero.EndsWith("g", StringComparison.OrdinalIgnoreCase)
                        && !numero.EndsWith("kg", StringComparison.OrdinalIgnoreCase);
+        // Grams are parsed with 0 places, so "1250g" gives 1250 before the gram conversion;
+        // kilograms without a separator take the configured places, as in the digit frames.
+        var valor = numero is null ? (decimal?)null : Numero(numero, emGramas ? 0 : null);
         // Example: "US,1250g" gives 1.250 unstable, while "ST,1.250kg" gives 1.250 stable.
         var peso = valor is { } v
             ? decimal.Round(emGramas ? v / 1000 : v, 3, MidpointRounding.AwayFromZero)

@@ -35,16 +35,18 @@ public sealed class PortasSeriaisDoWindows : IPortasSeriais
     /// </summary>
     public IPortaSerial Abrir(ConfiguracaoDaBalanca balanca)
     {
-        // DTR and RTS are raised because some scales send nothing until those lines are up.
-        var serial = new SerialPort(balanca.Porta, balanca.Velocidade, Parity.None, 8, StopBits.One)
-        {
-            ReadTimeout = 500,
-            WriteTimeout = 500,
-            DtrEnable = true,
-            RtsEnable = true,
-        };
+        SerialPort? serial = null;
         try
         {
+            // DTR and RTS are raised because some scales send nothing until those lines are up.
+            // A port name or speed the constructor refuses fails like a port that did not open.
+            serial = new SerialPort(balanca.Porta, balanca.Velocidade, Parity.None, 8, StopBits.One)
+            {
+                ReadTimeout = 500,
+                WriteTimeout = 500,
+                DtrEnable = true,
+                RtsEnable = true,
+            };
             serial.Open();
             // O lixo que a balanca deixou de um peso anterior nao pode virar o peso de hoje.
             serial.DiscardInBuffer();
@@ -53,7 +55,7 @@ public sealed class PortasSeriaisDoWindows : IPortasSeriais
             or ArgumentException or InvalidOperationException)
         {
             // A port that failed to open is disposed here, since the caller never gets it.
-            serial.Dispose();
+            serial?.Dispose();
             throw new FalhaDaBalanca("scale_unavailable",
                 $"a porta {balanca.Porta} deste computador não abriu: {e.Message}");
         }

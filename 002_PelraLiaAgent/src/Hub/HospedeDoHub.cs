@@ -153,7 +153,14 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
             return;
         }
 
-        var identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
+        IdentidadeDoHub? identidade;
+        try {
+            identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
+        } catch {
+            // The journal just opened is closed before the failure goes up, so pairing can move it.
+            hub.Dispose();
+            throw;
+        }
         // A journal with no identity is treated as unpaired: the handle is closed and the state
         // returns to NaoPareado.
         if (identidade is null) {
@@ -170,6 +177,9 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
             // A chave só abre para o usuário que pareou; sem ela o hub segue sem token para a nuvem.
             _chave = null;
             _log.LogError(excecao, "hub da loja: a chave privada não abre com este usuário do Windows");
+        } catch {
+            hub.Dispose();
+            throw;
         }
         // Without a key the token holder is set to null, so reports fail with TokenIndisponivel
         // while the hub still serves local TEF.

@@ -136,7 +136,9 @@ public sealed class ImpressorasDoWindows : IImpressoras
             using var fila = servidor.GetPrintQueue(impressora);
             fila.Refresh();
 
-            foreach (var trabalho in fila.GetPrintJobInfoCollection())
+            // Disposing the collection also disposes the jobs the loop did not reach.
+            using var trabalhos = fila.GetPrintJobInfoCollection();
+            foreach (var trabalho in trabalhos)
             {
                 using (trabalho)
                 {
@@ -165,7 +167,8 @@ public sealed class ImpressorasDoWindows : IImpressoras
         using var fila = servidor.GetPrintQueue(impressora);
         fila.Refresh();
 
-        foreach (var trabalho in fila.GetPrintJobInfoCollection())
+        using var trabalhos = fila.GetPrintJobInfoCollection();
+        foreach (var trabalho in trabalhos)
         {
             using (trabalho)
             {

@@ -48,10 +48,11 @@ public static class RenderizadorDePdf
             throw new FalhaDeImpressao("pdf_invalido", "o documento recebido nao e um PDF");
         }
 
+        // The stream lives as long as the method: the document reads its pages from it later.
+        using var entrada = new InMemoryRandomAccessStream();
         PdfDocument documentoDoPdf;
         try
         {
-            using var entrada = new InMemoryRandomAccessStream();
             using (var escritor = new DataWriter(entrada.GetOutputStreamAt(0)))
             {
                 escritor.WriteBytes(pdf);

@@ -64,7 +64,7 @@ internal static class FrasesDoHub
                     "Hub da loja" + Loja(r),
                     pareado + tef + aviso + Pendencias(r) + AConferir(r) + HubAnterior(r),
                     Bom: r.MotivosDoTef.Count == 0 && r.AvisoDoTef is null && r.DoHubAnterior.Count == 0
-                         && r.AnterioresIlegiveis.Count == 0);
+                         && r.AnterioresIlegiveis.Count == 0 && Pendencias(r).Length == 0 && r.AConferir.Count == 0);
         }
     }
 

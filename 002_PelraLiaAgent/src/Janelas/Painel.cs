@@ -402,7 +402,7 @@ public sealed class Painel : Form
             var frase = FrasesDoHub.Descrever(resumo);
             _tituloDoHub.Text = (frase.Bom ? "● " : "○ ") + frase.Titulo;
             _tituloDoHub.ForeColor = frase.Bom ? Marca.Verde : Color.FromArgb(160, 90, 0);
-            _tituloDoHub.Font = new Font(Font, FontStyle.Bold);
+            if (!_tituloDoHub.Font.Bold) _tituloDoHub.Font = new Font(Font, FontStyle.Bold);
             // A message from a finished pairing stays in front of every later detail until the
             // window is rebuilt, so the operator keeps seeing the result of the pairing.
             _detalheDoHub.Text = _mensagemDoPareamento is null ? frase.Detalhe : _mensagemDoPareamento + " " + frase.Detalhe;

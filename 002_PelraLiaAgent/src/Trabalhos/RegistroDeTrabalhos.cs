@@ -105,11 +105,22 @@ public sealed class RegistroDeTrabalhos : IDisposable
         // just before a shutdown still shows up after a restart.
         Gravar(t);
 
-        // Only one job at a time talks to the Windows queue; a cancelled wait throws before the
-        // try, so Release is never called for a slot that was not taken.
-        await _umDeCadaVez.WaitAsync(cancelamento);
+        // Only one job at a time talks to the Windows queue; a cancelled wait fails the job and
+        // throws before the try, so Release is never called for a slot that was not taken.
         try
         {
+            await _umDeCadaVez.WaitAsync(cancelamento);
+        }
+        catch (OperationCanceledException)
+        {
+            Falhar(id, "print_failed", "o pedido foi cancelado antes de chegar a fila do Windows");
+            throw;
+        }
+        try
+        {
+            // The cashier may have cancelled the job while it waited for the slot: nothing is sent.
+            if (Obter(id) is { Estado: EstadoDoTrabalho.Cancelado } cancelado) return (cancelado, true);
+
             var impressora_ = _impressoras.Encontrar(impressora);
             if (impressora_ is null)
                 return (Falhar(id, "impressora_nao_encontrada",
@@ -164,6 +175,12 @@ public sealed class RegistroDeTrabalhos : IDisposable
         {
             _log.LogWarning("trabalho {Id}: {Codigo} {Mensagem}", id, ex.Codigo, ex.Message);
             return (Falhar(id, ex.Codigo, ex.Message), true);
+        }
+        catch (OperationCanceledException)
+        {
+            // The senders honour the token only before they hand the job to the queue.
+            Falhar(id, "print_failed", "o pedido foi cancelado antes de chegar a fila do Windows");
+            throw;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
