@@ -182,7 +182,7 @@ public sealed class RegistroDeTrabalhos : IDisposable
             Falhar(id, "print_failed", "o pedido foi cancelado antes de chegar a fila do Windows");
             throw;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex)
         {
             _log.LogError(ex, "trabalho {Id}: falha inesperada", id);
             return (Falhar(id, "print_failed", $"falha ao imprimir: {ex.Message}"), true);
