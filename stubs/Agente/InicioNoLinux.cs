@@ -1,6 +1,6 @@
 // Stand-in for the Windows start of ZaldaNia (Program.Main and Rodar with the tray icon, the panel and the
 // message boxes, all Windows-only). On Linux the Conector runs in the terminal:
-//   dotnet run --project 002_PelraLiaAgent -f net10.0 [-- --parear K7QM-3XRA]
+//   dotnet run --project PelraLia.Agent -f net10.0 [-- --parear K7QM-3XRA]
 // It takes the same single-instance mutex, starts the same host (Program.Construir) and runs until Ctrl+C or
 // SIGTERM. --conferir-cifra runs the installer's cipher check and exits with its code. --parear CODIGO pairs
 // this computer as the store hub, as the panel's pairing window does, prints the result and goes on running.
