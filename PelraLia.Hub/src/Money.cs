@@ -31,7 +31,7 @@ public static class Money
 
         // The factor is 10 to the power of scale, so with the default MoneyScale, amounts become
         // whole cents.
-        decimal factor = (decimal)BigInteger.Pow(UnitPriceScale, scale);
+        decimal factor = (decimal)BigInteger.Pow(10, scale);
         bool negative = total < 0;
         // Only the magnitude is split; the sign is restored on every share at the end.
         var magnitude = BigInteger.Abs(new BigInteger(Math.Truncate(Round(total, scale) * factor)));

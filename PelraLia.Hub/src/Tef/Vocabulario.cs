@@ -166,7 +166,7 @@ public sealed record RegistroTef
       NomeDaBandeira = Linha(NomeDaBandeira, 60),
       CnpjDaCredenciadora = CnpjDaCredenciadora is { } c && Cnpj.IsMatch(c) ? c : null,
       Parcelas = Parcelas is >= 1 and <= 99 ? Parcelas : null,
-      Valor = Valor is { } v && v >= 0m && Money.Round(v, 2) == v && v < 10_000_000_000_000m ? v : null,
+      Valor = Valor is { } v && v >= 0m && Money.Round(v, Money.MoneyScale) == v && v < 10_000_000_000_000m ? v : null,
       DataHoraDoProvedor = DataHoraDoProvedor is { } s && DataHoraLocal.IsMatch(s) ? s : null,
       UltimosDigitos = UltimosDigitos is { } u && QuatroDigitos.IsMatch(u) ? u : null,
       MensagemDoProvedor = Texto(MensagemDoProvedor, 500),
