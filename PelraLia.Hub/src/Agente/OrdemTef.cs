@@ -23,7 +23,7 @@ public sealed record OrdemTef
     public required TipoDeOperacaoTef Funcao { get; init; }
 
     /// <summary>Qual provedor opera.</summary>
-    public string Provedor { get; init; } = "ELGIN_TEF_WEB";
+    public string Provedor { get; init; } = Vocabulario.ProvedorElgin;
     /// <summary>
     /// Written as text through Dinheiro.Texto, which keeps the hashed form of the value in one
     /// place.

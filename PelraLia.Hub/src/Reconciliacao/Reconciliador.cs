@@ -69,7 +69,7 @@ public sealed class Reconciliador
                     // O agente nunca recebeu a ordem.
                     fechadas.Add((t.OperationId, (await _coordenador.Encerrar(t.OperationId, EstadoDaTentativa.Started,
                             EstadoDaTentativa.FailedNoEffect,
-                            new CodigoEMensagem("hub_gave_up", "o hub reiniciou antes de ordenar ao agente"), "reconciliacao")).Estado));
+                            new CodigoEMensagem(Vocabulario.Falha.HubDesistiu, "o hub reiniciou antes de ordenar ao agente"), "reconciliacao")).Estado));
                     break;
                 // AwaitingCustomer means the order may have reached the device, so only the agent
                 // can say whether money moved.
@@ -115,7 +115,7 @@ public sealed class Reconciliador
         if (!agenteRespondeu)
         {
             return await _coordenador.Encerrar(t.OperationId, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Unknown,
-                new CodigoEMensagem("agent_unreachable", "o agente nao respondeu na partida do Conector"), "reconciliacao");
+                new CodigoEMensagem(Vocabulario.Falha.AgenteSemResposta, "o agente nao respondeu na partida do Conector"), "reconciliacao");
         }
 
         OperacaoNoAgente? operacao;
@@ -123,21 +123,21 @@ public sealed class Reconciliador
         // agent for this attempt only.
         try { operacao = await _agente.ConsultarTef(t.DeviceOperationId, ct); }
         catch { return await _coordenador.Encerrar(t.OperationId, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Unknown,
-            new CodigoEMensagem("agent_unreachable", "o agente nao respondeu sobre esta operacao"), "reconciliacao"); }
+            new CodigoEMensagem(Vocabulario.Falha.AgenteSemResposta, "o agente nao respondeu sobre esta operacao"), "reconciliacao"); }
 
         if (operacao is null)
         {
             // The agent answered but does not know the order, so nothing reached the pinpad and
             // the attempt can close with no effect.
             return await _coordenador.Encerrar(t.OperationId, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.FailedNoEffect,
-                new CodigoEMensagem("device_order_not_found", "a ordem nao chegou ao agente: nada foi ao pinpad"), "reconciliacao");
+                new CodigoEMensagem(Vocabulario.Falha.AgenteNaoRecebeu, "a ordem nao chegou ao agente: nada foi ao pinpad"), "reconciliacao");
         }
         // Still running after the agent's own recovery: the outcome is left Unknown instead of
         // waiting here.
         if (operacao.EmCurso)
         {
             return await _coordenador.Encerrar(t.OperationId, EstadoDaTentativa.AwaitingCustomer, EstadoDaTentativa.Unknown,
-                new CodigoEMensagem("unresolved_after_recovery", "depois da recuperacao do agente, a operacao continuava sem desfecho"), "reconciliacao");
+                new CodigoEMensagem(Vocabulario.Falha.SemDesfechoNaRecuperacao, "depois da recuperacao do agente, a operacao continuava sem desfecho"), "reconciliacao");
         }
         return await _coordenador.RegistrarDesfecho(operacao, ct, false, true);
     }

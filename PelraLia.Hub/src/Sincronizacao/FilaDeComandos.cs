@@ -42,12 +42,12 @@ internal static class FilaDeComandos
             ["operationType"] = tipo,
             ["occurredAt"] = marca.Local,
             ["localSequence"] = sequencia,
-            ["schemaVersion"] = 1,
+            ["schemaVersion"] = Protocolo.VersaoDoSchema,
             ["payloadHash"] = hash,
             ["idempotencyKey"] = chave,
             // A nuvem valida este campo em todo envelope; sem ele todo comando seria recusado como
             // protocol_unsupported logo de cara.
-            ["protocolVersion"] = 1,
+            ["protocolVersion"] = Protocolo.Versao,
             // O que a tela de venda pediu e so sai como esta.
             ["payload"] = payload,
         };

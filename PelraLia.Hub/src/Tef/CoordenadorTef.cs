@@ -107,14 +107,14 @@ public sealed class CoordenadorTef
             // neither can exist without the other. The returned sequence is what Iniciar sends to
             // the cloud.
             var sequencia = FilaDeComandos.Enfileirar(c, tx, identidade, pedido.TerminalId, operationId,
-                "tef.iniciar", new JsonObject
+                TiposDeComando.TefIniciar, new JsonObject
                 {
                     ["saleId"] = pedido.VendaId,
                     ["amount"] = Dinheiro.Texto(pedido.Valor),
                     ["form"] = Vocabulario.Texto(pedido.Forma),
                     ["installments"] = pedido.Parcelas,
                     ["financing"] = pedido.Financiamento is { } f ? Vocabulario.Texto(f) : null,
-                    ["provider"] = "ELGIN_TEF_WEB",
+                    ["provider"] = Vocabulario.ProvedorElgin,
                 }, marca);
             return new Registro(RepositorioTef.Ler(c, tx, operationId)!, false, sequencia);
         });
@@ -192,7 +192,7 @@ public sealed class CoordenadorTef
                 marca);
 
             var sequencia = FilaDeComandos.Enfileirar(c, tx, identidade, pedido.TerminalId, operationId,
-                "tef.cancelamento.iniciar", new JsonObject
+                TiposDeComando.TefCancelamentoIniciar, new JsonObject
                 {
                     ["paymentId"] = pedido.PagamentoId,
                     ["managerAuthorizationId"] = pedido.AutorizacaoDoGerenteId,
@@ -385,7 +385,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
                        : $"o gerente desistiu: {decisao.Motivo}", marca);
             // The decision, the transition and the cloud command commit together. The wake-up
             // below only hurries delivery.
-            FilaDeComandos.Enfileirar(c, tx, identidade, t.TerminalId, t.OperationId, "tef.pendencia.resolver", decisao.Payload(), marca);
+            FilaDeComandos.Enfileirar(c, tx, identidade, t.TerminalId, t.OperationId, TiposDeComando.TefPendenciaResolver, decisao.Payload(), marca);
             return (RepositorioTef.Ler(c, tx, t.OperationId)!, true);
         });
 
@@ -430,7 +430,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
                     // This enqueues the conclusion, which is why this branch returns true and
                     // wakes the cloud to close the waiting payment.
                     DesistirAntesDoAgente(c, tx, identidade, operationId,
-                        new CodigoEMensagem("hub_gave_up", "o registro na nuvem chegou tarde: o TEF nao comecou, e o pagamento em espera foi fechado"), marca);
+                        new CodigoEMensagem(Vocabulario.Falha.HubDesistiu, "o registro na nuvem chegou tarde: o TEF nao comecou, e o pagamento em espera foi fechado"), marca);
                     return true;
                 case TipoDeDesfechoDoIniciar.Recusado:
                     RepositorioTef.Transitar(c, tx, operationId, EstadoDaTentativa.Created, EstadoDaTentativa.Refused,
@@ -516,7 +516,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
         {
             desfecho = await agente.ImprimirTexto(tardia
                     ? new ImpressaoDeTexto(trabalho, impressora.Nome, impressora.LarguraDoPapelMm,
-                        "Via do cliente (TEF) - reimpressao tardia", ViaTardia.Texto(via, t.Registro?.DataHoraDoProvedor), true)
+                        ViaTardia.NomeDoDocumento, ViaTardia.Texto(via, t.Registro?.DataHoraDoProvedor), true)
                     : new ImpressaoDeTexto(trabalho, impressora.Nome, impressora.LarguraDoPapelMm,
                         "Via do cliente (TEF)", via, true),
                 ct);
@@ -635,7 +635,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
                         return (RepositorioTef.Ler(c, tx, operationId)!, false);
                     // O relógio saiu do limite durante o registro: o hub desiste antes de ordenar ao agente.
                     DesistirAntesDoAgente(c, tx, identidade, operationId,
-                        new CodigoEMensagem("clock_skew", "o relogio do hub esta mais de 5 minutos fora da nuvem: o TEF nao comecou"), marca);
+                        new CodigoEMensagem(Vocabulario.Falha.RelogioForaDoLimite, "o relogio do hub esta mais de 5 minutos fora da nuvem: o TEF nao comecou"), marca);
                     return (RepositorioTef.Ler(c, tx, operationId)!, true);
                 case TipoDeDesfechoDoIniciar.Recusado:
                     RepositorioTef.Transitar(c, tx, operationId, EstadoDaTentativa.Created, EstadoDaTentativa.Refused,
@@ -676,7 +676,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
         Microsoft.Data.Sqlite.SqliteTransaction? tx, IdentidadeDoHub identidade, TentativaTef t,
         DesfechoTef desfecho, RegistroTef? registro, CodigoEMensagem? falha, MarcaDeTempo marca)
         => FilaDeComandos.Enfileirar(c, tx, identidade, t.TerminalId, t.OperationId,
-            t.Tipo == TipoDeOperacaoTef.Venda ? "tef.concluir" : "tef.cancelamento.concluir", new JsonObject
+            t.Tipo == TipoDeOperacaoTef.Venda ? TiposDeComando.TefConcluir : TiposDeComando.TefCancelamentoConcluir, new JsonObject
             {
                 ["outcome"] = Vocabulario.Texto(desfecho),
                 ["transaction"] = registro?.ParaJson(),
@@ -688,7 +688,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
         // A missing transaction becomes an empty record of this type. Type and provider are always
         // overwritten, so the agent's own values for them are ignored.
         var registro = (o.Transacao ?? RegistroTef.Vazio(tipo)).Saneado()
-            with { Tipo = tipo, Provedor = "ELGIN_TEF_WEB" };
+            with { Tipo = tipo, Provedor = Vocabulario.ProvedorElgin };
         var falha = o.Falha is { } f ? CodigoEMensagem.Saneado(f.Codigo, f.Mensagem) : null;
 
         return o.Estado switch
@@ -702,7 +702,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
                 falha ?? CodigoEMensagem.Saneado("unknown", "o agente nao sabe o desfecho")),
             // Estado que o Elgin TEF Hub não tem: o hub trata como desconhecido, nunca inventa sucesso.
             _ => NovaLeitura(DesfechoTef.Desconhecida, null,
-                new CodigoEMensagem("provider_state_unsupported", $"o agente devolveu {OperacaoNoAgente.Texto(o.Estado)}, que o Elgin TEF Hub nao tem")),
+                new CodigoEMensagem(Vocabulario.Falha.EstadoForaDoProvedor, $"o agente devolveu {OperacaoNoAgente.Texto(o.Estado)}, que o Elgin TEF Hub nao tem")),
         };
     }
 

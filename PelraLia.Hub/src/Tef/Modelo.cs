@@ -15,7 +15,7 @@ public sealed record TentativaTef
     /// <summary>operationId do daemon lan na Elgin (== chunk temporario do DLL).</summary>
     public required string DeviceOperationId { get; init; }
 
-    public string Provedor { get; init; } = "ELGIN_TEF_WEB";
+    public string Provedor { get; init; } = Vocabulario.ProvedorElgin;
     public decimal? Valor { get; init; }
     public FormaTef? Forma { get; init; }
     public int? Parcelas { get; init; }

@@ -80,7 +80,7 @@ internal static class RepositorioTef
             ("$hash", n.PayloadHash),
             ("$pedido", TextoCanonico.De(n.Pedido)),
             ("$device", n.DeviceOperationId),
-            ("$provedor", "ELGIN_TEF_WEB"),
+            ("$provedor", Vocabulario.ProvedorElgin),
             ("$valor", n.Valor is { } v ? Dinheiro.Texto(v) : null),
             ("$forma", n.Forma is { } f ? Vocabulario.Texto(f) : null),
             ("$parcelas", n.Parcelas),
