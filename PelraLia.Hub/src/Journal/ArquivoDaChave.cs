@@ -12,7 +12,7 @@ internal static class ArquivoDaChave
     /// Returns the 32 plain key bytes; the caller zeroes them. A key is created only when neither
     /// the key file nor the journal exists.
     /// </summary>
-    public static byte[] ObterOuCriar(string caminho, bool arquivoJaExistia, IProtetorDeChave protetor)
+    public static byte[] ObterOuCriar(string caminho, bool journalJaExistia, IProtetorDeChave protetor)
     {
         if (File.Exists(caminho))
         {
@@ -30,7 +30,7 @@ internal static class ArquivoDaChave
         }
 
         // O banco tem historia gravada e a chave sumiu: criar outra por cima se livraria dela.
-        if (arquivoJaExistia)
+        if (journalJaExistia)
             throw new JournalIndisponivel(MotivoDoJournal.ChaveAusente,
                 $"o journal do hub existe e a chave dele ({Path.GetFileName(caminho)}) sumiu: o hub nao cria outra por cima — chame o suporte");
 

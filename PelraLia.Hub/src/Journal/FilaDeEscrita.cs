@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 namespace PelraLia.Hub.Journal;
 
 /// <summary>
-/// Um trabalho por vez, numa thread só dela (D73): a conexão do journal não é segura a thread, e
+/// Um trabalho por vez, numa thread só dela: a conexão do journal não é segura a thread, e
 /// é esta fila que a divide entre quem escreve e quem lê.
 /// </summary>
 internal sealed class FilaDeEscrita : IDisposable

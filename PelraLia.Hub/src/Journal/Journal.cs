@@ -16,17 +16,17 @@ public sealed record OpcoesDoJournal {
 
     public int BusyTimeoutMs { get; init; } = 5_000;
 
-    // D74: ciclo diario, 7 backups retidos.
+    // Ciclo diario, 7 backups retidos.
     public int BackupsRetidos { get; init; } = 7;
 
-    // Injetavel para o teste de D75 nao depender de encher o disco de verdade.
+    // Injetavel para o teste de falta de espaco nao depender de encher o disco de verdade.
     public Func<string, long>? EspacoLivreEmBytes { get; init; }
 }
 
 public sealed record ResultadoDoBackup(string Caminho, long Bytes, string Sha256, long UltimaLocalSequence);
 
-// D44: o journal do negocio. O arquivo e a fonte de verdade de tudo que o hub ve; cada dominio
-// escreve na sua irma do journal (AD-24), dentro da mesma transacao que carimba o evento (AD-21).
+// O journal do negocio. O arquivo e a fonte de verdade de tudo que o hub ve; cada dominio
+// escreve na sua irma do journal, dentro da mesma transacao que carimba o evento.
 //
 // Esta classe e o mecanismo: abrir com chave, configurar, migrar, backup, retencao. A interface
 // e outro modulo, que so abre pela API publica.
@@ -93,8 +93,8 @@ public sealed class JournalDeNegocio : IDisposable {
         }
     }
 
-    // O unico caminho de escrita do journal (D73): um escritor por vez, e o commit so sai se nada
-    // der errado. O arquivo guarda venda em tres tabelas de dominio (AD-24) dentro de uma so
+    // O unico caminho de escrita do journal: um escritor por vez, e o commit so sai se nada
+    // der errado. O arquivo guarda venda em tres tabelas de dominio dentro de uma so
     // transacao, e a que escrevesse primeiro seguraria o lock e empurraria a outra para o
     // busy_timeout — a conexao, que nao e segura a thread, nunca passa por aqui sem fila.
     internal Task<T> Escrever<T>(Func<SqliteConnection, SqliteTransaction, T> trabalho)
@@ -125,7 +125,7 @@ public sealed class JournalDeNegocio : IDisposable {
     public Task<ResultadoDoBackup> FazerBackup(string motivo = "diario")
         => _fila.Enfileirar(() => Backup(motivo));
 
-    // D74: o ciclo diario. Vencido o dia, tira o backup e poda; em dia, nao faz nada.
+    // O ciclo diario. Vencido o dia, tira o backup e poda; em dia, nao faz nada.
     public Task<ResultadoDoBackup?> FazerBackupDiarioSeVencido()
         => _fila.Enfileirar(() => {
             var agora = _opcoes.Relogio.GetUtcNow();
@@ -153,8 +153,8 @@ public sealed class JournalDeNegocio : IDisposable {
 
     // --- abertura, configuracao e migracao ---
 
-    // D44/D72: NODE-001 recusa o journal em unidade de rede. O SQLite com WAL sobre SMB/NFS nao e
-    // confiavel, e o D16 manda o hub levar o journal no disco dele, fisico ou virtual.
+    // O hub recusa o journal em unidade de rede. O SQLite com WAL sobre SMB/NFS nao e
+    // confiavel, e o hub leva o journal no disco dele, fisico ou virtual.
     private static void ConferirDiscoLocal(string pasta) {
         // UNC paths such as \\server\share or //server/share have no drive letter for DriveInfo to
         // inspect, so they are rejected by prefix first.
@@ -183,7 +183,7 @@ public sealed class JournalDeNegocio : IDisposable {
         }
     }
 
-    // A senha vai como PARAMETRO do PRAGMA key, nunca concatenada no SQL (D42).
+    // A senha vai como PARAMETRO do PRAGMA key, nunca concatenada no SQL.
     internal static SqliteConnection AbrirConexao(string caminho, string senha) {
         SqlCipher.Carregar();
         var builder = new SqliteConnectionStringBuilder {
@@ -215,13 +215,13 @@ public sealed class JournalDeNegocio : IDisposable {
         Sql.Executar(c, null, "PRAGMA busy_timeout=" + busyTimeoutMs.ToString(CultureInfo.InvariantCulture));
         Sql.Executar(c, null, "PRAGMA temp_store=MEMORY");
 
-        // Filesystem ou VM que recuse o WAL, o synchronous=FULL ou o cascade: falha aqui, nunca um
+        // Filesystem ou VM que recuse o WAL, o synchronous=FULL ou o foreign_keys=ON: falha aqui, nunca um
         // journal semi-seguro para o hub continuar operando.
         var walAtivo = string.Equals(modo, "wal", StringComparison.OrdinalIgnoreCase);
         var sincrono = Convert.ToInt64(Sql.Escalar(c, null, "PRAGMA synchronous"), CultureInfo.InvariantCulture);
-        var cascade = Convert.ToInt64(Sql.Escalar(c, null, "PRAGMA foreign_keys"), CultureInfo.InvariantCulture);
+        var chavesEstrangeiras = Convert.ToInt64(Sql.Escalar(c, null, "PRAGMA foreign_keys"), CultureInfo.InvariantCulture);
         // A value of 2 means FULL for synchronous, and 1 means ON for foreign_keys.
-        if (!walAtivo || sincrono != 2 || cascade != 1)
+        if (!walAtivo || sincrono != 2 || chavesEstrangeiras != 1)
             throw new JournalIndisponivel(MotivoDoJournal.ConfiguracaoRecusada,
                 "o journal nao aceitou WAL, synchronous=FULL e foreign_keys=ON (D72)");
 
@@ -238,8 +238,8 @@ public sealed class JournalDeNegocio : IDisposable {
     }
 
     private static JournalIndisponivel Ilegivel(SqliteException ex) {
-        // Error 26 (SQLITE_NOTADB) e o que o SQLCipher devolve a uma senha que nao abre a pagina 1.
-        if (ex.SqliteErrorCode != 26)
+        // O SQLITE_NOTADB e o que o SQLCipher devolve a uma senha que nao abre a pagina 1.
+        if (ex.SqliteErrorCode != SQLitePCL.raw.SQLITE_NOTADB)
             return new JournalIndisponivel(MotivoDoJournal.Corrompido,
                 $"o SQLite recusou o journal (codigo {ex.SqliteErrorCode})", ex);
 
@@ -251,16 +251,10 @@ public sealed class JournalDeNegocio : IDisposable {
         => Convert.ToInt32(Sql.Escalar(c, tx, "select coalesce(max(versao), 0) from migracao_do_journal") ?? 0,
             CultureInfo.InvariantCulture);
 
-    // D73/H21: startup aplica as migracoes pendentes antes de o hub operar. Cada uma commita junto
+    // O startup aplica as migracoes pendentes antes de o hub operar. Cada uma commita junto
     // com o proprio numero gravado: uma migracao interrompida some por inteiro.
     private void Migrar(IReadOnlyList<Migracao> migracoes) {
-        Sql.Executar(_conexao, null, """
-            create table if not exists migracao_do_journal (
-              versao          integer primary key,
-              nome            text not null,
-              aplicada_em_utc text not null
-            ) strict;
-            """);
+        Sql.Executar(_conexao, null, MigracoesDoJournal.TabelaDeControle);
 
         var atual = LerVersao(_conexao, null);
         // This assumes migracoes is non-empty and sorted by Versao ascending. An empty list throws
@@ -275,7 +269,7 @@ public sealed class JournalDeNegocio : IDisposable {
         if (pendentes.Count == 0) return;
 
         // O rollback por migracao so vale para o que fica dentro do SQLite; um .NET que marca estado
-        // antes de um commit falho precisa de backup (H24). Antes da primeira, se o arquivo ja existia.
+        // antes de um commit falho precisa de backup. Antes da primeira, se o arquivo ja existia.
         if (atual > 0) Backup($"antes-da-v{pendentes[0].Versao}");
 
         var relogio = _opcoes.Relogio;
@@ -293,9 +287,9 @@ public sealed class JournalDeNegocio : IDisposable {
 
     // --- backup ---
 
-    // D74: o integrity_check e a prova de leitura (D31 se aplica ao
+    // O integrity_check e a prova de leitura (vale tambem para o
     // backup: um backup que abre mas nao le e pior que nenhum, porque da falsa seguranca).
-    // D75: backup primeiro, espaco depois. A ordem importa: apagar antes arrisca nao ter dado e o
+    // Backup primeiro, espaco depois. A ordem importa: apagar antes arrisca nao ter dado e o
     // backup juntos. E o motivo mora no nome, para restore e auditoria saberem de onde veio.
     private ResultadoDoBackup Backup(string motivo) {
         Directory.CreateDirectory(PastaDeBackups);
@@ -316,7 +310,7 @@ public sealed class JournalDeNegocio : IDisposable {
             throw new JournalIndisponivel(MotivoDoJournal.EspacoInsuficiente,
                 $"sem espaco para o backup do journal: {livre} bytes livres, {necessario} necessarios");
 
-        // O baseline do "nada estava pendente" e da prova de paridade (D24): a mesma local_sequence
+        // O baseline do "nada estava pendente" e da prova de paridade: a mesma local_sequence
         // no journal e no backup.
         var ultimaLocalSequence = UltimaLocalSequence(_conexao);
 
@@ -325,7 +319,7 @@ public sealed class JournalDeNegocio : IDisposable {
         // docs/zetetic.net/sqlcipher/ref_vacuum.html).
         Sql.Executar(_conexao, null, "VACUUM INTO $destino", ("$destino", destino));
 
-        // D11 prova que o backup abre com a chave antiga; D31 prova que ele le. Os dois, antes de
+        // O cipher_version prova que o backup abre com a chave antiga; o integrity_check prova que ele le. Os dois, antes de
         // a rotacao da proxima semana apagar a chave que o abriria.
         try {
             using var c = AbrirConexao(destino, _senha);
@@ -344,7 +338,7 @@ public sealed class JournalDeNegocio : IDisposable {
                 throw new JournalIndisponivel(MotivoDoJournal.BackupReprovado,
                     $"o backup tem a local_sequence {noBackup}, e o journal tem {ultimaLocalSequence}");
         } catch (Exception ex) when (ex is JournalIndisponivel or SqliteException) {
-            // O pool entregaria o handle de um arquivo apagado (D40).
+            // O pool entregaria o handle de um arquivo apagado.
             SqliteConnection.ClearAllPools();
             // Only this file is deleted on failure; older backups stay untouched because pruning
             // has not run yet.
@@ -362,7 +356,7 @@ public sealed class JournalDeNegocio : IDisposable {
         return new ResultadoDoBackup(destino, Tamanho(destino), Convert.ToHexStringLower(hash), ultimaLocalSequence);
     }
 
-    // D74: "ultimos 7" literal. So apaga o que casa hub-*.db de DENTRO da pasta de backups.
+    // "Ultimos 7" literal. So apaga o que casa hub-*.db de DENTRO da pasta de backups.
     private void PodarBackups() {
         // Names start with a fixed-width UTC stamp, so ordinal descending order is newest first.
         // Math.Max keeps at least one file even when BackupsRetidos is zero or negative, so the

@@ -6,8 +6,8 @@ namespace PelraLia.Hub.Journal;
 internal sealed record Migracao(int Versao, string Nome, string Sql);
 
 /// <summary>
-/// As migrações do banco do hub, em ordem e imutáveis depois de publicadas (ADR-005 §4.2;
-/// plano §4.4). A versão 1 cria o journal (tentativa_tef, transicao_tef, decisao_do_gerente,
+/// As migrações do banco do hub, em ordem e imutáveis depois de publicadas (ADR-005 §4.2).
+/// A versão 1 cria o journal (tentativa_tef, transicao_tef, decisao_do_gerente,
 /// comando_sync), a identidade do hub (§4.8) e o contador persistente (§4.9).
 /// </summary>
 internal static class MigracoesDoJournal

@@ -4,7 +4,7 @@ using PelraLia.Hub.Comum;
 namespace PelraLia.Hub.Journal;
 
 /// <summary>
-/// A retenção do journal (plano §6.4; ADR-005 §4.9): a tentativa encerrada cujos comandos
+/// A retenção do journal (ADR-005 §4.9): a tentativa encerrada cujos comandos
 /// tiveram todos ACK há mais de trinta dias sai. As transições, os comandos e as decisões
 /// do gerente dela saem junto, que essas tabelas têm chave estrangeira para a tentativa.
 /// </summary>
@@ -12,7 +12,7 @@ internal static class Retencao
 {
     private const string Finais = "('REFUSED', 'CONFIRMED', 'DENIED', 'CANCELLED', 'FAILED_NO_EFFECT', 'REVERSED', 'ABANDONED')";
 
-    /// <summary>O prazo do plano: o que precisar consultar depois disso, consulta no servidor.</summary>
+    /// <summary>O prazo: o que precisar consultar depois disso, consulta no servidor.</summary>
     public static readonly TimeSpan Prazo = TimeSpan.FromDays(30);
 
     /// <summary>
@@ -40,14 +40,14 @@ internal static class Retencao
         if (mortas.Count == 0) return 0;
 
         // O pagamento cujo cancelamento continua no journal continua também.
-        foreach (var (id, comando) in Sql.Consultar(c, tx,
+        foreach (var (id, pagamento) in Sql.Consultar(c, tx,
             "select operation_id, pagamento_id from tentativa_tef where tipo = 'CANCELLATION'",
             l => (id: l.GetString(0), pagamento: l.GetString(1))))
         {
             // A cancellation that stays keeps its payment. Because a sale's pagamento_id equals
             // its operation_id, removing it from the set keeps that sale. For example, an old sale
             // with a recent cancellation both remain.
-            if (!mortas.Contains(id)) mortas.Remove(comando);
+            if (!mortas.Contains(id)) mortas.Remove(pagamento);
         }
 
         // Counts only the attempts actually deleted, not the rows removed from child tables.

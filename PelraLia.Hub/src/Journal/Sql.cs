@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace PelraLia.Hub.Journal;
 
 /// <summary>
-/// Os comandos do journal, sempre com os valores como parâmetros (D42), nunca concatenados no
+/// Os comandos do journal, sempre com os valores como parâmetros, nunca concatenados no
 /// SQL.
 /// </summary>
 internal static class Sql
