@@ -9,10 +9,10 @@ using PelraLia.Hub.Tef;
 
 namespace PelraLia.Hub;
 
-// L6-V1: a costura em processo entre o coordenador TEF e o sincronizador. A transação do
+// A costura em processo entre o coordenador TEF e o sincronizador. A transação do
 // agente e o comando `tef.iniciar` nascem na mesma escrita — o caso que umas das duas
 // escritas deixaria para a partição, em que o pagamento confirmado ficaria ancorado numa
-// âncora que ninguém reconheceu (P3.12).
+// âncora que ninguém reconheceu.
 public sealed class HubDaLoja : IDisposable
 {
     private HubDaLoja(JournalDeNegocio journal, IClienteDoAgente agente,
@@ -42,20 +42,20 @@ public sealed class HubDaLoja : IDisposable
         INuvemDoHub nuvem, ITokenDoHub token) =>
         new(JournalDeNegocio.Abrir(opcoes), agente, nuvem, token);
 
-    // P3.16(a) — a reconciliação completa roda ANTES do primeiro ciclo HTTP, no arranque.
+    // A reconciliação completa roda ANTES do primeiro ciclo HTTP, no arranque.
     // O sincronizador que ela acorda já corre aqui: o `tef.cancelar` que o Duplo gera pode
     // precisar subir ao hub, e o caminho de subida usa o mesmo sincronizador do regime.
-    public async Task<(RelatorioDaReconciliacao Relatorio, Task Plano)> Partir(
+    public async Task<(RelatorioDaReconciliacao Relatorio, Task Sincronizacao)> Partir(
         CancellationToken ct)
     {
         // Rodar starts only after the reconciliation awaits to completion; the reconciliation
         // report and the running loop task both go back to the caller.
         var relatorio = await Reconciliador.Executar(ct);
-        var plano = Sincronizador.Rodar(ct);
-        return (relatorio, plano);
+        var sincronizacao = Sincronizador.Rodar(ct);
+        return (relatorio, sincronizacao);
     }
 
-    // PLANO-L6 §3 L6-V7 — a contagem da pendência que o loop do §2.1 do hub imprime a cada
+    // A contagem da pendência que o loop do hub imprime a cada
     // 60 s enquanto o hub estiver sem ambiente: contadores e a idade do que ainda não teve
     // ack, nunca o conteúdo. É o que um operador lê de longe para saber se a loja está só
     // offline ou travada.

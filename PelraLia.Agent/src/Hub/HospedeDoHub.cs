@@ -198,12 +198,12 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         // Reconciliation needs the TEF module ready, so it waits, and shutdown can cancel that
         // wait.
         await _tef.Pronto.WaitAsync(ciclo.Token);
-        var (relatorio, reconciliacao) = await hub.Partir(ciclo.Token);
+        var (relatorio, sincronizacao) = await hub.Partir(ciclo.Token);
         _ultimaPartida = relatorio;
         // The TEF executor is bound to the hub only after reconciliation, so no new result arrives
         // while pending attempts are being closed.
         _tef.Executor?.ConectarHub(new ReceptorDoHub(hub.Tef));
-        _lacos = [reconciliacao, Task.Run(() => RelatarAsync(ciclo.Token)), Task.Run(() => ManterAsync(ciclo.Token))];
+        _lacos = [sincronizacao, Task.Run(() => RelatarAsync(ciclo.Token)), Task.Run(() => ManterAsync(ciclo.Token))];
         // The state is set last, after the loops exist; ExigirHubPronto accepts requests only in
         // Pronto with a cycle set.
         _estado = identidade.Revogado ? EstadoDoHubLocal.Revogado : EstadoDoHubLocal.Pronto;

@@ -49,10 +49,10 @@ public sealed record DesfechoDoIniciar
     {
         // A missing or non-boolean "accepted" means the body is not from the contract, which is
         // different from a refusal.
-        if (data["accepted"] is not JsonValue { } a || a.GetValueKind() is not (JsonValueKind.True or JsonValueKind.False))
+        if (data["accepted"] is not JsonValue { } aceito || aceito.GetValueKind() is not (JsonValueKind.True or JsonValueKind.False))
             return null;
 
-        if (!a.GetValue<bool>())
+        if (!aceito.GetValue<bool>())
         {
             var recusa = data["refusal"] as JsonObject;
             // A refusal without a code or message still yields a refusal, with default text.
@@ -69,9 +69,9 @@ public sealed record DesfechoDoIniciar
             if (pag["receiptPrinter"] is { } p)
             {
                 // Name 1 to 256 characters, paper width exactly 58 or 80 mm.
-                if (p is not JsonObject { } pj
-                    || pj["printerName"]?.GetValue<string>() is not { Length: >= 1 and <= 256 } nome
-                    || pj["paperWidthMm"] is not JsonValue { } wv || !wv.TryGetValue<int>(out var mm) || mm is not (58 or 80))
+                if (p is not JsonObject { } impressoraJson
+                    || impressoraJson["printerName"]?.GetValue<string>() is not { Length: >= 1 and <= 256 } nome
+                    || impressoraJson["paperWidthMm"] is not JsonValue { } largura || !largura.TryGetValue<int>(out var mm) || mm is not (58 or 80))
                     return null;
                 impressora = new ImpressoraDoCaixa(nome, mm);
             }
@@ -81,10 +81,10 @@ public sealed record DesfechoDoIniciar
         {
             // For a cancellation, every field of the original must be present and valid, or the
             // result is treated as out of contract.
-            return data["cancellation"] is JsonObject cv && cv["original"] is JsonObject o
-                && o["nsu"]?.GetValue<string>() is { } nsu && RegistroTef.LinhaValida(nsu, 40)
-                && o["amount"]?.GetValue<string>() is { } d && Comum.Dinheiro.TentarLerPositivo(d) is { } total
-                && o["providerLocalDateTime"]?.GetValue<string>() is { } dt && RegistroTef.DataHoraLocalValida(dt)
+            return data["cancellation"] is JsonObject cancelamento && cancelamento["original"] is JsonObject original
+                && original["nsu"]?.GetValue<string>() is { } nsu && RegistroTef.LinhaValida(nsu, 40)
+                && original["amount"]?.GetValue<string>() is { } valor && Comum.Dinheiro.TentarLerPositivo(valor) is { } total
+                && original["providerLocalDateTime"]?.GetValue<string>() is { } dt && RegistroTef.DataHoraLocalValida(dt)
                 ? new() { Tipo = TipoDeDesfechoDoIniciar.Aceito, Original = new OriginalDoCancelamento(nsu, total, dt) }
                 : null;
         }

@@ -81,7 +81,6 @@ public sealed partial class Sincronizador : ISaidaParaANuvem
     /// </summary>
     public async Task<int> ProcessarFila(CancellationToken ct = default)
     {
-        DesfechoDoIniciar? desfecho = null;
         // Sequences already handled in this pass are skipped when the queue is reread, so a
         // command put back to RETRYING with an immediate retry is not sent twice in one pass. The
         // count returned is the number of sequences taken, not the number acknowledged.
@@ -117,11 +116,7 @@ public sealed partial class Sincronizador : ISaidaParaANuvem
                     // outcomes stay silent and are retried.
                     if (envio is { EraIniciar: true, Desfecho: not null, Efeito: EfeitoDaResposta.Ack or EfeitoDaResposta.Morto }
                         && AoReconhecerIniciar is not null)
-                    {
-                        desfecho = envio.Desfecho;
-                        await AoReconhecerIniciar(envio.OperationId, desfecho);
-                    }
-                    desfecho = null;
+                        await AoReconhecerIniciar(envio.OperationId, envio.Desfecho);
                 }
                 finally { _umEnvioPorVez.Release(); }
             }
@@ -147,8 +142,7 @@ public sealed partial class Sincronizador : ISaidaParaANuvem
 
                 // Wakes on Despertar or when the wait runs out, whichever comes first. Each
                 // Release adds one count, so several notices give the same number of extra passes.
-                var acordar = _sinal.WaitAsync(await ProximaEspera(), ct);
-                await acordar;
+                await _sinal.WaitAsync(await ProximaEspera(), ct);
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { }

@@ -160,7 +160,7 @@ public sealed class CoordenadorTef
                 var cmds = RepositorioTef.Comandos(c, tx, venda.OperationId);
                 // Every command of the sale must be Acknowledged or ConflictReview. A single
                 // pending or failed command is enough to refuse.
-                if (cmds.Any(cmd => cmd.Item3 is not EstadoDoComando.Acknowledged and not EstadoDoComando.ConflictReview))
+                if (cmds.Any(cmd => cmd.Estado is not EstadoDoComando.Acknowledged and not EstadoDoComando.ConflictReview))
                     throw new RecusaDoHub(CodigoDaRecusa.PagamentoSemRegistroNaNuvem,
                         "a venda TEF ainda nao foi registrada na nuvem: espere o registro para cancelar",
                         venda.OperationId);
@@ -256,8 +256,7 @@ public sealed class CoordenadorTef
                 // The hub queries first and reorders only when the agent answers null. The reorder
                 // reuses the same `ordem`, with the same DeviceOperationId, so the agent can
                 // deduplicate it.
-                var consultado = await agente.ConsultarTef(ordem.DeviceOperationId, ct) ?? await agente.OrdenarTef(ordem, ct);
-                operacao = consultado;
+                operacao = await agente.ConsultarTef(ordem.DeviceOperationId, ct) ?? await agente.OrdenarTef(ordem, ct);
             }
             catch (Exception)
             {
@@ -319,32 +318,32 @@ public sealed class CoordenadorTef
         {
             // Repetição e conflito antes de tudo: uma decisão repetida não pode virar `decisao_recusada` — o PDV pede o que
             // o portal já decidiu, e trancar a chave numa recusa faria uma pendência resolvida parecer recusada.
-            var jaJulgada = Sql.Consultar<(string, string)>(c, tx,
+            var jaJulgada = Sql.Consultar<(string OperationId, string PayloadHash)>(c, tx,
                 "select operation_id, payload_hash from decisao_do_gerente where idempotency_key = $chave",
                 r => (r.GetString(0), r.GetString(1)), ("$chave", decisao.IdempotencyKey)).SingleOrDefault();
-            // With no row, SingleOrDefault gives a default tuple whose Item1 is null.
-            if (jaJulgada.Item1 is not null)
+            // With no row, SingleOrDefault gives a default tuple whose OperationId is null.
+            if (jaJulgada.OperationId is not null)
             {
-                if (jaJulgada.Item2 != hash)
+                if (jaJulgada.PayloadHash != hash)
                     throw new RecusaDoHub(CodigoDaRecusa.ConflitoDeIdempotencia,
-                        "a mesma chave ja foi usada com outra decisao", jaJulgada.Item1);
-                return (RepositorioTef.Ler(c, tx, jaJulgada.Item1)!, false);
+                        "a mesma chave ja foi usada com outra decisao", jaJulgada.OperationId);
+                return (RepositorioTef.Ler(c, tx, jaJulgada.OperationId)!, false);
             }
 
-            var jaRecusada = Sql.Consultar<(string, string)>(c, tx,
+            var jaRecusada = Sql.Consultar<(string OperationId, string PayloadHash)>(c, tx,
                 "select operation_id, payload_hash from decisao_recusada where idempotency_key = $chave",
                 r => (r.GetString(0), r.GetString(1)), ("$chave", decisao.IdempotencyKey));
             // The same key and the same payload hash as an earlier refusal return that refusal's
             // attempt again. A refusal is answered the same way on every retry.
-            var mesmaRecusada = jaRecusada.FirstOrDefault(r => r.Item2 == hash);
-            if (mesmaRecusada.Item1 is not null)
-                return (RepositorioTef.Ler(c, tx, mesmaRecusada.Item1)!, false);
+            var mesmaRecusada = jaRecusada.FirstOrDefault(r => r.PayloadHash == hash);
+            if (mesmaRecusada.OperationId is not null)
+                return (RepositorioTef.Ler(c, tx, mesmaRecusada.OperationId)!, false);
             // The same key, previously refused for a different operation, is a conflict. The same
             // key and operation with a new payload falls through and is judged afresh.
-            var outraRecusada = jaRecusada.FirstOrDefault(r => r.Item1 != decisao.OperationId);
-            if (outraRecusada.Item1 is not null)
+            var outraRecusada = jaRecusada.FirstOrDefault(r => r.OperationId != decisao.OperationId);
+            if (outraRecusada.OperationId is not null)
                 throw new RecusaDoHub(CodigoDaRecusa.ConflitoDeIdempotencia,
-                    "a mesma chave ja foi usada com outra decisao", outraRecusada.Item1);
+                    "a mesma chave ja foi usada com outra decisao", outraRecusada.OperationId);
 
             var t = RepositorioTef.Ler(c, tx, decisao.OperationId) ?? throw new RecusaDoHub(
                 CodigoDaRecusa.NaoEncontrada, "operacao TEF desconhecida", decisao.OperationId);
@@ -611,7 +610,7 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
             desfecho = DesfechoDoIniciar.SemResposta("cloud_unreachable", e.Message);
         }
 
-        var resultado = await journal.Escrever((c, tx) =>
+        var (tentativa, enfileirada) = await journal.Escrever((c, tx) =>
         {
             var t = RepositorioTef.Ler(c, tx, operationId)!;
             // AoReconhecerIniciar may have settled the attempt first. Its result stands.
@@ -653,9 +652,9 @@ values ($op, $decisao, $motivo, $nsu, $autorizacaoAdotada, $cnpj, $bandeira, $fo
             }
         });
 
-        if (resultado.Item2)
+        if (enfileirada)
             nuvem.Despertar();
-        return resultado.Item1;
+        return tentativa;
     }
 
     /// <summary>

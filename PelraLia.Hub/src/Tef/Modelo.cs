@@ -12,7 +12,7 @@ public sealed record TentativaTef
     public required string TerminalId { get; init; }
     public string? VendaId { get; init; }
 
-    /// <summary>operationId do daemon lan na Elgin (== chunk temporario do DLL).</summary>
+    /// <summary>O número da ordem no agente, a chave da operação no Conector.</summary>
     public required string DeviceOperationId { get; init; }
 
     public string Provedor { get; init; } = Vocabulario.ProvedorElgin;
@@ -23,7 +23,7 @@ public sealed record TentativaTef
 
     public required EstadoDaTentativa Estado { get; init; }
 
-    /// <summary>Recusa legível – erro de requisição, em geral. Só é preenchido em RejectedPreflight.</summary>
+    /// <summary>Recusa legível – erro de requisição, em geral. Só é preenchido em Refused.</summary>
     public CodigoEMensagem? Recusa { get; init; }
     public CodigoEMensagem? Falha { get; init; }
 

@@ -35,7 +35,7 @@ internal static class RepositorioTef
         => Permitidas.SelectMany(p => p.Value.Select(para => (p.Key, para)));
 
     public static bool Permitida(EstadoDaTentativa de, EstadoDaTentativa para)
-        => Permitidas.TryGetValue(de, out var donos) && donos.Contains(para);
+        => Permitidas.TryGetValue(de, out var destinos) && destinos.Contains(para);
 
     /// <summary>
     /// True only for a move into Unknown from a closed state, meaning a reopen. From
@@ -110,7 +110,7 @@ internal static class RepositorioTef
         var e = efeitos ?? new Efeitos();
         // Optimistic check: the update only matches while the row is still in state de, so two
         // writers racing from the same state cannot both win. Returns the number of rows changed.
-        var linha = Sql.Executar(c, tx,
+        var alteradas = Sql.Executar(c, tx,
             """
             update tentativa_tef
                set estado = $para, motivo = $motivo, atualizada_em_utc = $em,
@@ -150,7 +150,7 @@ internal static class RepositorioTef
 
         // Zero rows means the attempt is missing or has already left state de. Nothing is written
         // to the audit trail in that case.
-        if (linha != 1)
+        if (alteradas != 1)
         {
             throw new InvalidOperationException($"a tentativa {operationId} nao estava mais em {Vocabulario.Texto(de)}");
         }
@@ -196,7 +196,7 @@ internal static class RepositorioTef
     {
         // Evidence is written once: only while the attempt is UNKNOWN and has no result hash yet.
         // A second call, or a call after Transitar stored a hash, throws.
-        var linha = Sql.Executar(c, tx,
+        var alteradas = Sql.Executar(c, tx,
             """
             update tentativa_tef
                set evidencia_do_agente = $evidencia, resultado_hash = $hash, motivo = $motivo, atualizada_em_utc = $em
@@ -208,7 +208,7 @@ internal static class RepositorioTef
             ("$em", marca.Utc),
             ("$op", operationId));
 
-        if (linha != 1)
+        if (alteradas != 1)
         {
             throw new InvalidOperationException($"a tentativa {operationId} nao e mais um desconhecido sem resultado");
         }
