@@ -11,7 +11,7 @@ public sealed record SituacaoDoHubLocal
     /// <summary>Em que patamar de confiança o Hub está.</summary>
     public required EstadoDoHubLocal Estado { get; init; }
 
-    /// <summary>Quem esta instância é para o depósito; ausente enquanto não houver identidade.</summary>
+    /// <summary>Quem esta instância é para a nuvem; ausente enquanto não houver identidade.</summary>
     public IdentidadeDoHub? Identidade { get; init; }
 
     /// <summary>Versão corrente do conector.</summary>
@@ -38,10 +38,10 @@ public sealed record SituacaoDoHubLocal
     /// <summary>A situação de TEF do provedor; <c>UNKNOWN</c> até a primeira leitura.</summary>
     public string SituacaoDoProvedor { get; init; } = "UNKNOWN";
 
-    /// <summary>Quanto esta instância pesou no consumo do depósito; <c>null</c> quando não se sabe.</summary>
+    /// <summary>O que ainda espera a nuvem: comandos sem ack, comandos mortos e tentativas desconhecidas; <c>null</c> quando não se sabe.</summary>
     public PendenciasDoHub? Pendencias { get; init; }
 
-    /// <summary>Por que uma operação <c>NECESSITA_TEF</c> não pôde rodar agora; vazia quando pode.</summary>
+    /// <summary>Por que uma operação TEF não pôde rodar agora; vazia quando pode.</summary>
     public required IReadOnlyList<MotivoDeTefIndisponivel> Motivos { get; init; }
 
     /// <summary>O que sobrou de uma execução anterior que terminou sem fechar depois do pagamento; <c>null</c> quando não há nada.</summary>
@@ -53,6 +53,6 @@ public sealed record SituacaoDoHubLocal
 /// <param name="JournalIlegivel">Se o histórico existia mas não pôde ser lido.</param>
 public sealed record SituacaoDoHubAnterior(int RegistrosAConferir, bool JournalIlegivel)
 {
-    /// <summary>Há algo a conferir antes de aceitar venda <c>NECESSITA_TEF</c> neste caixa.</summary>
+    /// <summary>Há algo a conferir antes de aceitar venda TEF neste caixa.</summary>
     public bool TemOQueConferir => RegistrosAConferir > 0 || JournalIlegivel;
 }
