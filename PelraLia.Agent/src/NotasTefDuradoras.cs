@@ -73,7 +73,7 @@ public sealed class IdempotentDeviceCall
             .ToList();
 }
 
-public sealed partial class DeviceIdempotencyConflictException : Exception
+public sealed class DeviceIdempotencyConflictException : Exception
 {
     public DeviceIdempotencyConflictException(string deviceOperationId, string? storedPayloadHash, string? incomingPayloadHash)
         : base($"a ordem {deviceOperationId} já foi recebida com outro conteúdo")

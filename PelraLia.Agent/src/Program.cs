@@ -21,7 +21,7 @@ public static class Program
     {
         // a conferência da chave a partir do journal é um comando de terminal,
         // não um processo do PDV; não sobe interface nem o agente
-        if (Modo.Tem(args, "--conferir-cifra"))
+        if (Modo.Tem(args, ConferenciaDaCifra.Opcao))
         {
             return ConferenciaDaCifra.Executar();
         }
@@ -32,7 +32,7 @@ public static class Program
 
         var local = LocalDaInstalacao.DoUsuario();
         var executavel = Environment.ProcessPath
-            ?? Path.Combine(AppContext.BaseDirectory, "ZaldaNia.exe");
+            ?? Path.Combine(AppContext.BaseDirectory, LocalDaInstalacao.NomeDoExecutavel);
         // The dll sitting next to the exe means a framework-dependent build is running from its
         // output folder. Its absence counts as the installed single-file copy.
         var instalada = !File.Exists(Path.Combine(AppContext.BaseDirectory, "ZaldaNia.dll"));
@@ -90,8 +90,8 @@ public static class Program
             configuracao,
             new Instalador(new SistemaDoWindows(), local),
             Modo.MesmoArquivo(executavel, local.Executavel),
-            Modo.Tem(args, "--recem-instalado"),
-            Modo.Tem(args, "--painel"));
+            Modo.Tem(args, Modo.RecemInstalado),
+            Modo.Tem(args, Modo.AbrirPainel));
 
         // ApplicationContext: fechar a última janela não encerra o processo, o
         // ícone da bandeja segura o agente até o usuário escolher Sair

@@ -11,7 +11,7 @@ namespace PelraLia.Agent.Balanca;
 public sealed class ProtocoloToledo : LeitorDeQuadros
 {
     // O pedido de peso da Toledo: um ENQ.
-    private static readonly byte[] PedidoDePeso = [0x05];
+    private static readonly byte[] PedidoDePeso = [Enq];
 
     /// <summary>
     /// The number of decimal places only matters when a frame has no separator of its own; the base
@@ -19,7 +19,7 @@ public sealed class ProtocoloToledo : LeitorDeQuadros
     /// </summary>
     public ProtocoloToledo(int casasDecimais) : base(casasDecimais) { }
 
-    public override string Nome => "TOLEDO";
+    public override string Nome => ProtocolosDaBalanca.Toledo;
 
     public override ReadOnlyMemory<byte> Solicitacao => PedidoDePeso;
 
@@ -65,7 +65,7 @@ public sealed class ProtocoloContinuo : LeitorDeQuadros
 {
     public ProtocoloContinuo(int casasDecimais) : base(casasDecimais) { }
 
-    public override string Nome => "FILIZOLA";
+    public override string Nome => ProtocolosDaBalanca.Filizola;
 
     // Esta balança manda o peso por conta própria o tempo todo; nunca há um pedido a fazer para ela.
     public override ReadOnlyMemory<byte> Solicitacao => ReadOnlyMemory<byte>.Empty;
@@ -112,7 +112,7 @@ public sealed class ProtocoloContinuo : LeitorDeQuadros
                        && !numero.EndsWith("kg", StringComparison.OrdinalIgnoreCase);
         // Grams are parsed with 0 places, so "1250g" gives 1250 before the gram conversion;
         // kilograms without a separator take the configured places, as in the digit frames.
-        var valor = numero is null ? (decimal?)null : Numero(numero, emGramas ? 0 : null);
+        var valor = numero is null ? null : Numero(numero, emGramas ? 0 : null);
         // Example: "US,1250g" gives 1.250 unstable, while "ST,1.250kg" gives 1.250 stable.
         var peso = valor is { } v
             ? decimal.Round(emGramas ? v / 1000 : v, 3, MidpointRounding.AwayFromZero)
@@ -318,15 +318,15 @@ public abstract class LeitorDeQuadros : IProtocoloDeBalanca
         {
             if (estado == EstadoDaPesagem.Negativo)
             {
-                var número = Numero(texto) ?? 0;
+                var numero = Numero(texto) ?? 0;
                 // The value is forced negative whether or not the frame itself has a minus sign.
-                return new(texto, -Math.Abs(número), EstadoDaPesagem.Negativo, null);
+                return new(texto, -Math.Abs(numero), EstadoDaPesagem.Negativo, null);
             }
 
             return new(texto, 0, estado, null);
         }
 
-        if (Numero(texto) is not { } bruto) return null;
-        return new(texto, bruto, null, firme);
+        if (Numero(texto) is not { } peso) return null;
+        return new(texto, peso, null, firme);
     }
 }

@@ -261,11 +261,11 @@ public static partial class ApiDoAgente
     /// resposta: o trabalho que falhou vira 404 (impressora não encontrada), 422 (PDF
     /// inválido) ou 409; o aceito vira 202 ou 200; o conflito de idempotência vira 409.</summary>
     internal static async Task<IResult> Responder(
-        Func<Task<(Trabalhos.Trabalho trabalho, bool encontrado)>> imprimir)
+        Func<Task<(Trabalhos.Trabalho trabalho, bool novo)>> imprimir)
     {
         try
         {
-            var (trabalho, encontrado) = await imprimir();
+            var (trabalho, novo) = await imprimir();
             // A failed job is reported with an error status even though the registry returned it
             // normally.
             if (trabalho.Estado == Trabalhos.EstadoDoTrabalho.Falhou)
@@ -281,9 +281,9 @@ public static partial class ApiDoAgente
                 return Results.Json(new { Code = codigo, Message = trabalho.Detalhe, Job = Ver(trabalho) }, statusCode: status);
             }
 
-            // 202 when encontrado is true, 200 otherwise; a caller retrying the same job can tell
+            // 202 when novo is true, 200 otherwise; a caller retrying the same job can tell
             // the two apart by status alone.
-            return Results.Json(Ver(trabalho), statusCode: encontrado ? 202 : 200);
+            return Results.Json(Ver(trabalho), statusCode: novo ? 202 : 200);
         }
         catch (Trabalhos.ConflitoDeTrabalho conflito)
         {

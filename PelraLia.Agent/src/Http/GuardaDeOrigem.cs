@@ -18,10 +18,10 @@ public static class GuardaDeOrigem
             // pedido com esse domínio no Host. Por isso só passa o Host que for 127.0.0.1,
             // localhost ou [::1], na porta do conector (ou na porta local da conexão,
             // quando a porta não foi dada).
-            var porta0 = porta > 0 ? porta : contexto.Connection.LocalPort;
+            var portaEsperada = porta > 0 ? porta : contexto.Connection.LocalPort;
             // The host check runs before anything else, including preflight, so a rebound domain
             // never gets CORS headers.
-            if (!HostPermitido(pedido.Host, porta0))
+            if (!HostPermitido(pedido.Host, portaEsperada))
             {
                 resposta.StatusCode = StatusCodes.Status403Forbidden;
                 await resposta.WriteAsJsonAsync(new ProblemView(

@@ -31,7 +31,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     /// <summary>O arquivo do journal do hub na pasta de dados do Conector.</summary>
     public const string NomeDoJournal = "hub.db";
     /// <summary>Prefixo da pasta em que o hub anterior é guardado na troca de pareamento.</summary>
-    public const string PrefixoDoArquivoAnterior = "hub-anterior-";
+    public const string PrefixoDaPastaDoAnterior = "hub-anterior-";
 
     private readonly ConfiguracaoDoAgente _configuracao;
     private readonly ModuloTef _tef;
@@ -234,7 +234,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
             IdentidadeRecebida recebida;
             try {
                 recebida = await _pareamento.Parear(new PedidoDePareamento(
-                    codigo, nova.ChavePublica, NomeDoComputador(), Versao.Numero, 1), ciclo.Token);
+                    codigo, nova.ChavePublica, NomeDoComputador(), Versao.Numero, Protocolo.Versao), ciclo.Token);
             } catch (RecusaDaNuvem recusa) {
                 // Só a recusa com resposta diz que a nuvem está no ar.
                 _nuvem.Anotar(!recusa.SemResposta);
@@ -319,12 +319,12 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     /// pasta já existe.</summary>
     private string NomeDaPastaDoAnterior() {
         var instante = _relogio.GetUtcNow().UtcDateTime;
-        var nome = PrefixoDoArquivoAnterior + instante.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
+        var nome = PrefixoDaPastaDoAnterior + instante.ToString("yyyyMMdd'T'HHmmss'Z'", CultureInfo.InvariantCulture);
         var escolhido = nome;
         // The suffix starts at 2: the first clash on "hub-anterior-20240101T120000Z" tries "…Z-2",
         // then "…Z-3", always built from the base name.
-        for (var reticencias = 2; Directory.Exists(Path.Combine(_configuracao.PastaDeDados, escolhido)); reticencias++)
-            escolhido = $"{nome}-{reticencias}";
+        for (var sufixo = 2; Directory.Exists(Path.Combine(_configuracao.PastaDeDados, escolhido)); sufixo++)
+            escolhido = $"{nome}-{sufixo}";
         return escolhido;
     }
 
@@ -333,7 +333,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     private bool GuardarOAnterior(string nome) {
         var pasta = _configuracao.PastaDeDados;
         var arquivos = new[] { NomeDoJournal, $"{NomeDoJournal}-wal", $"{NomeDoJournal}-shm",
-                               $"{NomeDoJournal}.chave", "hub.chave-privada" }
+                               $"{NomeDoJournal}.chave", ChaveDoHub.NomeDoArquivo }
             .Select(n => Path.Combine(pasta, n)).Where(File.Exists).ToList();
         var backups = Path.Combine(pasta, "backups");
         // With nothing to move, no folder is created and false is returned, so no previous hub is
@@ -614,7 +614,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
         var relatorio = new JsonObject {
             ["reportedAt"] = Tempo.Utc(_relogio.GetUtcNow()),
             ["conectorVersion"] = situacao.VersaoDoConector,
-            ["protocolVersion"] = 1,
+            ["protocolVersion"] = Protocolo.Versao,
             ["clock"] = new JsonObject { ["skewMs"] = situacao.Desvio is { } d ? -(long)Math.Round(d.TotalMilliseconds) : null,
                 ["measuredAt"] = situacao.DesvioMedidoEm is { } m ? Tempo.Utc(m) : null },
             ["tefDevice"] = new JsonObject { ["provider"] = situacao.Provedor, ["state"] = situacao.SituacaoDoProvedor },
@@ -640,8 +640,7 @@ public sealed class HospedeDoHub : IHostedService, IDisposable {
     private async Task AnotarRecusaAsync(HubDaLoja hub, string? codigo) {
         if (codigo == "hub_revoked") {
             await RepositorioDaIdentidade.MarcarRevogado(hub.Journal, _relogio.GetUtcNow());
-            var identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
-            _identidade = identidade;
+            _identidade = await RepositorioDaIdentidade.Ler(hub.Journal);
             _estado = EstadoDoHubLocal.Revogado;
             _motivo = "a gestão revogou este hub da loja";
             _nuvem.Anotar(true);

@@ -5,8 +5,9 @@ using PelraLia.Hub.Sincronizacao;
 namespace PelraLia.Agent.Hub;
 
 /// <summary>
-/// Recusa pura do hub na configuração. <see cref="Recusa"/> é a tupla do <c>HubDoor</c> (status, codigo, linhas)
-/// para o agente mapear a uma leitura de domínio — <c>HubDoor</c> segue internal.
+/// Recusa pura do hub na configuração. <see cref="Recusa"/> é a tupla de
+/// <see cref="PelraLia.Hub.ApiLocal.ApiLocalDoHub.Indisponivel"/> (status, codigo, linhas) para o agente mapear a uma
+/// leitura de domínio.
 /// </summary>
 public sealed class HubIndisponivel(
     (int Status, string Codigo, IReadOnlyList<string> Linhas) recusa, string mensagem)
@@ -44,9 +45,9 @@ internal sealed class TokenTrocavel : ITokenDoHub
 }
 
 /// <summary>
-/// Observa a última contratação: uma falha do caminho (rede, gateway, resposta ilegível) é contratação
-/// indisponível; uma resposta do servidor é contratação utilizável, feche ou não a janela de comando. A ponte
-/// de comando traduz essa diferença em <c>BridgeResult</c>, e é o <see cref="UltimaFalhou"/> que decide o
+/// Observa a última chamada à nuvem: uma falha do caminho (rede, gateway, resposta ilegível) é nuvem
+/// indisponível; uma resposta do servidor é nuvem utilizável, feche ou não a janela de comando. O sincronizador
+/// traduz essa diferença em <see cref="EfeitoDaResposta"/>, e é o <see cref="UltimaFalhou"/> que decide o
 /// impedido do motor.
 /// </summary>
 internal sealed class NuvemObservada(INuvemDoHub nuvem) : INuvemDoHub
@@ -56,7 +57,7 @@ internal sealed class NuvemObservada(INuvemDoHub nuvem) : INuvemDoHub
     /// </summary>
     private volatile bool _ultimaFalhou;
 
-    /// <summary>Verdadeiro enquanto a última contratação falhou no caminho.</summary>
+    /// <summary>Verdadeiro enquanto a última chamada à nuvem falhou no caminho.</summary>
     public bool UltimaFalhou => _ultimaFalhou;
 
     public void Anotar(bool deuCerto) => _ultimaFalhou = !deuCerto;
