@@ -40,7 +40,7 @@ internal static class FilaBrutaDoWindows
 
             // Set only after the page and the document have been closed; while it stays false, any
             // throw inside cancels the job instead of leaving a half-written one in the queue.
-            var pagina = false;
+            var concluido = false;
             try
             {
                 if (!StartPagePrinter(alca))
@@ -58,13 +58,13 @@ internal static class FilaBrutaDoWindows
                 // Page before document: the reverse order of the two Start calls.
                 EndPagePrinter(alca);
                 EndDocPrinter(alca);
-                pagina = true;
+                concluido = true;
             }
             finally
             {
                 // Runs for every exception from StartPagePrinter through the byte count check; a
                 // failed StartDocPrinter never reaches here because no document exists yet.
-                if (!pagina) AbortPrinter(alca);
+                if (!concluido) AbortPrinter(alca);
             }
         }
         finally

@@ -83,7 +83,7 @@ public sealed class ImpressorasDoWindows : IImpressoras
             dpi = DpiPadrao; // O driver nao informou um DPI aproveitavel: o padrao serve.
 
         // Etiqueta tem um limite proprio para o tamanho do trabalho.
-        var paginas = await RenderizadorDePdf.DesenharAsync(pdf, dpi, cancelamento, pontosPorPaginaNoMaximo: 13_000_000, "um trabalho de etiqueta");
+        var paginas = await RenderizadorDePdf.DesenharAsync(pdf, dpi, cancelamento, pontosPorPaginaNoMaximo: PapelDaEtiqueta.PontosPorPagina, "um trabalho de etiqueta");
         try
         {
             var aviso = ImprimirEtiqueta(configuracao, nomeDoDocumento, paginas, copias);
@@ -340,7 +340,7 @@ public sealed class ImpressorasDoWindows : IImpressoras
 
         var papeis = paginas.Select(p => PapelDaEtiqueta.Escolher(p.LarguraMm, p.AlturaMm, medidas)).ToList();
         // Null until the first sheet of that page is printed.
-        var respostas = new (float X, float Y)?[paginas.Count];
+        var margensLidas = new (float X, float Y)?[paginas.Count];
         string? aviso = null;
 
         using var documento = new PrintDocument
@@ -383,14 +383,14 @@ public sealed class ImpressorasDoWindows : IImpressoras
             // The hard margin is read only on the first sheet of each page and reused for its
             // copies. Every copy of a page then lands at the same offset, and the area check runs
             // once per page, not once per sheet.
-            if (respostas[i] is { } lida)
+            if (margensLidas[i] is { } lida)
             {
                 margem = lida;
             }
             else
             {
                 margem = (e.PageSettings.HardMarginX, e.PageSettings.HardMarginY);
-                respostas[i] = margem;
+                margensLidas[i] = margem;
 
                 // No papel personalizado, confere a area que o driver deu na primeira folha de cada pagina;
                 // so o primeiro aviso fica.

@@ -4,7 +4,7 @@ namespace PelraLia.Agent.Impressao;
 
 /// <summary>
 /// Escolhe o formulário de papel de uma etiqueta a partir do que o driver oferece
-/// (<c>EnumPrinterForms</c>) e do tamanho que ela pede.
+/// (<c>PrinterSettings.PaperSizes</c>) e do tamanho que ela pede.
 /// </summary>
 public static class PapelDaEtiqueta
 {
@@ -66,9 +66,9 @@ public static class PapelDaEtiqueta
             : new PapelEscolhido(null, false);
     }
 
-    /// <param name="areaLarguraMm">A largura que o driver diz que cabe (<c>rcPrintableArea</c>).</param>
+    /// <param name="areaLarguraMm">A largura que o driver diz que cabe (<c>PageSettings.PrintableArea</c>).</param>
     /// <param name="areaAlturaMm">A altura que o driver diz que cabe.</param>
-    /// <param name="margemXMm">A margem horizontal da impressora (<c>PaperSize − rcPrintableArea</c>).</param>
+    /// <param name="margemXMm">A margem horizontal da impressora (<c>PageSettings.HardMarginX</c>).</param>
     /// <param name="margemYMm">A margem vertical da impressora.</param>
     /// <returns>
     /// <c>null</c> se o papel do driver deu certo; senão o aviso de que o driver não adotou o

@@ -118,30 +118,29 @@ public static class PdfDeTeste
         var fluxo = latin1.GetBytes(conteudo);
 
         // Helvetica e Helvetica-Bold, codificação latina — sem incorporar fonte nenhuma.
-        var objetosParaMont = new List<byte[]>();
+        var objetos = new List<byte[]>();
         // Objects are numbered by list position starting at 1. The fixed references (2 0 R, 5 0 R
         // and so on) depend on this exact order.
-        objetosParaMont.Add(latin1.GetBytes("<< /Type /Catalog /Pages 2 0 R >>"));
-        objetosParaMont.Add(latin1.GetBytes("<< /Type /Pages /Kids [3 0 R] /Count 1 >>"));
-        objetosParaMont.Add(latin1.GetBytes(string.Create(
+        objetos.Add(latin1.GetBytes("<< /Type /Catalog /Pages 2 0 R >>"));
+        objetos.Add(latin1.GetBytes("<< /Type /Pages /Kids [3 0 R] /Count 1 >>"));
+        objetos.Add(latin1.GetBytes(string.Create(
             CultureInfo.InvariantCulture,
             $"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {largura:0.##} {altura:0.##}] /Resources << /Font << /F1 5 0 R /F2 6 0 R >> >> /Contents 4 0 R >>")));
-        objetosParaMont.Add(Juntar(
+        objetos.Add(Juntar(
             latin1.GetBytes($"<< /Length {fluxo.Length} >>\nstream\n"),
             fluxo,
             latin1.GetBytes("\nendstream")));
-        objetosParaMont.Add(latin1.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
-        objetosParaMont.Add(latin1.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
-        var objetos = objetosParaMont;
+        objetos.Add(latin1.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>"));
+        objetos.Add(latin1.GetBytes("<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica-Bold /Encoding /WinAnsiEncoding >>"));
 
         using var saida = new MemoryStream();
         Escrever("%PDF-1.4\n");
-        var preambulos = new List<long>();
+        var deslocamentos = new List<long>();
         for (int i = 0; i < objetos.Count; i++)
         {
             // The byte offset of each object header is recorded here for the xref table. These
             // offsets are only correct because every write goes through this single stream.
-            preambulos.Add(saida.Position);
+            deslocamentos.Add(saida.Position);
             Escrever($"{i + 1} 0 obj\n");
             saida.Write(objetos[i]);
             Escrever("\nendobj\n");
@@ -150,7 +149,7 @@ public static class PdfDeTeste
         // Entry 0 is the mandatory free entry. Each xref line is exactly 20 bytes, which is why
         // the trailing space before \n is there.
         Escrever($"xref\n0 {objetos.Count + 1}\n0000000000 65535 f \n");
-        foreach (var p in preambulos)
+        foreach (var p in deslocamentos)
         {
             Escrever($"{p:D10} 00000 n \n");
         }

@@ -63,7 +63,7 @@ public sealed class Instalador
 
         // Running copies are stopped first, because the executable cannot be overwritten while it
         // is in use.
-        foreach (var par in _sistema.PararOutros(Processos, processoAtual)) passos.Add($"parado o que estava rodando: {par}");
+        foreach (var parado in _sistema.PararOutros(Processos, processoAtual)) passos.Add($"parado o que estava rodando: {parado}");
         foreach (var velho in AtalhosAntigos)
         {
             var caminho = Path.Combine(_sistema.PastaDeInicializar, velho);
@@ -80,8 +80,8 @@ public sealed class Instalador
         passos.Add($"programa em {_local.Bin}");
 
         // A null directory, as for a bare file name, falls back to the current folder.
-        var configVizinho = Path.Combine(Path.GetDirectoryName(executavelAtual) ?? ".", "conector.json");
-        var configLocal = Path.Combine(_local.Bin, "conector.json");
+        var configVizinho = Path.Combine(Path.GetDirectoryName(executavelAtual) ?? ".", ConfiguracaoDoAgente.NomeDoArquivo);
+        var configLocal = Path.Combine(_local.Bin, ConfiguracaoDoAgente.NomeDoArquivo);
         if (_sistema.Existe(configVizinho) && !Modo.MesmoArquivo(configVizinho, configLocal))
         {
             // O que o usuário já ajustou ao lado do executável vem junto.
@@ -121,7 +121,7 @@ public sealed class Instalador
     {
         var passos = new List<string>();
         // Processes are stopped before the folder is removed, so no other copy keeps files locked.
-        foreach (var par in _sistema.PararOutros(Processos, processoAtual)) passos.Add($"parado: {par}");
+        foreach (var parado in _sistema.PararOutros(Processos, processoAtual)) passos.Add($"parado: {parado}");
         _sistema.ApagarInicioPeloRegistro(NomeNoInicio);
         IniciarComOWindows(false);
         passos.Add("não inicia mais com o Windows");

@@ -102,14 +102,14 @@ public sealed class SistemaDoWindows : ISistemaDaInstalacao
         // Late binding through the ProgID avoids a compile-time reference to the COM library.
         var shell = Activator.CreateInstance(tipo)!;
         var link = tipo.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, [atalho])!;
-        var obj = link.GetType();
-        obj.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, [alvo]);
-        obj.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, [argumentos]);
-        obj.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, [Path.GetDirectoryName(alvo)!]);
-        obj.InvokeMember("Description", BindingFlags.SetProperty, null, link, [descricao]);
+        var tipoDoAtalho = link.GetType();
+        tipoDoAtalho.InvokeMember("TargetPath", BindingFlags.SetProperty, null, link, [alvo]);
+        tipoDoAtalho.InvokeMember("Arguments", BindingFlags.SetProperty, null, link, [argumentos]);
+        tipoDoAtalho.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, link, [Path.GetDirectoryName(alvo)!]);
+        tipoDoAtalho.InvokeMember("Description", BindingFlags.SetProperty, null, link, [descricao]);
         // ",0" selects the first icon inside the executable.
-        obj.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, [alvo + ",0"]);
-        obj.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, []);
+        tipoDoAtalho.InvokeMember("IconLocation", BindingFlags.SetProperty, null, link, [alvo + ",0"]);
+        tipoDoAtalho.InvokeMember("Save", BindingFlags.InvokeMethod, null, link, []);
     }
 
     public void ApagarInicioPeloRegistro(string nome)

@@ -89,21 +89,21 @@ internal static class FrasesDoHub
         return trechos;
     }
 
-    private static string Registro(RegistroDoHubAnteriorNoConector x)
+    private static string Registro(RegistroDoHubAnteriorNoConector registro)
     {
         // The amount uses pt-BR so the decimal separator is a comma, for example R$ 12,50.
-        var valor = x.Valor is { } v ? "R$ " + v.ToString("0.00", CultureInfo.GetCultureInfo("pt-BR")) : "valor ?";
-        var quando = x.Quando.ToLocalTime().ToString("dd/MM HH:mm", CultureInfo.InvariantCulture);
+        var valor = registro.Valor is { } v ? "R$ " + v.ToString("0.00", CultureInfo.GetCultureInfo("pt-BR")) : "valor ?";
+        var quando = registro.Quando.ToLocalTime().ToString("dd/MM HH:mm", CultureInfo.InvariantCulture);
         var fatos = new List<string>();
         // The agent's own result takes precedence; the hub's NSU is used only when the agent
         // recorded no outcome.
-        if (x.NoAgente is { Desfecho: { } d } ag) fatos.Add("o TEF respondeu: " + DesfechoDoAgente(d)
-                                                            + (ag.Resultado?.Nsu is { } n ? ", NSU " + n : "")
-                                                            + (ag.Resultado?.CodigoDeAutorizacao is { } a ? ", autorização " + a : ""));
-        else if (x.NoHub?.Nsu is { } nn) fatos.Add("NSU " + nn + (x.NoHub!.Autorizacao is { } aa ? ", autorização " + aa : ""));
+        if (registro.NoAgente is { Desfecho: { } d } ag) fatos.Add("o TEF respondeu: " + DesfechoDoAgente(d)
+                                                                   + (ag.Resultado?.Nsu is { } n ? ", NSU " + n : "")
+                                                                   + (ag.Resultado?.CodigoDeAutorizacao is { } a ? ", autorização " + a : ""));
+        else if (registro.NoHub?.Nsu is { } nsu) fatos.Add("NSU " + nsu + (registro.NoHub!.Autorizacao is { } autorizacao ? ", autorização " + autorizacao : ""));
         // Every entry ends with its state on the current hub, so the list is never empty.
-        fatos.Add(x.NoHub is null ? "o hub de agora não conhece esta ordem"
-            : x.NoHub.Comando is null ? "ficou sem desfecho no hub anterior"
+        fatos.Add(registro.NoHub is null ? "o hub de agora não conhece esta ordem"
+            : registro.NoHub.Comando is null ? "ficou sem desfecho no hub anterior"
             : "o PelraLia não confirmou o registro");
         return valor + " em " + quando + " (" + string.Join("; ", fatos) + ")";
     }

@@ -263,7 +263,7 @@ public sealed class Painel : Form
         _portaDaBalanca.Text = atual?.Porta ?? (digitado.Length > 0 ? digitado : portas.FirstOrDefault() ?? "");
         // IndexOf gives -1 for a protocol name that is not in the list. Math.Max turns that into
         // the first entry so SelectedIndex never gets -1.
-        _protocoloDaBalanca.SelectedIndex = Math.Max(0, ProtocolosDaBalanca.Nomes.ToList().IndexOf(atual?.Protocolo ?? "TOLEDO"));
+        _protocoloDaBalanca.SelectedIndex = Math.Max(0, ProtocolosDaBalanca.Nomes.ToList().IndexOf(atual?.Protocolo ?? ProtocolosDaBalanca.Toledo));
         // SelectedItem matches by value. A saved speed that is not in
         // ConfiguracaoDaBalanca.Velocidades leaves the combo with nothing selected.
         _velocidadeDaBalanca.SelectedItem = atual?.Velocidade ?? 9600;
@@ -281,7 +281,7 @@ public sealed class Painel : Form
     {
         var proposta = new ConfiguracaoDaBalanca(
             _portaDaBalanca.Text.Trim(),
-            ((Protocolo?)_protocoloDaBalanca.SelectedItem)?.Nome ?? "TOLEDO",
+            ((Protocolo?)_protocoloDaBalanca.SelectedItem)?.Nome ?? ProtocolosDaBalanca.Toledo,
             (int?)_velocidadeDaBalanca.SelectedItem ?? 9600,
             (int?)_casasDaBalanca.SelectedItem ?? 3);
         // The proposal is returned only when Problema() finds nothing. Otherwise the reason is

@@ -121,17 +121,17 @@ public sealed class RegistroDeTrabalhos : IDisposable
             // The cashier may have cancelled the job while it waited for the slot: nothing is sent.
             if (Obter(id) is { Estado: EstadoDoTrabalho.Cancelado } cancelado) return (cancelado, true);
 
-            var impressora_ = _impressoras.Encontrar(impressora);
-            if (impressora_ is null)
+            var encontrada = _impressoras.Encontrar(impressora);
+            if (encontrada is null)
                 return (Falhar(id, "impressora_nao_encontrada",
                     $"a impressora \"{impressora}\" nao esta instalada neste computador"), true);
 
             // Só recusa o que o Agente consegue provar: que o Windows não conhece a impressora
             // ou não a considera pronta.
-            if (!impressora_.RecebeAgora)
+            if (!encontrada.RecebeAgora)
                 return (Falhar(id, "printer_unavailable",
-                    $"a impressora \"{impressora_.Nome}\" nao esta pronta: " +
-                    $"{impressora_.Detalhe ?? impressora_.Estado.ToString()} — nada foi enviado"), true);
+                    $"a impressora \"{encontrada.Nome}\" nao esta pronta: " +
+                    $"{encontrada.Detalhe ?? encontrada.Estado.ToString()} — nada foi enviado"), true);
 
             int folhas;
             Func<Trabalho, Trabalho>? ajuste = null;
@@ -139,31 +139,31 @@ public sealed class RegistroDeTrabalhos : IDisposable
             {
                 case FormatoDoTrabalho.Etiqueta:
                 {
-                    var n = await _impressoras.EnviarEtiquetaAsync(impressora_.Nome, t.NomeNaFila, conteudo, copias, cancelamento);
-                    if (n.Aviso is not null)
-                        _log.LogWarning("trabalho {Id}: {Aviso}", id, n.Aviso);
-                    folhas = n.Folhas;
+                    var enviada = await _impressoras.EnviarEtiquetaAsync(encontrada.Nome, t.NomeNaFila, conteudo, copias, cancelamento);
+                    if (enviada.Aviso is not null)
+                        _log.LogWarning("trabalho {Id}: {Aviso}", id, enviada.Aviso);
+                    folhas = enviada.Folhas;
 
                     // O trabalho passa a guardar o papel que de fato foi usado.
                     ajuste = x => x with
                     {
-                        LarguraPapelMm = (int)Math.Round(n.LarguraMm),
-                        Papel = PapelDaEtiqueta.Medida(n.LarguraMm, n.AlturaMm),
-                        Aviso = n.Aviso,
+                        LarguraPapelMm = (int)Math.Round(enviada.LarguraMm),
+                        Papel = PapelDaEtiqueta.Medida(enviada.LarguraMm, enviada.AlturaMm),
+                        Aviso = enviada.Aviso,
                     };
                     break;
                 }
                 case FormatoDoTrabalho.Pdf:
-                    folhas = await _impressoras.EnviarAsync(impressora_.Nome, t.NomeNaFila, conteudo, cancelamento);
+                    folhas = await _impressoras.EnviarAsync(encontrada.Nome, t.NomeNaFila, conteudo, cancelamento);
                     break;
                 default:
-                    await _impressoras.EnviarBrutoAsync(impressora_.Nome, t.NomeNaFila, conteudo, cancelamento);
+                    await _impressoras.EnviarBrutoAsync(encontrada.Nome, t.NomeNaFila, conteudo, cancelamento);
                     // Raw text is always counted as one sheet.
                     folhas = 1;
                     break;
             }
 
-            var atual = Atualizar(id, EstadoDoTrabalho.EntregueAFila, null, folhas, impressora_.Nome, ajuste: ajuste);
+            var atual = Atualizar(id, EstadoDoTrabalho.EntregueAFila, null, folhas, encontrada.Nome, ajuste: ajuste);
 
             // Following the queue runs in the background and is stopped by the disposal token, not
             // by the caller's token, so the checkout's answer does not wait for the printer.
@@ -202,12 +202,12 @@ public sealed class RegistroDeTrabalhos : IDisposable
     {
         // Cada formato tem seu prefixo, para que pedidos de formatos diferentes nunca tenham o
         // mesmo hash.
-        const string marca = "escpos\n", etiqueta = "etiqueta\n", pdf = "";
+        const string escpos = "escpos\n", etiqueta = "etiqueta\n", pdf = "";
         // The format prefix keeps a PDF, raw-text and label request with the same bytes apart; for
         // labels the copy count is also in the prefix, so asking for 2 copies instead of 1 under
         // the same id is a conflict, not a repeat.
         string prefixo = formato == FormatoDoTrabalho.Etiqueta ? $"{etiqueta}{copias}\n"
-            : formato == FormatoDoTrabalho.Pdf ? pdf : marca;
+            : formato == FormatoDoTrabalho.Pdf ? pdf : escpos;
 
         using var sha = SHA256.Create();
         // A impressora entra em maiúsculas: "Migração" e "migração" são a mesma impressora;
