@@ -185,7 +185,7 @@ public static class ConferenciaDaCifra
             JournalTecnico.Abrir(pasta, chave).Dispose();
             SqliteConnection.ClearAllPools();
 
-            return AbreSemSenha(Path.Combine(pasta, "agente.db"))
+            return AbreSemSenha(Path.Combine(pasta, JournalTecnico.NomeDoArquivo))
                 ? Resultado.JournalDoTef
                 : Resultado.Ok;
         }

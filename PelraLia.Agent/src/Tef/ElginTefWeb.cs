@@ -185,11 +185,10 @@ public sealed class ElginTefWeb : IProvedorDeTef, IDisposable
                     new MediaTypeHeaderValue("application/json");
             }
 
-            string texto;
             using HttpResponseMessage resposta =
                 await _http.SendAsync(requisicao, HttpCompletionOption.ResponseHeadersRead,
                     cronometro.Token).ConfigureAwait(false);
-            texto = await resposta.Content.ReadAsStringAsync(cronometro.Token).ConfigureAwait(false);
+            var texto = await resposta.Content.ReadAsStringAsync(cronometro.Token).ConfigureAwait(false);
 
             int status = (int)resposta.StatusCode;
             // Any non-2xx status is reported as no response, carrying the HTTP code, and the body

@@ -425,12 +425,12 @@ public sealed class ExecutorDeTef : IDisposable
         {
             // O que ficou sem desfecho antes desta é recuperado primeiro: o último
             // retorno do provedor só guarda uma transação.
-            var anda = _journal.SemDesfecho().Where(o => o.DeviceOperationId != op.DeviceOperationId).ToList();
+            var anteriores = _journal.SemDesfecho().Where(o => o.DeviceOperationId != op.DeviceOperationId).ToList();
             // The provider keeps only its last result. Recovering older pending operations before
             // this call starts stops the new transaction from overwriting the evidence they need.
-            if (anda.Count > 0)
+            if (anteriores.Count > 0)
             {
-                await RecuperarAsync(anda, parada);
+                await RecuperarAsync(anteriores, parada);
 
                 var ainda = _journal.SemDesfecho().Where(o => o.DeviceOperationId != op.DeviceOperationId).ToList();
                 // Recovery can leave operations pending, for example when the provider did not
@@ -625,8 +625,8 @@ public sealed class ExecutorDeTef : IDisposable
         {
             // Only debit against non-debit is compared. Any two non-debit forms count as the same
             // here.
-            var debito = pinpad == FormaDoTef.Debito; var debito1 = pedido == FormaDoTef.Debito;
-            if (debito != debito1)
+            var debitoNoPinpad = pinpad == FormaDoTef.Debito; var debitoNoPedido = pedido == FormaDoTef.Debito;
+            if (debitoNoPinpad != debitoNoPedido)
                 return ("recovery_not_found", $"a última interação é no {pinpad}, e a operação é no {pedido}");
         }
 

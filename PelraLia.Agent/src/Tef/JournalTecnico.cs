@@ -218,7 +218,7 @@ public sealed class JournalTecnico : IDisposable
         // and reader at a time.
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             using var cmd = _conexao.CreateCommand();
             cmd.CommandText = "select * from transicao where device_operation_id = $id order by id";
             cmd.Parameters.AddWithValue("$id", deviceOperationId);
@@ -247,7 +247,7 @@ public sealed class JournalTecnico : IDisposable
         // or operation_id throws before commit and nothing is kept.
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             using var tx = _conexao.BeginTransaction();
             using (var cmd = _conexao.CreateCommand())
             {
@@ -263,7 +263,7 @@ public sealed class JournalTecnico : IDisposable
                 cmd.ExecuteNonQuery();
             }
             // The first transition has no previous state, so estado_antes is stored as NULL.
-            Transicao(tx, op.DeviceOperationId, ant: null, op);
+            Transicao(tx, op.DeviceOperationId, antes: null, op);
             tx.Commit();
         }
     }
@@ -277,7 +277,7 @@ public sealed class JournalTecnico : IDisposable
     {
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             using var tx = _conexao.BeginTransaction();
             using (var cmd = _conexao.CreateCommand())
             {
@@ -318,7 +318,7 @@ public sealed class JournalTecnico : IDisposable
     {
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             using var cmd = _conexao.CreateCommand();
             // Deleting an operation also deletes its transicao rows through on delete cascade.
             // That relies on foreign_keys=ON being set when the connection opens.
@@ -344,7 +344,7 @@ public sealed class JournalTecnico : IDisposable
     {
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             var pasta = Path.Combine(_pasta, PastaDeBackup);
             Directory.CreateDirectory(pasta);
             var destino = Path.Combine(pasta,
@@ -439,7 +439,7 @@ public sealed class JournalTecnico : IDisposable
     {
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             var veredito = Escalar(_conexao, "PRAGMA quick_check");
             if (veredito != "ok")
             {
@@ -537,7 +537,7 @@ public sealed class JournalTecnico : IDisposable
         }
     }
 
-    private void Transicao(SqliteTransaction tx, string deviceOperationId, EstadoDaOperacaoTef? ant,
+    private void Transicao(SqliteTransaction tx, string deviceOperationId, EstadoDaOperacaoTef? antes,
         OperacaoTef depois, string? motivo = null)
     {
         using var cmd = _conexao.CreateCommand();
@@ -547,7 +547,7 @@ public sealed class JournalTecnico : IDisposable
             values ($device, $antes, $depois, $desfecho, $detalhe, $em)
             """;
         cmd.Parameters.AddWithValue("$device", deviceOperationId);
-        cmd.Parameters.AddWithValue("$antes", ant?.ToString() ?? (object)DBNull.Value);
+        cmd.Parameters.AddWithValue("$antes", antes?.ToString() ?? (object)DBNull.Value);
         cmd.Parameters.AddWithValue("$depois", depois.Estado.ToString());
         cmd.Parameters.AddWithValue("$desfecho", depois.Desfecho?.ToString() ?? (object)DBNull.Value);
         // An explicit motivo takes precedence over the operation's own Detalhe in the history
@@ -586,7 +586,7 @@ public sealed class JournalTecnico : IDisposable
         // lock.
         lock (_escrita)
         {
-            Aberto();
+            ExigirAberto();
             using var cmd = _conexao.CreateCommand();
             cmd.CommandText = sql;
             foreach (var (nome, valor) in parametros)
@@ -665,7 +665,7 @@ public sealed class JournalTecnico : IDisposable
     /// Every public entry point calls this inside the lock, so a disposed journal throws
     /// ObjectDisposedException instead of using a closed connection.
     /// </summary>
-    private void Aberto() => ObjectDisposedException.ThrowIf(_fechado, this);
+    private void ExigirAberto() => ObjectDisposedException.ThrowIf(_fechado, this);
 
     // --- serialização dos campos das tabelas ---
 

@@ -132,7 +132,7 @@ internal static partial class RetornoElgin
         return new ResultadoTef
         {
             Tipo = tipo,
-            Provedor = "ELGIN_TEF_WEB",
+            Provedor = ElginTefWeb.NomeDoProvedor,
             Nsu = SemPan(UmaLinha(e.Campo("nsuTerminal"), 40)),
             CodigoDeControle = SemPan(UmaLinha(e.Campo("uniqueID"), 60)),
             CodigoDeAutorizacao = SemPan(UmaLinha(e.Campo("codigoAutorizacao"), 40)),
@@ -173,7 +173,7 @@ internal static partial class RetornoElgin
         // inside it.
         texto = Trilha1().Replace(texto, m =>
             // Do PAN ficam os quatro últimos; o nome do portador e os dados saem em asteriscos.
-            m.Groups["inicio"].Value + QuatroUltimos(m.Groups["pan"].Value)
+            m.Groups["inicio"].Value + MascararPan(m.Groups["pan"].Value)
             + "^" + Asteriscos(m.Groups["nome"].Value) + "^" + Asteriscos(m.Groups["dados"].Value)
             + m.Groups["fim"].Value);
         texto = Trilha2().Replace(texto, m =>
@@ -182,7 +182,7 @@ internal static partial class RetornoElgin
             // Com “D” como separador, só é trilha quando o número passa no Luhn.
             if (m.Groups["sep"].Value == "D" && !Luhn(pan))
                 return m.Value;
-            return QuatroUltimos(pan) + m.Groups["sep"].Value + Asteriscos(m.Groups["dados"].Value);
+            return MascararPan(pan) + m.Groups["sep"].Value + Asteriscos(m.Groups["dados"].Value);
         });
         return ParecePan().Replace(texto, m =>
         {
@@ -215,7 +215,7 @@ internal static partial class RetornoElgin
     /// The caller's pattern guarantees at least 12 digits, so the length minus four is never
     /// negative.
     /// </summary>
-    private static string QuatroUltimos(string pan) =>
+    private static string MascararPan(string pan) =>
         new string('*', pan.Length - 4) + pan[^4..];
 
     private static string Asteriscos(string texto) =>
