@@ -319,8 +319,8 @@ public sealed class JournalDeNegocio : IDisposable {
         // docs/zetetic.net/sqlcipher/ref_vacuum.html).
         Sql.Executar(_conexao, null, "VACUUM INTO $destino", ("$destino", destino));
 
-        // O cipher_version prova que o backup abre com a chave antiga; o integrity_check prova que ele le. Os dois, antes de
-        // a rotacao da proxima semana apagar a chave que o abriria.
+        // Abrir com a senha prova que o backup abre com a chave antiga; o integrity_check prova que
+        // ele le. Os dois, antes de a rotacao da proxima semana apagar a chave que o abriria.
         try {
             using var c = AbrirConexao(destino, _senha);
 
